@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using Kingdee.BOS;
+using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Core.Bill.PlugIn;
+using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
+using Kingdee.BOS.Orm.DataEntity;
+
+namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
+{
+	[Description("付款单客户端插件")]
+	public class NORTEDOR_LS_PayBillEdit : AbstractBillPlugIn
+	{
+
+		///<summary>
+		///数据提交后更新推送状态
+		///</summary>
+		public override void AfterSave(AfterSaveEventArgs e)
+		{
+			base.AfterSave(e);
+			if (!NORTEDOR.K3.RI.Core.Utils.ReflectUtil.GetSysparamValue(this.Context))
+			{
+				return;
+			}
+			DynamicObject dyBillType = this.View.Model.GetValue("FBillTypeID") as DynamicObject;
+			if (dyBillType != null)
+			{
+				string billType = dyBillType["Id"].ToString();
+				if (billType == "5681f62ca7c609") //打单返利
+				{
+					UpdatePushStatus(isDel: 0);
+				}
+			}
+
+		}
+
+		///<summary>
+		///页面初始化绑定数据后事件
+		///</summary>
+		public override void AfterBindData(EventArgs e)
+		{
+			base.AfterBindData(e);
+		}
+
+
+		private void UpdatePushStatus(int isDel)
+		{
+			string sourceBillNo = this.View.Model.GetValue("FSRCBILLNO", 0).ToString();
+			string strSQLFormat = @"select SUM(t1.FCONAMOUNT) as FCONAMOUNT,SUM(t1.FPressAmount) as FPressAmount,SUM(t1.FPressRate) as FPressRate,SUM(t1.FConPressAmount) as FConPressAmount,t.FRETURNTYPE from NORTEDOR_LS_T_RPSTATEMENT t inner join NORTEDOR_LS_T_RPSTATEMENTENTRY t1 on t.FID = t1.FID where t.FBILLNO = @BillNo group by t.FRETURNTYPE";
+			var rfdyData = DBUtils.ExecuteDynamicObject(this.Context, strSQLFormat, null, null, CommandType.Text, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
+			if (rfdyData != null && rfdyData.Count > 0)
+			{
+				decimal amtCon = Convert.ToDecimal(rfdyData[0]["FCONAMOUNT"]);
+				if (amtCon == 0)
+				{
+					strSQLFormat = "update NORTEDOR_LS_T_RPSTATEMENT set FPushStatus = 'C' where FBILLNO = @BillNo";
+					DBUtils.Execute(this.Context, strSQLFormat, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
+				}
+				else
+				{
+					strSQLFormat = "update NORTEDOR_LS_T_RPSTATEMENT set FPushStatus = 'N' where FBILLNO = @BillNo";
+					DBUtils.Execute(this.Context, strSQLFormat, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
+				}
+
+				string ReturnType = rfdyData[0]["FRETURNTYPE"].ToString();
+				if (ReturnType == "4")
+				{ 	//返现返利、已拆分返利、已核销返利=4、返利欠款退款
+					decimal pressAmt = Convert.ToDecimal(rfdyData[0]["FPressAmount"]);
+					decimal pressRate = Convert.ToDecimal(rfdyData[0]["FPressRate"]);
+					decimal conPressAmt = Convert.ToDecimal(rfdyData[0]["FConPressAmount"]);
+					if (conPressAmt != pressAmt || (-amtCon * pressRate) != conPressAmt)
+					{
+						String strSQLstrUpdateFormat;
+						decimal amt = Convert.ToDecimal(this.View.Model.GetValue("FPAYTOTALAMOUNTFOR_H"));
+						if (isDel == 1)
+						{
+							strSQLstrUpdateFormat = "update NORTEDOR_LS_T_RPSTATEMENTENTRY set FConPressAmount = FConPressAmount-@Amount where FID in (select FID from NORTEDOR_LS_T_RPSTATEMENT where FBILLNO=@BillNo )";
+						}
+						else
+						{
+							strSQLstrUpdateFormat = "update NORTEDOR_LS_T_RPSTATEMENTENTRY set FConPressAmount = FConPressAmount+@Amount where FID in (select FID from NORTEDOR_LS_T_RPSTATEMENT where FBILLNO=@BillNo )";
+						}
+
+						SqlParam param = new SqlParam("@Amount", KDDbType.Decimal, amt);
+						List<SqlParam> paramList = new List<SqlParam> { param, new SqlParam("@BillNo", KDDbType.String, sourceBillNo) };
+					 	DBUtils.Execute(this.Context, strSQLstrUpdateFormat, paramList);
+
+					}
+				}
+			}
+		}
+
+		///<summary>
+		///提交，审核，删除，撤销审核，反审核后事件
+		///</summary>
+		public override void AfterDoOperation(AfterDoOperationEventArgs e)
+		{
+			base.AfterDoOperation(e);
+			if (!NORTEDOR.K3.RI.Core.Utils.ReflectUtil.GetSysparamValue(this.Context))
+			{
+				return;
+			}
+			if (e.Operation.Operation == "Delete")
+			{
+				DynamicObject dyBillType = this.View.Model.GetValue("FBillTypeID") as DynamicObject;
+				if (dyBillType != null)
+				{
+					string billType = dyBillType["Id"].ToString();
+					if (billType == "5681f62ca7c609") //付款单
+					{
+						UpdatePushStatus(isDel: 1);
+					}
+				}
+			}
+		}
+
+		public override void BeforeF7Select(BeforeF7SelectEventArgs e)
+		{
+			base.BeforeF7Select(e);
+			if (!NORTEDOR.K3.RI.Core.Utils.ReflectUtil.GetSysparamValue(this.Context))
+			{
+				return;
+			}
+		}
+	}
+}
