@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+using Kingdee.BOS;
+using Kingdee.BOS.Orm.DataEntity;
+
+namespace NORTEDOR.K3.RI.ServiceHelper
+{
+    /// <summary>
+    /// 返利服务
+    /// </summary>
+    public static class RPMServiceHelper
+    {
+        public static DynamicObjectCollection QueryRPPolicyByCondition(Context ctx, Dictionary<string, object> condition)
+        {
+            throw new NotSupportedException("QueryRPPolicyByCondition");
+        }
+
+        public static bool CountToCreateSaleData(Context ctx, Dictionary<string, object> condition)
+        {
+            throw new NotSupportedException("CountToCreateSaleData");
+        }
+
+        public static bool CheckSaleDataHasReady(Context ctx, Dictionary<string, object> condition)
+        {
+            throw new NotSupportedException("CheckSaleDataHasReady");
+        }
+
+        public static DynamicObjectCollection GetSaleDataFromReady(Context ctx, Dictionary<string, object> condition)
+        {
+            throw new NotSupportedException("GetSaleDataFromReady");
+        }
+
+        public static DynamicObjectCollection CountReturnProfitData(Context ctx, Dictionary<string, object> condition)
+        {
+            throw new NotSupportedException("CountReturnProfitData");
+        }
+
+        public static void CreateRPStatements(Context ctx, Dictionary<string, object> condition)
+        {
+            throw new NotSupportedException("CreateRPStatements");
+        }
+    }
+}
