@@ -8,7 +8,7 @@ namespace NORTEDOR.K3.RI.ServiceHelper
     /// <summary>
     /// 返利服务
     /// </summary>
-    public static class RPMServiceHelper
+    public static partial class RPMServiceHelper
     {
         public static DynamicObjectCollection QueryRPPolicyByCondition(Context ctx, Dictionary<string, object> condition)
         {
@@ -23,21 +23,6 @@ namespace NORTEDOR.K3.RI.ServiceHelper
         public static bool CheckSaleDataHasReady(Context ctx, Dictionary<string, object> condition)
         {
             throw new NotSupportedException("CheckSaleDataHasReady");
-        }
-
-        public static DynamicObjectCollection GetSaleDataFromReady(Context ctx, Dictionary<string, object> condition)
-        {
-            throw new NotSupportedException("GetSaleDataFromReady");
-        }
-
-        public static DynamicObjectCollection CountReturnProfitData(Context ctx, Dictionary<string, object> condition)
-        {
-            throw new NotSupportedException("CountReturnProfitData");
-        }
-
-        public static void CreateRPStatements(Context ctx, Dictionary<string, object> condition)
-        {
-            throw new NotSupportedException("CreateRPStatements");
         }
     }
 }
