@@ -14,6 +14,5 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
             Assert.Contains("总部零售政策功能开关", view.Messages.Single().Text);
             Assert.Null(view.Model.DataObject);
         }
-
     }
 }
