@@ -169,11 +169,11 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         {
            
             var selectKeys =((IListView)View).SelectedRowsInfo.GetPrimaryKeyValues();
-            FormMetadata formMetadata = (FormMetadata)MetaDataServiceHelper.Load(this.Context, "RPM_RPStatements", true);
+            FormMetadata formMetadata = (FormMetadata)MetaDataServiceHelper.Load(this.Context, "NORTEDOR_LS_RPM_RPStatements", true);
             QueryBuilderParemeter parameter = new QueryBuilderParemeter()
             {
                 FilterClauseWihtKey = "FDOCUMENTSTATUS <> 'C'",
-                FormId = "RPM_RPStatements",
+                FormId = "NORTEDOR_LS_RPM_RPStatements",
             };
             ExtJoinTableDescription extJoinTable = new ExtJoinTableDescription()
             {
@@ -200,7 +200,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 return true;
             }
             var checkPermission = true;
-            var metaData = (FormMetadata)MetaDataServiceHelper.Load(this.Context, "RPM_RPStatements", true);
+            var metaData = (FormMetadata)MetaDataServiceHelper.Load(this.Context, "NORTEDOR_LS_RPM_RPStatements", true);
             var businessInfo = metaData.BusinessInfo;
             var formId = businessInfo.GetForm().Id;
             var businessObject = new Kingdee.BOS.Core.Permission.BusinessObject { Id = formId };
