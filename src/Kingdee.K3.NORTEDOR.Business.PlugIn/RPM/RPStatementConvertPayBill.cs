@@ -108,8 +108,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                     }
                     else
                     {
-                        docSource[0]["FRPAmount"] = Convert.ToDecimal(docSource[0]["FConAmount"]) * pressRate;
-                        docSource[0]["FConAmount"] = Convert.ToDecimal(docSource[0]["FConAmount"]) * pressRate;
+                        docSource[0]["FRPAmount"] = Convert.ToDecimal(docSource[0]["FConAmount"]) * pressRate / 100;
+                        docSource[0]["FConAmount"] = Convert.ToDecimal(docSource[0]["FConAmount"]) * pressRate / 100;
                     }
                     
                 }

@@ -51,7 +51,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                     }
                     else
                     {
-                        docSource[0]["FConAmount"] = Convert.ToDecimal(docSource[0]["FConAmount"]) * rate;
+                        docSource[0]["FConAmount"] = Convert.ToDecimal(docSource[0]["FConAmount"]) * rate / 100;
                     }
                 }
             }

@@ -77,7 +77,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 					decimal returnCash = Convert.ToDecimal(rfdyData[0]["FReturnCash"]);
 					decimal returnCashRate = Convert.ToDecimal(rfdyData[0]["FReturnCashRate"]);
 					decimal conReturnCash = Convert.ToDecimal(rfdyData[0]["FConReturnCash"]);
-					if (conReturnCash != returnCash || (amtCon * returnCashRate) != conReturnCash)
+					if (conReturnCash != returnCash || (amtCon * returnCashRate / 100) != conReturnCash)
 					{
 						string strSQLstrUpdateFormat;
 						decimal amt = Convert.ToDecimal(this.View.Model.GetValue("FTOTALAMOUNTFOR_H"));

@@ -70,7 +70,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 					decimal pressAmt = Convert.ToDecimal(rfdyData[0]["FPressAmount"]);
 					decimal pressRate = Convert.ToDecimal(rfdyData[0]["FPressRate"]);
 					decimal conPressAmt = Convert.ToDecimal(rfdyData[0]["FConPressAmount"]);
-					if (conPressAmt != pressAmt || (-amtCon * pressRate) != conPressAmt)
+					if (conPressAmt != pressAmt || (-amtCon * pressRate / 100) != conPressAmt)
 					{
 						String strSQLstrUpdateFormat;
 						decimal amt = Convert.ToDecimal(this.View.Model.GetValue("FPAYTOTALAMOUNTFOR_H"));
