@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Orm.Metadata.DataEntity;
+using Kingdee.BOS.ServiceHelper;
 
 namespace NORTEDOR.K3.RI.ServiceHelper
 {
@@ -28,14 +32,115 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                 new SqlParam("@FRPCycleID", KDDbType.Int64, Convert.ToInt64(condition["FQueryRPCycleId"])));
         }
 
+        /// <summary>
+        /// 按所选返利政策统计周期内已审核的采购入库（政策供应商的主供应商，明细物料或物料分组下的物料），
+        /// 每个供应商、政策明细行和物料生成一张采购数据准备单；已有的跳过。生成了任何单据返回真
+        /// </summary>
         public static bool CountToCreateSaleData(Context ctx, Dictionary<string, object> condition)
         {
-            throw new NotSupportedException("CountToCreateSaleData");
+            const string formId = "NORTEDOR_LS_DataReady";
+            long orgId = Convert.ToInt64(condition["FQueryOrgId"]);
+            long cycleId = Convert.ToInt64(condition["FQueryRPCycleId"]);
+            DynamicObjectType type = ((FormMetadata)MetaDataServiceHelper.Load(ctx, formId, true)).BusinessInfo.GetDynamicObjectType();
+            var rows = DBUtils.ExecuteDynamicObject(ctx, @"SELECT E.* FROM NORTEDOR_LS_RPPOLICYEntry E
+                INNER JOIN table(fn_StrSplit(@FIDS,',',1)) P ON P.FID = E.FID
+                WHERE E.FRPCYCLEID = @FRPCycleID ORDER BY E.FID, E.FSEQ", null, null, CommandType.Text,
+                new SqlParam("@FIDS", KDDbType.udt_inttable, (long[])condition["QueryRPPolicyIds"]),
+                new SqlParam("@FRPCycleID", KDDbType.Int64, cycleId));
+            bool created = false;
+            foreach (DynamicObject row in rows)
+            {
+                //赠品行不统计
+                int presentType;
+                if (int.TryParse(Convert.ToString(row["FPRESENTTYPE"]), out presentType) && presentType > 0)
+                {
+                    continue;
+                }
+                var sums = DBUtils.ExecuteDynamicObject(ctx, @"SELECT S.FMASTERID, IE.FMATERIALID, MAX(I.FSETTLECURRID) AS FCURRENCYID,
+                    SUM(IE.FREALQTY) AS FQTY, SUM(IE.FBASEUNITQTY) AS FBASEQTY, SUM(IE.FAMOUNT) AS FAMOUNT
+                    FROM T_STK_INSTOCK I
+                    INNER JOIN T_STK_INSTOCKENTRY IE ON IE.FID = I.FID
+                    INNER JOIN T_BD_SUPPLIER S ON S.FSUPPLIERID = I.FSUPPLIERID
+                    INNER JOIN NORTEDOR_LS_RPCycle C ON C.FRPCYCLEID = @FRPCycleID
+                    WHERE I.FDOCUMENTSTATUS = 'C' AND I.FPURCHASEORGID = @FOrgId AND I.FDATE >= C.FSTARTDATE AND I.FDATE <= C.FENDDATE
+                    AND S.FMASTERID IN (SELECT PS.FMASTERID FROM NORTEDOR_LS_RPPOLICYSUPPLIER T
+                        INNER JOIN T_BD_SUPPLIER PS ON PS.FSUPPLIERID = T.FSUPPLIERID WHERE T.FID = @FID)
+                    AND (IE.FMATERIALID = @FMaterialID OR @FMaterialID = 0 AND @FMaterialGroupID <> 0
+                        AND IE.FMATERIALID IN (SELECT M.FMATERIALID FROM T_BD_MATERIAL M WHERE M.FMATERIALGROUP = @FMaterialGroupID))
+                    GROUP BY S.FMASTERID, IE.FMATERIALID ORDER BY S.FMASTERID, IE.FMATERIALID", null, null, CommandType.Text,
+                    new SqlParam("@FRPCycleID", KDDbType.Int64, cycleId), new SqlParam("@FOrgId", KDDbType.Int64, orgId),
+                    new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(row["FID"])),
+                    new SqlParam("@FMaterialID", KDDbType.Int64, Convert.ToInt64(row["FMATERIALID"])),
+                    new SqlParam("@FMaterialGroupID", KDDbType.Int64, Convert.ToInt64(row["FMATERIALGROUPID"])));
+                foreach (DynamicObject sum in sums)
+                {
+                    var dyObj = new DynamicObject(type);
+                    dyObj["FFormId"] = formId;
+                    dyObj["FSettleOrgId_Id"] = orgId;
+                    dyObj["FRPPolicyID_Id"] = Convert.ToInt64(row["FID"]);
+                    dyObj["FRPCycleID_Id"] = cycleId;
+                    dyObj["FSUPPLIERID_Id"] = Convert.ToInt64(sum["FMASTERID"]);
+                    dyObj["FCurrencyID_Id"] = Convert.ToInt64(sum["FCURRENCYID"]);
+                    dyObj["FGroupNumber"] = Convert.ToInt32(row["FGROUPNUMBER"]);
+                    dyObj["FMaterialGroupID_Id"] = Convert.ToInt64(row["FMATERIALGROUPID"]);
+                    dyObj["FMaterialID_Id"] = Convert.ToInt64(sum["FMATERIALID"]);
+                    dyObj["FAssistPropertyID_Id"] = Convert.ToInt64(row["FASSISTPROPERTYID"]);
+                    dyObj["FUnitID_Id"] = Convert.ToInt64(row["FUNITID"]);
+                    dyObj["FBaseUnitID_Id"] = Convert.ToInt64(row["FBASEUNITID"]);
+                    dyObj["FActualQty"] = dyObj["FPurchaseQty"] = Convert.ToDecimal(sum["FQTY"]);
+                    dyObj["FBaseActualQty"] = dyObj["FBasePurchaseQty"] = Convert.ToDecimal(sum["FBASEQTY"]);
+                    dyObj["FActualAmount"] = dyObj["FPurchaseAmount"] = Convert.ToDecimal(sum["FAMOUNT"]);
+                    dyObj["FBaseTargetQty"] = Convert.ToDecimal(row["FBASETARGETQTY"]);
+                    dyObj["FTargetAmount"] = Convert.ToDecimal(row["FTARGETAMOUNT"]);
+                    dyObj["FActualTargetRate"] = Rate(Convert.ToDecimal(sum["FBASEQTY"]), Convert.ToDecimal(row["FBASETARGETQTY"]),
+                        Convert.ToDecimal(sum["FAMOUNT"]), Convert.ToDecimal(row["FTARGETAMOUNT"]));
+                    dyObj["FPurchaseTargetRate"] = Rate(Convert.ToDecimal(sum["FBASEQTY"]), Convert.ToDecimal(row["FBASEPURCHASETARGETQTY"]),
+                        Convert.ToDecimal(sum["FAMOUNT"]), Convert.ToDecimal(row["FPURCHASETARGETAMOUNT"]));
+                    if (HasReady(ctx, dyObj))
+                    {
+                        continue;
+                    }
+                    dyObj["Id"] = DBServiceHelper.GetSequenceInt64(ctx, formId, 1).First();
+                    dyObj["FBillNo"] = BusinessDataServiceHelper.GetBillNo(ctx, formId, new[] { dyObj }, new Dictionary<string, object>(), "")[0].BillNo;
+                    BusinessDataServiceHelper.Save(ctx, new[] { dyObj });
+                    created = true;
+                }
+            }
+            return created;
         }
 
+        /// <summary>
+        /// 检查准备数据：任一行的结算组织、政策、周期、供应商、组号和物料已有采购数据准备单时返回假
+        /// </summary>
         public static bool CheckSaleDataHasReady(Context ctx, Dictionary<string, object> condition)
         {
-            throw new NotSupportedException("CheckSaleDataHasReady");
+            return !((IEnumerable<DynamicObject>)condition["doc"]).Any(p => HasReady(ctx, p));
+        }
+
+        private static bool HasReady(Context ctx, DynamicObject data)
+        {
+            string sql = @"SELECT COUNT(1) FROM NORTEDOR_LS_T_DATAREADY T
+                WHERE T.FSETTLEORGID = @FSettleOrgId AND T.FRPPOLICYID = @FRPPolicyID AND T.FRPCYCLEID = @FRPCycleID
+                AND T.FSUPPLIERID = @FSupplierID AND T.FGROUPNUMBER = @FGroupNumber AND T.FMATERIALID = @FMaterialID";
+            return DBUtils.ExecuteScalar<long>(ctx, sql, 0L,
+                new SqlParam("@FSettleOrgId", KDDbType.Int64, Convert.ToInt64(data["FSettleOrgId_Id"])),
+                new SqlParam("@FRPPolicyID", KDDbType.Int64, Convert.ToInt64(data["FRPPolicyID_Id"])),
+                new SqlParam("@FRPCycleID", KDDbType.Int64, Convert.ToInt64(data["FRPCycleID_Id"])),
+                new SqlParam("@FSupplierID", KDDbType.Int64, Convert.ToInt64(data["FSUPPLIERID_Id"])),
+                new SqlParam("@FGroupNumber", KDDbType.Int32, Convert.ToInt32(data["FGroupNumber"])),
+                new SqlParam("@FMaterialID", KDDbType.Int64, Convert.ToInt64(data["FMaterialID_Id"]))) > 0;
+        }
+
+        /// <summary>
+        /// 完成率：基本单位数量对基本单位目标数量，否则金额对目标金额
+        /// </summary>
+        private static decimal Rate(decimal baseQty, decimal baseTargetQty, decimal amount, decimal targetAmount)
+        {
+            if (baseTargetQty > 0 && baseQty > 0)
+            {
+                return baseQty / baseTargetQty * 100;
+            }
+            return targetAmount > 0 && amount > 0 ? amount / targetAmount * 100 : 0;
         }
     }
 }

@@ -185,7 +185,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 stringBuilder.Append(" NOT EXISTS (");
 
                 stringBuilder.Append(" SELECT 1 FROM NORTEDOR_LS_T_RPSTATEMENTENTRY E "); 
-                stringBuilder.Append(" WHERE  E.FRPPOLICYID = t0.FRPPOLICYID AND E.FCUSTOMERID = t0.FSUPPLIERID AND E.FRPCYCLEID = t0.FRPCYCLEID) ");
+                stringBuilder.Append(" WHERE  E.FRPPOLICYID = t0.FRPPOLICYID AND E.FRPOBJECTID = t0.FSUPPLIERID AND E.FRPCYCLEID = t0.FRPCYCLEID) ");
 
                 e.FilterString += stringBuilder.ToString();
             }
@@ -201,7 +201,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 stringBuilder.Append(" EXISTS (");
 
                 stringBuilder.Append(" SELECT 1 FROM NORTEDOR_LS_T_RPSTATEMENTENTRY E ");
-                stringBuilder.Append(" WHERE  E.FRPPOLICYID = t0.FRPPOLICYID AND E.FCUSTOMERID = t0.FSUPPLIERID AND E.FRPCYCLEID = t0.FRPCYCLEID) ");
+                stringBuilder.Append(" WHERE  E.FRPPOLICYID = t0.FRPPOLICYID AND E.FRPOBJECTID = t0.FSUPPLIERID AND E.FRPCYCLEID = t0.FRPCYCLEID) ");
            
                 e.FilterString += stringBuilder.ToString();
             }
