@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Linq;
 using Kingdee.BOS;
+using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.ServiceHelper;
 
 namespace NORTEDOR.K3.RI.ServiceHelper
 {
@@ -10,19 +15,166 @@ namespace NORTEDOR.K3.RI.ServiceHelper
     /// </summary>
     public static partial class RPMServiceHelper
     {
+        /// <summary>
+        /// 取选中政策在该结算组织、返利周期下已准备且尚未生成返利结算单的采购数据
+        /// </summary>
         public static DynamicObjectCollection GetSaleDataFromReady(Context ctx, Dictionary<string, object> condition)
         {
-            throw new NotSupportedException("GetSaleDataFromReady");
+            string sql = @"SELECT D.* FROM NORTEDOR_LS_T_DATAREADY D
+                INNER JOIN table(fn_StrSplit(@FRPPolicyIds,',',1)) P ON P.FID = D.FRPPOLICYID
+                WHERE D.FSETTLEORGID = @FOrgId AND D.FRPCYCLEID = @FRPCycleID
+                AND NOT EXISTS (SELECT 1 FROM NORTEDOR_LS_T_RPSTATEMENTENTRY E
+                    WHERE E.FRPPOLICYID = D.FRPPOLICYID AND E.FRPOBJECTID = D.FSUPPLIERID AND E.FRPCYCLEID = D.FRPCYCLEID)
+                ORDER BY D.FRPPOLICYID, D.FGROUPNUMBER, D.FSUPPLIERID, D.FID";
+            return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text,
+                new SqlParam("@FRPPolicyIds", KDDbType.udt_inttable, condition["QueryRPPolicyIds"]),
+                new SqlParam("@FOrgId", KDDbType.Int64, Convert.ToInt64(condition["FQueryOrgId"])),
+                new SqlParam("@FRPCycleID", KDDbType.Int64, Convert.ToInt64(condition["FQueryRPCycleId"])));
         }
 
+        /// <summary>
+        /// 按结算组织、政策、周期、组号、供应商和币别分组，按政策明细的条件计算返利
+        /// </summary>
         public static DynamicObjectCollection CountReturnProfitData(Context ctx, Dictionary<string, object> condition)
         {
-            throw new NotSupportedException("CountReturnProfitData");
+            var type = new DynamicObjectType("RPCountResult");
+            foreach (string name in new[] { "FSETTLEORGID", "FRPPOLICYID", "FGROUPNUMBER", "FRPCYCLEID", "FSUPPLIERID", "FRPAMOUNT", "FMATERIALID",
+                "FASSISTPROPERTYID", "FBASEUNITID", "FUNITID", "FENTRYPRESENTQTY", "FBASEPRESENTQTY", "FCURRENCYID" })
+            {
+                type.RegisterSimpleProperty(name, typeof(object));
+            }
+            var result = new DynamicObjectCollection(type);
+            string[] keys = { "FSettleOrgId_Id", "FRPPolicyID_Id", "FRPCycleID_Id", "FGroupNumber", "FSUPPLIERID_Id", "FCurrencyID_Id" };
+            var doc = (DynamicObjectCollection)condition["doc"];
+            foreach (var group in doc.GroupBy(r => string.Join("|", keys.Select(k => Convert.ToString(r[k])))))
+            {
+                DynamicObject first = group.First();
+                var policyRows = DBUtils.ExecuteDynamicObject(ctx, @"SELECT E.*, P.FCUMULATATIONTYPE FROM NORTEDOR_LS_RPPOLICYEntry E
+                    INNER JOIN NORTEDOR_LS_RPPOLICY P ON P.FID = E.FID
+                    WHERE E.FID = @FID AND E.FRPCYCLEID = @FRPCycleID AND E.FGROUPNUMBER = @FGroupNumber ORDER BY E.FSEQ", null, null, CommandType.Text,
+                    new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(first["FRPPolicyID_Id"])),
+                    new SqlParam("@FRPCycleID", KDDbType.Int64, Convert.ToInt64(first["FRPCycleID_Id"])),
+                    new SqlParam("@FGroupNumber", KDDbType.Int32, Convert.ToInt32(first["FGroupNumber"])));
+                //非赠品行为组的条件，赠品行为组的赠品
+                var conditionRows = policyRows.Where(p => Convert.ToString(p["FPRESENTTYPE"]).Trim() != "1").ToList();
+                DynamicObject cond = conditionRows.FirstOrDefault() ?? policyRows.FirstOrDefault();
+                if (cond == null) continue;
+                Func<string, decimal> v = k => Convert.ToDecimal(cond[k]);
+                Func<string, decimal> sum = k => group.Sum(r => Convert.ToDecimal(r[k]));
+                decimal q = sum("FActualQty"), a = sum("FActualAmount");
+                string rpType = Convert.ToString(cond["FRPTYPE"]).Trim();
+                decimal[] qtyLimits = { v("FPURCHASEQTY"), v("FSALEQTY"), v("FTARGETQTY"), v("FPURCHASETARGETQTY") };
+                decimal[] amountLimits = { v("FPURCHASEAMOUNT"), v("FSALEAMOUNT"), v("FTARGETAMOUNT"), v("FPURCHASETARGETAMOUNT") };
+                //完成率：同采购数据准备表单的算法
+                Func<decimal, decimal, decimal> rate = (done, target) => target == 0 ? 0 : done / target * 100;
+                decimal targetRate = rpType == "1" ? rate(a + sum("FSaleAmount"), v("FTARGETAMOUNT")) : rate(q + sum("FSaleQty"), v("FTARGETQTY"));
+                decimal purchaseTargetRate = rpType == "1" ? rate(sum("FPurchaseAmount"), v("FPURCHASETARGETAMOUNT")) : rate(sum("FPurchaseQty"), v("FPURCHASETARGETQTY"));
+                //设置了（大于0）的条件都须达到
+                Func<decimal, decimal, bool> meets = (limit, actual) => limit <= 0 || limit <= actual;
+                bool reached = qtyLimits.All(t => meets(t, q)) && amountLimits.All(t => meets(t, a))
+                    && meets(v("FTARGETRATE"), targetRate) && meets(v("FPURCHASETARGETRATE"), purchaseTargetRate);
+                if (!reached) continue;
+
+                Action<DynamicObject, DynamicObject, decimal, decimal, decimal> add = (src, item, amount, presentQty, basePresentQty) =>
+                {
+                    var row = new DynamicObject(type);
+                    row["FSETTLEORGID"] = first["FSettleOrgId_Id"];
+                    row["FRPPOLICYID"] = first["FRPPolicyID_Id"];
+                    row["FGROUPNUMBER"] = first["FGroupNumber"];
+                    row["FRPCYCLEID"] = first["FRPCycleID_Id"];
+                    row["FSUPPLIERID"] = first["FSUPPLIERID_Id"];
+                    row["FCURRENCYID"] = first["FCurrencyID_Id"];
+                    foreach (string k in new[] { "FMATERIALID", "FASSISTPROPERTYID", "FBASEUNITID", "FUNITID" })
+                    {
+                        row[k] = src != null ? src[k + "_Id"] : item[k];
+                    }
+                    row["FRPAMOUNT"] = Math.Round(amount, 2, MidpointRounding.AwayFromZero);
+                    row["FENTRYPRESENTQTY"] = presentQty;
+                    row["FBASEPRESENTQTY"] = basePresentQty;
+                    result.Add(row);
+                };
+                if (rpType == "3")
+                {
+                    //赠品：赠品数量 × 取整(数量 / 赠送基数)
+                    decimal times = v("FPRESENTCYCLENUM") == 0 ? 1 : Math.Floor(q / v("FPRESENTCYCLENUM"));
+                    foreach (var gift in policyRows.Where(p => Convert.ToString(p["FPRESENTTYPE"]).Trim() == "1"))
+                    {
+                        add(null, gift, 0, Convert.ToDecimal(gift["FENTRYPRESENTQTY"]) * times, Convert.ToDecimal(gift["FBASEPRESENTQTY"]) * times);
+                    }
+                }
+                else if (Convert.ToString(cond["FCUMULATATIONTYPE"]).Trim() == "2")
+                {
+                    //超额累计：超过最大条件的部分，整组一次，记在组的第一行
+                    decimal amount = rpType == "1" ? (a - amountLimits.Max()) * v("FRPRATE") / 100 : (q - qtyLimits.Max()) * v("FRPAMOUNT");
+                    add(first, null, amount, 0, 0);
+                }
+                else
+                {
+                    //全额累计：每行按其物料（否则物料分组）对应的政策明细
+                    foreach (DynamicObject r in group)
+                    {
+                        DynamicObject policyRow = conditionRows.FirstOrDefault(p => Convert.ToInt64(p["FMATERIALID"]) == Convert.ToInt64(r["FMaterialID_Id"]) && Convert.ToInt64(p["FMATERIALID"]) != 0)
+                            ?? conditionRows.FirstOrDefault(p => Convert.ToInt64(p["FMATERIALID"]) == 0 && Convert.ToInt64(p["FMATERIALGROUPID"]) == Convert.ToInt64(r["FMaterialGroupID_Id"]));
+                        if (policyRow == null) continue;
+                        decimal amount = rpType == "1" ? Convert.ToDecimal(r["FActualAmount"]) * Convert.ToDecimal(policyRow["FRPRATE"]) / 100
+                            : Convert.ToDecimal(r["FActualQty"]) * Convert.ToDecimal(policyRow["FRPAMOUNT"]);
+                        add(r, null, amount, 0, 0);
+                    }
+                }
+            }
+            return result;
         }
 
+        /// <summary>
+        /// 按结算组织、供应商、币别和政策生成返利结算单
+        /// </summary>
         public static void CreateRPStatements(Context ctx, Dictionary<string, object> condition)
         {
-            throw new NotSupportedException("CreateRPStatements");
+            const string formId = "NORTEDOR_LS_RPM_RPStatements";
+            var businessInfo = MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo;
+            var entryType = businessInfo.GetEntity("FEntity").DynamicObjectType;
+            long accountId = DBUtils.ExecuteScalar<long>(ctx, "SELECT FID FROM T_RPM_ACCOUNT T WHERE T.FISDEFAULT = '1'", 0L);
+            DateTime today = ServiceFactory.GetTimeService(ctx).GetSystemDateTime(ctx).Date;
+            var bills = new List<DynamicObject>();
+            var doc = (DynamicObjectCollection)condition["doc"];
+            foreach (var group in doc.GroupBy(r => string.Join("|", new[] { "FSettleOrgId_Id", "FSUPPLIERID_Id", "FCurrencyID_Id", "FRPPolicyID_Id" }.Select(k => Convert.ToString(r[k])))))
+            {
+                DynamicObject first = group.First();
+                string returnType = DBUtils.ExecuteScalar<string>(ctx, "SELECT FRETURNTYPE FROM NORTEDOR_LS_RPPOLICY WHERE FID = @FID", "",
+                    new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(first["FRPPolicyID_Id"])));
+                var bill = new DynamicObject(businessInfo.GetDynamicObjectType());
+                bill["FinanceOrgId_Id"] = first["FSettleOrgId_Id"];
+                bill["SettleCurrId_Id"] = first["FCurrencyID_Id"];
+                bill["AccountID_Id"] = accountId;
+                bill["ReturnType"] = returnType;
+                bill["ReturnTypeEx"] = returnType;
+                bill["BillSource"] = "1";
+                bill["DocumentStatus"] = "A";
+                bill["BillDate"] = today;
+                var entries = (DynamicObjectCollection)bill["FEntity"];
+                foreach (DynamicObject r in group)
+                {
+                    var entry = new DynamicObject(entryType);
+                    entry["RPObjectID_Id"] = r["FSUPPLIERID_Id"];
+                    entry["RPPolicyID_Id"] = r["FRPPolicyID_Id"];
+                    entry["RPCycleID_Id"] = r["FRPCycleID_Id"];
+                    entry["MaterialID_Id"] = r["FMaterialID_Id"];
+                    entry["UnitID_Id"] = r["FUnitID_Id"];
+                    entry["BaseUnitID_Id"] = r["FBaseUnitID_Id"];
+                    entry["RPAmount"] = r["FRPAmount"];
+                    entry["ConAmount"] = r["FRPAmount"];
+                    entry["RPQty"] = r["FPresentQty"];
+                    entry["ConQty"] = r["FPresentQty"];
+                    entries.Add(entry);
+                }
+                bills.Add(bill);
+            }
+            var billNos = BusinessDataServiceHelper.GetBillNo(ctx, formId, bills.ToArray(), null, "");
+            for (int i = 0; i < bills.Count; i++)
+            {
+                bills[i]["FBillNo"] = billNos[i].BillNo;
+            }
+            BusinessDataServiceHelper.Save(ctx, bills.ToArray());
         }
     }
 }

@@ -56,7 +56,7 @@ namespace Kingdee.BOS.App.Data
 
         private static string ColumnType(Type t)
         {
-            if (t == typeof(string) || t == typeof(DateTime?)) return "TEXT NOT NULL DEFAULT ' '";
+            if (t == typeof(string) || t == typeof(DateTime?)) return "TEXT NOT NULL DEFAULT ' ' COLLATE RTRIM"; // trailing spaces ignored, as SQL Server compares char columns
             if (t == typeof(decimal)) return "NUMERIC NOT NULL DEFAULT 0";
             return "INTEGER NOT NULL DEFAULT 0";
         }

@@ -97,7 +97,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 case "FQUERYRPCYCLEID":
                     object rpMode = this.View.Model.GetValue("FQueryRPModeId");
                     long rpModeId = rpMode != null ? Convert.ToInt64(((DynamicObject)rpMode)["Id"]) : 0L;
-                    filter = string.Format(" \r\n                        FRPCIRCLETYPE in (select w.frpcircletype from NORTEDOR_LS_RPMode m \r\n                        inner join t_rpm_returnprofitway w on m.frpwayid = w.freturnprofitwayid \r\n                        where m.frpmodeid =  {0})", rpModeId);
+                    filter = string.Format(" \r\n                        FRPCIRCLETYPE in (select w.frpcircletype from NORTEDOR_LS_RPMode m \r\n                        inner join NORTEDOR_LS_ReturnProfitWay w on m.frpwayid = w.freturnprofitwayid \r\n                        where m.frpmodeid =  {0})", rpModeId);
                     e.Filter = e.Filter + (string.IsNullOrEmpty(e.Filter) ? filter : " AND " + filter);
                     break;
                 case "FQUERYORGID":

@@ -67,8 +67,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         {
             if(condition != null)
             {
-                DynamicObjectCollection doc = null;
-                SetData(doc);
+                RPMServiceHelper.CountToCreateSaleData(this.Context, SetCondition(condition));
+                CountFromReadyData();
             }
         }
 
