@@ -111,6 +111,20 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
         }
 
         [Fact]
+        public void CountAtStepTwoPreparesTheAuditedInboundThenLoadsIt()
+        {
+            using var host = new TestHost(BaseData.Sql);
+            host.Sql("INSERT INTO T_STK_INSTOCK (FID, FBILLNO, FDATE, FDOCUMENTSTATUS, FPURCHASEORGID, FSUPPLIERID, FSETTLECURRID) VALUES (1,'IN1','2026-01-15 00:00:00','C',1,100,1)");
+            host.Sql("INSERT INTO T_STK_INSTOCKENTRY (FENTRYID, FID, FSEQ, FMATERIALID, FUNITID, FBASEUNITID, FREALQTY, FBASEUNITQTY, FAMOUNT) VALUES (1,1,1,10,1,1,120,120,1200)");
+            var wizard = QueryPolicies(host);
+            wizard.Next();
+            var step = Step(wizard);
+            Assert.Empty(Rows(step));
+            step.ClickButton("FBTNCOUNT");
+            Assert.Equal("100:120:1200", Show(Rows(step), "FSUPPLIERID_Id", "FActualQty", "FActualAmount"));
+        }
+
+        [Fact]
         public void RebateOnlyWhereEveryThresholdIsReached()
         {
             using var host = new TestHost(BaseData.Sql);
