@@ -226,7 +226,12 @@ namespace Kingdee.BOS.Core.DynamicForm
             return (T)c;
         }
 
-        public FieldEditor GetFieldEditor(string key, int row) => GetControl<FieldEditor>(key + "#" + row);
+        public FieldEditor GetFieldEditor(string key, int row)
+        {
+            Model.Field(key);
+            if (!controls.TryGetValue(key + "#" + row, out var c)) controls[key + "#" + row] = c = new FieldEditor { Key = key };
+            return (FieldEditor)c;
+        }
 
         public void InvokeFieldUpdateService(string key, int row) => Model.Field(key);
 
