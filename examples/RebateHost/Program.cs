@@ -79,6 +79,7 @@ if (!view.IsRefused)
 }
 PrintMessages();
 if (view.IsRefused) return 1;
+if (view.IsClosed) Console.WriteLine("(the form closed)");
 foreach (var (parameter, child) in view.ShownForms)
     Console.WriteLine($"ShowForm {parameter.FormId}" + (child == null ? " (not known to the host)" : $" page {child.PageId}"));
 if (view is ListView lv)

@@ -54,9 +54,9 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement
             var bills = new List<DynamicObject>();
             foreach (var group in data.GroupBy(d => Convert.ToString(d["FID"])))
             {
-                var bill = New(target.BusinessInfo.Head);
+                var bill = DynamicForm.DynamicFormModel.NewObject(target.BusinessInfo.Head);
                 foreach (var e in target.BusinessInfo.Entrys.Where(e => !e.IsHead && e.Fields.Any(f => rule.Map.ContainsKey(f.Key))))
-                    foreach (var _ in group) ((DynamicObjectCollection)bill[e.EntryName]).Add(New(e));
+                    foreach (var _ in group) ((DynamicObjectCollection)bill[e.EntryName]).Add(DynamicForm.DynamicFormModel.NewObject(e));
                 foreach (var map in rule.Map)
                 {
                     var f = target.BusinessInfo.GetField(map.Key);
@@ -77,13 +77,6 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement
                 TargetBusinessInfo = target.BusinessInfo,
             });
             return bills.ToArray();
-        }
-
-        private static DynamicObject New(EntityElement.Entity entity)
-        {
-            var obj = new DynamicObject(entity.DynamicObjectType);
-            foreach (var f in entity.Fields.Where(f => f.DefaultValue != null)) obj[f.PropertyName] = f.DefaultValue;
-            return obj;
         }
     }
 }

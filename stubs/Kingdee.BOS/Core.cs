@@ -71,8 +71,7 @@ namespace Kingdee.BOS
     /// <summary>The host's business exception: its message is shown and the action stops.</summary>
     public class KDBusinessException : Exception
     {
-        public KDBusinessException(string code, string message) : base(message) { Code = code; }
-        public string Code { get; }
+        public KDBusinessException(string code, string message) : base(message) { }
     }
 }
 

@@ -216,7 +216,6 @@ namespace Kingdee.BOS.App.Data
                     if (!cache.TryGetValue(key, out var target))
                         cache[key] = target = Load(ctx, form, new[] { id }, refDepth - 1, cache).FirstOrDefault();
                     obj[p.Name] = target;
-                    if (target == null) obj[p.Name + "_Id"] = id;
                 }
         }
 

@@ -109,7 +109,7 @@ namespace Kingdee.BOS.Core.DynamicForm
 
         internal void SetEntryCurrentRowIndex(string key, int row) => currentRows[key] = row;
 
-        internal DynamicObject NewObject(Entity entity)
+        internal static DynamicObject NewObject(Entity entity)
         {
             var obj = new DynamicObject(entity.DynamicObjectType);
             foreach (var f in entity.Fields.Where(f => f.DefaultValue != null)) obj[f.PropertyName] = f.DefaultValue;
@@ -572,7 +572,7 @@ namespace Kingdee.BOS.App
             else
             {
                 p.Status = OperationStatus.ADDNEW;
-                view.Model.DataObject = view.Model.NewObject(meta.BusinessInfo.Head);
+                view.Model.DataObject = DynamicFormModel.NewObject(meta.BusinessInfo.Head);
                 if (!list)
                 {
                     foreach (var entry in meta.BusinessInfo.Entrys.Where(x => !x.IsHead))

@@ -28,7 +28,6 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
         internal DynamicObjectType ItemType;
         internal Field Field;
         public void SetValue(DynamicObject obj, object value) => obj[Name] = value;
-        public object GetValue(DynamicObject obj) => obj[Name];
     }
 
     public class DynamicPropertyCollection : IEnumerable<DynamicProperty>
@@ -63,7 +62,6 @@ namespace Kingdee.BOS.Orm.DataEntity
         }
 
         public DynamicObjectType DynamicObjectType { get; }
-        public object Parent { get; internal set; }
 
         private DynamicProperty Property(string name)
         {
@@ -126,18 +124,10 @@ namespace Kingdee.BOS.Orm.DataEntity
 
     public class DynamicObjectCollection : Collection<DynamicObject>
     {
-        private readonly object parent;
         public DynamicObjectCollection(DynamicObjectType dynamicItemPropertyType, object parent = null)
         {
             DynamicCollectionItemPropertyType = dynamicItemPropertyType;
-            this.parent = parent;
         }
         public DynamicObjectType DynamicCollectionItemPropertyType { get; }
-
-        protected override void InsertItem(int index, DynamicObject item)
-        {
-            if (parent != null) item.Parent = parent;
-            base.InsertItem(index, item);
-        }
     }
 }

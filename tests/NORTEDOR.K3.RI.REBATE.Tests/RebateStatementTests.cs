@@ -188,6 +188,9 @@ INSERT INTO T_BD_RATE (FRATEID, FCYFORID, FCYTOID, FEXCHANGERATE, FBEGDATE, FEND
             list.ClickBarItem("tbButton");
             Assert.Equal("存在未审核的返利结算单，不允许结算！", list.Messages.Last().Text);
             Assert.Null(list.PushResult);
+            list.Select(2);
+            list.ClickBarItem("tbButton", "AP_OtherPayable");
+            Assert.Equal(host.Scalar("SELECT FBILLNO FROM NORTEDOR_LS_T_RPSTATEMENT WHERE FID = 2"), Assert.Single(list.PushResult)["FSOURCEBILLNO"]);
 
             list.Select(1);
             list.ClickBarItem("YFHX");
