@@ -70,7 +70,7 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement
                 }
                 bills.Add(bill);
             }
-            Database.LoadReferences(ctx, bills, 2, new Dictionary<string, DynamicObject>());
+            Database.LoadReferences(ctx, bills, 2);
             plugIn?.AfterConvert(new AfterConvertEventArgs
             {
                 Result = new ExtendedDataEntitySet { Heads = bills.Select(b => new ExtendedDataEntity { DataEntity = b }).ToArray() },

@@ -36,9 +36,7 @@ namespace Kingdee.BOS.App.Data
             }
             foreach (var (table, row) in MetadataStore.Data)
             {
-                var cols = row.Keys.ToList();
-                Execute(ctx, $"INSERT OR IGNORE INTO {table} ({string.Join(",", cols)}) VALUES ({string.Join(",", cols.Select((c, i) => "@p" + i))})",
-                    cols.Select((c, i) => new SqlParam("@p" + i, KDDbType.AnyType, row[c].ValueKind == JsonValueKind.Number ? row[c].GetDecimal() : (object)row[c].GetString())).ToArray());
+                Insert(ctx, "INSERT OR IGNORE", table, row.ToDictionary(c => c.Key, c => c.Value.ValueKind == JsonValueKind.Number ? c.Value.GetDecimal() : (object)c.Value.GetString()));
             }
         }
 
@@ -154,6 +152,9 @@ namespace Kingdee.BOS.App.Data
             return formId.Substring(formId.LastIndexOf('_') + 1).ToUpperInvariant() + n.ToString("D6", CultureInfo.InvariantCulture);
         }
 
+        /// <summary>The whole object a base-data field refers to by its key.</summary>
+        internal static DynamicObject Reference(Context ctx, Field f, object id) => Load(ctx, MetadataStore.Get(f.LookUpFormId), new[] { id }, 2).FirstOrDefault();
+
         internal static bool IsEmptyId(object id) => id == null || string.IsNullOrWhiteSpace(Convert.ToString(id, CultureInfo.InvariantCulture)) || "0".Equals(Convert.ToString(id, CultureInfo.InvariantCulture));
 
         /// <summary>Loads whole objects (entries included) of a form by key; references are loaded refDepth levels deep.</summary>
@@ -187,7 +188,7 @@ namespace Kingdee.BOS.App.Data
                     }
                 }
             }
-            if (refDepth > 0) LoadReferences(ctx, objs, refDepth, cache ?? new Dictionary<string, DynamicObject>());
+            if (refDepth > 0) LoadReferences(ctx, objs, refDepth, cache);
             return keys.Select(k => objs.FirstOrDefault(o => Convert.ToString(o["Id"]) == Convert.ToString(k))).Where(o => o != null).ToArray();
         }
 
@@ -202,8 +203,9 @@ namespace Kingdee.BOS.App.Data
         }
 
         /// <summary>Fills each base-data property X from X_Id with the referenced form's whole object.</summary>
-        internal static void LoadReferences(Context ctx, IEnumerable<DynamicObject> objs, int refDepth, Dictionary<string, DynamicObject> cache)
+        internal static void LoadReferences(Context ctx, IEnumerable<DynamicObject> objs, int refDepth, Dictionary<string, DynamicObject> cache = null)
         {
+            cache ??= new Dictionary<string, DynamicObject>();
             foreach (var obj in objs)
                 foreach (var p in obj.DynamicObjectType.Properties.ToList())
                 {
@@ -252,8 +254,13 @@ namespace Kingdee.BOS.App.Data
                 var v = obj[f.IsBaseData ? f.PropertyName + "_Id" : f.PropertyName];
                 values[f.FieldName] = v == null || v is string s && s == "" ? DefaultOf(f.ValueType) : v;
             }
+            Insert(ctx, "INSERT OR REPLACE", table, values);
+        }
+
+        private static void Insert(Context ctx, string verb, string table, IDictionary<string, object> values)
+        {
             var cols = values.Keys.ToList();
-            Execute(ctx, $"INSERT OR REPLACE INTO {table} ({string.Join(",", cols)}) VALUES ({string.Join(",", cols.Select((c, i) => "@p" + i))})",
+            Execute(ctx, $"{verb} INTO {table} ({string.Join(",", cols)}) VALUES ({string.Join(",", cols.Select((c, i) => "@p" + i))})",
                 cols.Select((c, i) => new SqlParam("@p" + i, KDDbType.AnyType, values[c])).ToArray());
         }
 

@@ -84,7 +84,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             {
                 var target = value as DynamicObject;
                 if (target == null && !Database.IsEmptyId(value))
-                    target = Database.Load(view.Context, MetadataStore.Get(f.LookUpFormId), new[] { value }, 2).FirstOrDefault();
+                    target = Database.Reference(view.Context, f, value);
                 obj[f.PropertyName] = target;
                 if (target == null) obj[f.PropertyName + "_Id"] = null;
             }
@@ -106,8 +106,6 @@ namespace Kingdee.BOS.Core.DynamicForm
         }
 
         public int GetEntryCurrentRowIndex(string key) => currentRows.TryGetValue(key, out var r) ? r : 0;
-
-        internal void SetEntryCurrentRowIndex(string key, int row) => currentRows[key] = row;
 
         internal static DynamicObject NewObject(Entity entity)
         {
@@ -300,7 +298,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             var obj = Model.RowObject(f, row);
             if (obj == null || !IsEnabled(f, obj)) return false;
             if (f.IsBaseData && value != null && !(value is DynamicObject) && !Database.IsEmptyId(value))
-                value = Database.Load(Context, MetadataStore.Get(f.LookUpFormId), new[] { value }, 2).FirstOrDefault();
+                value = Database.Reference(Context, f, value);
             var e = new BeforeUpdateValueEventArgs { Key = f.Key, Value = value, Row = Model.RowIndex(f.Entity, row) };
             Fire(p => p.BeforeUpdateValue(e));
             if (e.Cancel) return false;

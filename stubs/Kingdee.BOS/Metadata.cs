@@ -130,7 +130,6 @@ namespace Kingdee.BOS.Core.Metadata
         public EntryEntity GetEntryEntity(string key) => GetEntity(key) as EntryEntity;
         public Field GetField(string key) => key != null && fields.TryGetValue(key, out var f) ? f : null;
         internal void AddField(Field f) => fields[f.Key] = f;
-        internal IEnumerable<Field> Fields => fields.Values;
     }
 
     public class FormMetadata : AbstractMetadata

@@ -132,7 +132,7 @@ namespace Kingdee.BOS.ServiceHelper
     public static class DBServiceHelper
     {
         public static void LoadReferenceObject(Context ctx, DynamicObject[] dataObjects, DynamicObjectType dt, bool isRecursive)
-            => Database.LoadReferences(ctx, dataObjects, 2, new Dictionary<string, DynamicObject>());
+            => Database.LoadReferences(ctx, dataObjects, 2);
 
         public static IEnumerable<long> GetSequenceInt64(Context ctx, string tableName, int count)
             => Database.NextSequence(ctx, MetadataStore.Get(tableName)?.BusinessInfo.Head.TableName ?? tableName, count);
