@@ -1,6 +1,7 @@
 // RebateHost: the host's part for a user. Opens the stand-in database (tables from all metadata),
 // runs the user's SQL (their base data), opens a form by id through the stand-in K3 Cloud host,
-// applies the user's edits and clicks in order, and prints the messages and the form's data.
+// applies the user's edits and clicks in order to the form on top, and prints the messages of every
+// open form and the data of the form on top.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,15 +15,22 @@ using Kingdee.BOS.Core.List;
 using Kingdee.BOS.Orm.DataEntity;
 
 const string usage = @"usage: RebateHost --db FILE [--sql FILE] [--list] FORMID[:KEY] [action...]
-actions: KEY=VALUE          edit a head field (a base-data field takes the number)
+Each action goes to the form on top: the wizard's current step, else the last form ShowForm opened
+that is still open (a pushed bill, a detail list, …), else FORMID.
+actions: KEY=VALUE          edit a head field (a base-data field takes the number; empty clears it)
          KEY[ROW]=VALUE     edit field KEY of entry row ROW (1-based)
+         f7:KEY[ROW]        list the numbers F7 offers for base-data field KEY
+         f7:KEY[ROW]=NUMBER pick the choice of that number among them
          +ENTRY             add a row to entry ENTRY
          bar:KEY[:TARGET]   click a bar item (TARGET: the form a push goes to)
-         button:KEY         click a button
-         op:OPERATION       run an operation (Save, Submit, Audit, Delete, ...)
+         entrybar:ENTRY:KEY[:ROW]  click a bar item of entry ENTRY (on row ROW)
+         button:KEY         click a button (of the form on top, else of the form below that has it)
+         op:OPERATION       run an operation (Save, Submit, Audit, Delete, Copy, ...)
          select:KEY,KEY     select list rows by key
+         status:STATUS      filter the list by one of its statuses
          next | previous    wizard steps
-         answer:Yes|No|OK   answer the message box that waits";
+         answer:Yes|No|OK   answer the message box that waits
+         close              close the form on top";
 
 string db = null, sql = null, form = null;
 bool list = false;
@@ -40,61 +48,79 @@ if (db == null || form == null) { Console.Error.WriteLine(usage); return 2; }
 using var ctx = new Context { DatabasePath = db };
 if (sql != null) DBUtils.Execute(ctx, File.ReadAllText(sql));
 var parts = form.Split(':', 2);
-DynamicFormView view = list ? FormHost.OpenList(ctx, parts[0]) : FormHost.Open(ctx, parts[0], parts.Length > 1 ? parts[1] : null);
-int shown = 0;
+DynamicFormView root = list ? FormHost.OpenList(ctx, parts[0]) : FormHost.Open(ctx, parts[0], parts.Length > 1 ? parts[1] : null);
+var shown = new Dictionary<DynamicFormView, int>();
+// 打开的表单：根表单及其 ShowForm 打开的子表单（逐层）
+IEnumerable<DynamicFormView> Views(DynamicFormView v) => new[] { v }.Concat(v.ShownForms.Where(s => s.View != null && !s.View.IsRefused).SelectMany(s => Views(s.View)));
 void PrintMessages()
 {
-    foreach (var m in view.Messages.Skip(shown)) Console.WriteLine(m + (m.Waiting ? $"  ({m.Options}: waits for answer)" : ""));
-    shown = view.Messages.Count;
+    foreach (var v in Views(root))
+    {
+        shown.TryGetValue(v, out var n);
+        foreach (var m in v.Messages.Skip(n)) Console.WriteLine((v == root ? "" : $"[{v.OpenParameter.FormId}] ") + m + (m.Waiting ? $"  ({m.Options}: waits for answer)" : ""));
+        shown[v] = v.Messages.Count;
+    }
 }
-if (!view.IsRefused)
+if (!root.IsRefused)
 {
     foreach (var action in actions)
     {
         Console.WriteLine("> " + action);
-        var edit = Regex.Match(action, @"^(\w+)(?:\[(\d+)\])?=(.*)$");
+        var view = root.Top;
+        var wizard = Views(root).OfType<WizardView>().LastOrDefault();
+        var edit = Regex.Match(action, @"^(f7:)?(\w+)(?:\[(\d+)\])?(?:=(.*))?$");
         var verb = action.Split(':');
-        if (edit.Success)
+        if (edit.Success && (edit.Groups[1].Success || edit.Groups[4].Success))
         {
-            var key = edit.Groups[1].Value;
-            var row = edit.Groups[2].Success ? int.Parse(edit.Groups[2].Value) - 1 : -1;
-            var value = edit.Groups[3].Value;
+            var key = edit.Groups[2].Value;
+            var row = edit.Groups[3].Success ? int.Parse(edit.Groups[3].Value) - 1 : -1;
+            var value = edit.Groups[4].Value;
             var field = view.BusinessInfo.GetField(key);
-            if (field != null && field.Entity.DynamicObjectType.Properties.ContainsKey(field.PropertyName + "_Id"))
+            var baseData = field != null && field.Entity.DynamicObjectType.Properties.ContainsKey(field.PropertyName + "_Id");
+            if (edit.Groups[1].Success && !edit.Groups[4].Success)
+                Console.WriteLine("choices: " + string.Join(", ", view.F7Numbers(key, row)));
+            else if (edit.Groups[1].Success)
+                view.PickF7(key, value, row);
+            else if (baseData && value != "")
                 view.EditByNumber(key, value, row);
             else
-                view.Edit(key, value, row);
+                view.Edit(key, baseData ? null : value, row);
         }
         else if (action.StartsWith("+")) view.NewEntryRow(action.Substring(1));
         else if (verb[0] == "bar") view.ClickBarItem(verb[1], verb.Length > 2 ? verb[2] : null);
-        else if (verb[0] == "button") view.ClickButton(verb[1]);
+        else if (verb[0] == "entrybar") view.ClickEntryBarItem(verb[1], verb[2], verb.Length > 3 ? int.Parse(verb[3]) - 1 : -1);
+        else if (verb[0] == "button")
+        {
+            var target = view;
+            while (!target.HasControl(verb[1]) && target.ParentFormView != null) target = target.ParentFormView;
+            if (!target.ClickButton(verb[1])) Console.WriteLine("not offered now: " + verb[1]);
+        }
         else if (verb[0] == "op") view.DoOperation(verb[1]);
         else if (verb[0] == "select") ((ListView)view).Select(verb[1].Split(','));
-        else if (verb[0] == "answer") view.Answer(Enum.Parse<MessageBoxResult>(verb[1], true));
-        else if (action == "next") ((WizardView)view).Next();
-        else if (action == "previous") ((WizardView)view).Previous();
+        else if (verb[0] == "status") ((ListView)view).FilterByStatus(verb[1]);
+        else if (verb[0] == "answer") (Views(root).FirstOrDefault(v => v.Messages.Any(m => m.Waiting)) ?? view).Answer(Enum.Parse<MessageBoxResult>(verb[1], true));
+        else if (action == "next") wizard.Next();
+        else if (action == "previous") wizard.Previous();
+        else if (action == "close") view.Close();
         else Console.WriteLine("unknown action: " + action);
         PrintMessages();
     }
 }
 PrintMessages();
-if (view.IsRefused) return 1;
-if (view.IsClosed) Console.WriteLine("(the form closed)");
-foreach (var (parameter, child) in view.ShownForms)
-    Console.WriteLine($"ShowForm {parameter.FormId}" + (child == null ? " (not known to the host)" : $" page {child.PageId}"));
-if (view is ListView lv)
+if (root.IsRefused) return 1;
+if (root.IsClosed) Console.WriteLine("(the form closed)");
+foreach (var v in Views(root))
+    foreach (var (parameter, child) in v.ShownForms)
+        Console.WriteLine($"ShowForm {parameter.FormId}" + (child == null ? " (not known to the host)" : $" page {child.PageId}" + (child.IsClosed ? " (closed)" : "")));
+var top = root.Top;
+if (root is WizardView wv) Console.WriteLine($"step {wv.CurrentStep + 1}");
+if (top is ListView lv)
 {
+    Console.WriteLine($"[{lv.BusinessInfo.GetForm().Id}] {lv.Rows.Count} row(s)");
     foreach (var row in lv.Rows) Console.WriteLine(string.Join("  ", row.DynamicObjectType.Properties.Select(p => $"{p.Name}={row[p.Name]}")));
     return 0;
 }
-if (view is WizardView wv)
-{
-    var step = view.ShownForms.LastOrDefault(s => s.View != null && !s.View.IsClosed).View;
-    Console.WriteLine($"step {wv.CurrentStep + 1}");
-    if (step != null) Print(step);
-    return 0;
-}
-Print(view);
+if (top != root || !(root is WizardView)) Print(top);
 return 0;
 
 static string Show(object v) => v is DynamicObject o

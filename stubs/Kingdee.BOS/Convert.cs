@@ -1,7 +1,8 @@
 // Stand-in for the Kingdee K3 Cloud BOS platform: push and draw (convert) by a rule of the
 // metadata. The source data is one object per source entry row, with a property per source field
 // key and FID; the rule's plug-in sees it first, then the rule's field map builds the target bills,
-// then the plug-in's AfterConvert.
+// then the plug-in's AfterConvert. Saving or deleting a pushed bill writes back to its source as
+// the rule says.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -77,6 +78,33 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement
                 TargetBusinessInfo = target.BusinessInfo,
             });
             return bills.ToArray();
+        }
+
+        /// <summary>The rules' write-back when pushed bills are saved (sign 1) or deleted (sign -1): the source bill (by the
+        /// number the rule mapped) has its write-back fields lowered (raised) by what the bill takes, without its sign (a
+        /// rebate pay bill is negative). A head field was filled from the first source row, an entry field row by row.</summary>
+        internal static void WriteBack(Context ctx, IEnumerable<DynamicObject> bills, int sign)
+        {
+            foreach (var bill in bills)
+                foreach (var rule in MetadataStore.Rules.Where(r => r.WriteBack != null && r.TargetFormId.Equals(bill.DynamicObjectType.Form.Id, StringComparison.OrdinalIgnoreCase)))
+                {
+                    var source = MetadataStore.Get(rule.SourceFormId);
+                    var target = bill.DynamicObjectType.Form.BusinessInfo;
+                    var head = source.BusinessInfo.Head;
+                    var entry = source.BusinessInfo.Entrys.First(e => !e.IsHead);
+                    var number = target.GetField(rule.Map.First(m => m.Value.Equals(source.NumberField.Key, StringComparison.OrdinalIgnoreCase)).Key);
+                    var rows = Database.Query(ctx, $"SELECT e.{entry.EntryPkFieldName} AS FKEY FROM {entry.TableName} e INNER JOIN {head.TableName} h ON h.{head.EntryPkFieldName} = e.{head.EntryPkFieldName} WHERE h.{source.NumberField.FieldName} = @no ORDER BY e.FSEQ",
+                        new SqlParam("@no", KDDbType.String, bill[number.PropertyName]));
+                    foreach (var pair in rule.WriteBack)
+                    {
+                        var column = source.BusinessInfo.GetField(pair.Key).FieldName;
+                        var f = target.GetField(pair.Value);
+                        var taken = f.Entity.IsHead ? new[] { bill[f.PropertyName] } : ((DynamicObjectCollection)bill[f.Entity.EntryName]).Select(r => r[f.PropertyName]).ToArray();
+                        for (int i = 0; i < taken.Length && i < rows.Count; i++)
+                            Database.Execute(ctx, $"UPDATE {entry.TableName} SET {column} = {column} - @v WHERE {entry.EntryPkFieldName} = @key",
+                                new SqlParam("@v", KDDbType.Decimal, sign * Math.Abs(Convert.ToDecimal(taken[i]))), new SqlParam("@key", KDDbType.Int64, rows[i]["FKEY"]));
+                    }
+                }
         }
     }
 }

@@ -3,7 +3,8 @@
 // events in BOS order: PreOpenForm, OnInitialize, AfterCreateNewData or AfterLoadData, OnLoad,
 // AfterBindData (creating or loading the data, the model is in its initialising state:
 // no DataChanged). The public members without a K3 counterpart are the user's part (edits, clicks,
-// answers) for callers such as RebateHost and the tests.
+// answers) for callers such as RebateHost and the tests; an exception thrown in an event during
+// the user's action is shown as an error message and the form stays, as K3 does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -107,6 +108,8 @@ namespace Kingdee.BOS.Core.DynamicForm
 
         public int GetEntryCurrentRowIndex(string key) => currentRows.TryGetValue(key, out var r) ? r : 0;
 
+        internal void SetEntryCurrentRow(string key, int row) => currentRows[key] = row;
+
         internal static DynamicObject NewObject(Entity entity)
         {
             var obj = new DynamicObject(entity.DynamicObjectType);
@@ -177,7 +180,6 @@ namespace Kingdee.BOS.Core.DynamicForm
     {
         internal readonly FormMetadata Meta;
         internal List<AbstractDynamicFormPlugIn> PlugIns = new List<AbstractDynamicFormPlugIn>();
-        internal DynamicFormView ParentView;
         internal Action<FormResult> CloseCallback;
         private readonly Dictionary<string, DynamicFormView> children = new Dictionary<string, DynamicFormView>();
         private readonly Dictionary<string, Control> controls = new Dictionary<string, Control>(StringComparer.OrdinalIgnoreCase);
@@ -205,20 +207,34 @@ namespace Kingdee.BOS.Core.DynamicForm
         /// <summary>True when PreOpenForm stopped the open; the message says why.</summary>
         public bool IsRefused { get; internal set; }
         public bool IsClosed { get; private set; }
-        /// <summary>The bills the last push created, unsaved.</summary>
-        public DynamicObject[] PushResult { get; private set; }
+        public DynamicFormView ParentFormView { get; internal set; }
+        /// <summary>The form on top: the last form ShowForm opened that is still open (the form on top of it), else this one.</summary>
+        public DynamicFormView Top => ShownForms.LastOrDefault(s => s.View != null && !s.View.IsRefused && !s.View.IsClosed).View?.Top ?? this;
 
         internal void Fire(Action<AbstractDynamicFormPlugIn> action)
         {
             foreach (var p in PlugIns.ToList()) action(p);
         }
 
+        /// <summary>The user's action: an exception thrown in an event is shown as an error message, the form stays.</summary>
+        internal T Guard<T>(Func<T> action)
+        {
+            try { return action(); }
+            catch (Exception ex)
+            {
+                ShowErrMessage(ex.Message);
+                return default;
+            }
+        }
+
+        internal void Guard(Action action) => Guard(() => { action(); return true; });
+
         #region 插件调用的视图方法
         public Control GetControl(string key) => GetControl<Control>(key);
 
         public T GetControl<T>(string key) where T : Control, new()
         {
-            if (BusinessInfo.GetField(key) == null && BusinessInfo.GetEntity(key) == null && LayoutInfo.GetControlAppearance(key) == null && !Meta.BarItems.ContainsKey(key))
+            if (!HasControl(key))
                 throw new ArgumentException($"{Meta.Id} 没有控件 {key}");
             if (!controls.TryGetValue(key, out var c)) controls[key] = c = new T { Key = key };
             return (T)c;
@@ -253,13 +269,16 @@ namespace Kingdee.BOS.Core.DynamicForm
 
         public void ShowForm(FormShowParameter parameter) => ShowForm(parameter, null);
 
-        public void ShowForm(FormShowParameter parameter, Action<FormResult> callback)
+        public void ShowForm(FormShowParameter parameter, Action<FormResult> callback) => ShowForm(parameter, callback, null);
+
+        /// <summary>Opens the child form (with given data, such as a pushed bill) when its metadata is known.</summary>
+        internal void ShowForm(FormShowParameter parameter, Action<FormResult> callback, DynamicObject data)
         {
             DynamicFormView child = null;
             if (MetadataStore.Get(parameter.FormId) != null)
             {
                 parameter.ParentPageId ??= PageId;
-                child = App.FormHost.Open(Context, parameter, this, true, null);
+                child = App.FormHost.Open(Context, parameter, this, true, data);
                 if (child.IsRefused) Messages.AddRange(child.Messages);
                 else { children[child.PageId] = child; child.CloseCallback = callback; }
             }
@@ -274,7 +293,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         {
             if (IsClosed) return;
             IsClosed = true;
-            if (ParentView != null && ParentView.GetView(PageId) == this) ParentView.children.Remove(PageId);
+            if (ParentFormView != null && ParentFormView.GetView(PageId) == this) ParentFormView.children.Remove(PageId);
             CloseCallback?.Invoke(new FormResult());
         }
 
@@ -288,11 +307,14 @@ namespace Kingdee.BOS.Core.DynamicForm
         #endregion
 
         #region 用户操作
+        public bool HasControl(string key)
+            => BusinessInfo.GetField(key) != null || BusinessInfo.GetEntity(key) != null || LayoutInfo.GetControlAppearance(key) != null || Meta.BarItems.ContainsKey(key);
+
         internal bool IsEnabled(Field f, DynamicObject row)
             => (!controls.TryGetValue(f.Key, out var c) || c.Enabled) && StyleManager.IsEnabled(f.Key, f.Entity.IsHead ? null : row);
 
         /// <summary>The user types a value (a base-data field takes the referenced key): BeforeUpdateValue, then the model.</summary>
-        public bool Edit(string key, object value, int row = -1)
+        public bool Edit(string key, object value, int row = -1) => Guard(() =>
         {
             var f = Model.Field(key);
             var obj = Model.RowObject(f, row);
@@ -304,61 +326,77 @@ namespace Kingdee.BOS.Core.DynamicForm
             if (e.Cancel) return false;
             Model.SetValue(f.Key, e.Value, row);
             return true;
-        }
+        });
 
-        private List<object> Lookup(Field f, string filter, string number, IEnumerable<SqlParam> ps = null)
+        /// <summary>The lookup form's rows (FKEY, FNUMBER) that the filter (and number) leave.</summary>
+        private List<DynamicObject> Lookup(Field f, string filter, string number)
         {
             var form = MetadataStore.Get(f.LookUpFormId);
             var pk = form.BusinessInfo.Head.EntryPkFieldName;
             var where = new List<string>();
             if (!string.IsNullOrWhiteSpace(filter)) where.Add("(" + filter + ")");
             if (number != null) where.Add(form.NumberField.FieldName + " = @number");
-            var sql = $"SELECT t0.{pk} FROM {form.BusinessInfo.Head.TableName} t0" + (where.Count > 0 ? " WHERE " + string.Join(" AND ", where) : "") + $" ORDER BY t0.{pk}";
-            return Database.Query(Context, sql, new SqlParam("@number", KDDbType.String, number)).Select(r => r[pk]).ToList();
+            var sql = $"SELECT t0.{pk} AS FKEY, t0.{form.NumberField?.FieldName ?? pk} AS FNUMBER FROM {form.BusinessInfo.Head.TableName} t0" + (where.Count > 0 ? " WHERE " + string.Join(" AND ", where) : "") + $" ORDER BY t0.{pk}";
+            return Database.Query(Context, sql, new SqlParam("@number", KDDbType.String, number)).ToList();
         }
 
-        /// <summary>F7: BeforeF7Select, then the lookup form's query with the plug-ins' filter; the keys found.</summary>
-        public List<object> F7(string key, int row = -1)
+        private List<DynamicObject> F7Rows(string key, int row)
         {
             var f = Model.Field(key);
             var e = new BeforeF7SelectEventArgs { FieldKey = f.Key, Row = Model.RowIndex(f.Entity, row) };
             Fire(p => p.BeforeF7Select(e));
-            return e.Cancel ? new List<object>() : Lookup(f, e.ListFilterParameter.Filter, null);
+            return e.Cancel ? new List<DynamicObject>() : Lookup(f, e.ListFilterParameter.Filter, null);
+        }
+
+        /// <summary>F7: BeforeF7Select, then the lookup form's query with the plug-ins' filter; the keys found.</summary>
+        public List<object> F7(string key, int row = -1) => Guard(() => F7Rows(key, row).Select(r => r["FKEY"]).ToList()) ?? new List<object>();
+
+        /// <summary>The numbers of the choices F7 offers.</summary>
+        public List<string> F7Numbers(string key, int row = -1) => Guard(() => F7Rows(key, row).Select(r => Convert.ToString(r["FNUMBER"]).Trim()).ToList()) ?? new List<string>();
+
+        /// <summary>The user picks the choice of that number among those F7 offers.</summary>
+        public bool PickF7(string key, string number, int row = -1)
+        {
+            var pick = Guard(() => F7Rows(key, row)).FirstOrDefault(r => Convert.ToString(r["FNUMBER"]).Trim() == number);
+            if (pick == null) ShowMessage($"没有可选的编码为“{number}”的{Model.Field(key).Name}");
+            return pick != null && Edit(key, pick["FKEY"], row);
         }
 
         /// <summary>Entry by number: BeforeSetItemValueByNumber, then the lookup with the plug-ins' filter; sets what it finds.</summary>
-        public bool EditByNumber(string key, string number, int row = -1)
+        public bool EditByNumber(string key, string number, int row = -1) => Guard(() =>
         {
             var f = Model.Field(key);
             var e = new BeforeSetItemValueByNumberArgs { BaseDataFieldKey = f.Key, Number = number, Row = Model.RowIndex(f.Entity, row) };
             Fire(p => p.BeforeSetItemValueByNumber(e));
-            var found = e.Cancel ? new List<object>() : Lookup(f, e.Filter, number);
+            var found = e.Cancel ? new List<DynamicObject>() : Lookup(f, e.Filter, number);
             if (found.Count == 0)
             {
                 ShowMessage($"没有找到编码为“{number}”的{f.Name}");
                 return false;
             }
-            return Edit(f.Key, found[0], row);
-        }
+            return Edit(f.Key, found[0]["FKEY"], row);
+        });
 
         /// <summary>The user adds a row to an entry (the new row becomes current).</summary>
-        public void NewEntryRow(string entryKey) => Model.CreateNewEntryRow(entryKey);
+        public void NewEntryRow(string entryKey) => Guard(() => Model.CreateNewEntryRow(entryKey));
 
-        public void ClickBarItem(string key, string argument = null)
+        public void ClickBarItem(string key, string argument = null) => Guard(() =>
         {
             var e = new BarItemClickEventArgs(key);
             Fire(p => p.BarItemClick(e));
             if (e.Cancel) return;
             Fire(p => p.AfterBarItemClick(new AfterBarItemClickEventArgs(key)));
             if (Meta.BarItems.TryGetValue(key, out var op)) DoOperation(op, argument);
-        }
+        });
 
-        public void ClickEntryBarItem(string entryKey, string key)
+        /// <summary>An entry's bar item, on the given row (else the current row).</summary>
+        public void ClickEntryBarItem(string entryKey, string key, int row = -1) => Guard(() =>
         {
+            if (row >= 0) Model.SetEntryCurrentRow(BusinessInfo.GetEntity(entryKey).Key, row);
             var e = new BarItemClickEventArgs(key);
             Fire(p => p.EntryBarItemClick(e));
             if (e.Cancel) return;
-            var row = Model.GetEntryCurrentRowIndex(entryKey);
+            row = Model.GetEntryCurrentRowIndex(entryKey);
             switch (key)
             {
                 case "tbNewEntry": Model.CreateNewEntryRow(entryKey); break;
@@ -367,21 +405,27 @@ namespace Kingdee.BOS.Core.DynamicForm
                 case "tbDeleteEntry": Model.DeleteEntryRow(entryKey, row); break;
             }
             Fire(p => p.AfterEntryBarItemClick(new AfterBarItemClickEventArgs(key)));
-        }
+        });
 
-        public void CopyEntryRow(string entryKey, int row)
+        public void CopyEntryRow(string entryKey, int row) => Guard(() =>
         {
             var newRow = Model.CopyEntryRow(entryKey, row);
             Fire(p => p.AfterCopyRow(new AfterCopyRowEventArgs { EntityKey = entryKey, Row = row, NewRow = newRow }));
-        }
+        });
 
-        public void ClickButton(string key)
+        /// <summary>A button; false when the form does not offer it (hidden or disabled).</summary>
+        public bool ClickButton(string key)
         {
-            var e = new ButtonClickEventArgs(key);
-            Fire(p => p.ButtonClick(e));
-            if (e.Cancel) return;
-            OnButton(key);
-            Fire(p => p.AfterButtonClick(new AfterButtonClickEventArgs(key)));
+            if (controls.TryGetValue(key, out var c) && !(c.Visible && c.Enabled)) return false;
+            Guard(() =>
+            {
+                var e = new ButtonClickEventArgs(key);
+                Fire(p => p.ButtonClick(e));
+                if (e.Cancel) return;
+                OnButton(key);
+                Fire(p => p.AfterButtonClick(new AfterButtonClickEventArgs(key)));
+            });
+            return true;
         }
 
         internal virtual void OnButton(string key)
@@ -390,30 +434,20 @@ namespace Kingdee.BOS.Core.DynamicForm
         }
 
         /// <summary>The user answers the oldest message box that waits.</summary>
-        public void Answer(MessageBoxResult result)
+        public void Answer(MessageBoxResult result) => Guard(() =>
         {
             var m = Messages.FirstOrDefault(x => x.Callback != null);
             if (m == null) return;
             var callback = m.Callback;
             m.Callback = null;
             callback(result);
-        }
-
-        /// <summary>Copy: the bill's data becomes a new bill, then AfterCopyData.</summary>
-        public void Copy()
-        {
-            Model.DataObject = DynamicFormModel.Clone(Model.DataObject);
-            OpenParameter.Status = OperationStatus.ADDNEW;
-            OpenParameter.CreateFrom = CreateFrom.Copy;
-            Fire(p => p.AfterCopyData(new CopyDataEventArgs()));
-            Fire(p => p.AfterBindData(EventArgs.Empty));
-        }
+        });
 
         internal virtual object[] OperationIds()
             => Database.IsEmptyId(Model.DataObject?["Id"]) ? new string[0] : new[] { Convert.ToString(Model.DataObject["Id"]) };
 
         /// <summary>An operation: BeforeDoOperation (Cancel stops), the host's part, AfterDoOperation.</summary>
-        public IOperationResult DoOperation(string operation, string argument = null)
+        public IOperationResult DoOperation(string operation, string argument = null) => Guard<IOperationResult>(() =>
         {
             var before = new BeforeDoOperationEventArgs { Operation = new DynamicFormOperation { FormOperation = new FormOperation { Operation = operation } }, Ids = OperationIds() };
             Fire(p => p.BeforeDoOperation(before));
@@ -421,7 +455,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             var result = new OperationResult { IsSuccess = Run(operation, argument, before.Ids) };
             Fire(p => p.AfterDoOperation(new AfterDoOperationEventArgs { Operation = before.Operation.FormOperation, OperationResult = result }));
             return result;
-        }
+        }) ?? new OperationResult();
 
         internal virtual bool Run(string operation, string argument, object[] ids)
         {
@@ -431,7 +465,10 @@ namespace Kingdee.BOS.Core.DynamicForm
                     var e = new BeforeSaveEventArgs();
                     Fire(p => p.BeforeSave(e));
                     if (e.Cancel) return false;
+                    var saved = Database.Load(Context, Meta, OperationIds(), 0);
                     Database.Save(Context, new[] { Model.DataObject });
+                    ConvertService.WriteBack(Context, saved, -1);
+                    ConvertService.WriteBack(Context, new[] { Model.DataObject }, 1);
                     OpenParameter.Status = OperationStatus.EDIT;
                     Fire(p => p.AfterSave(new AfterSaveEventArgs()));
                     return true;
@@ -441,7 +478,23 @@ namespace Kingdee.BOS.Core.DynamicForm
                     Database.Save(Context, new[] { Model.DataObject });
                     return true;
                 case "Delete":
+                    var bills = Database.Load(Context, Meta, ids, 0);
+                    var status = BusinessInfo.GetField("FDocumentStatus");
+                    var locked = bills.Where(b => status != null && Convert.ToString(b[status.PropertyName]).Trim() is "B" or "C").ToList();
+                    if (locked.Count > 0)
+                    {
+                        ShowErrMessage(string.Join("、", locked.Select(b => b[Meta.NumberField.PropertyName])) + "：已提交或已审核的单据不能删除！");
+                        return false;
+                    }
+                    ConvertService.WriteBack(Context, bills, -1);
                     Database.Delete(Context, Meta, ids);
+                    return true;
+                case "Copy":
+                    Model.DataObject = DynamicFormModel.Clone(Model.DataObject);
+                    OpenParameter.Status = OperationStatus.ADDNEW;
+                    OpenParameter.CreateFrom = CreateFrom.Copy;
+                    Fire(p => p.AfterCopyData(new CopyDataEventArgs()));
+                    Fire(p => p.AfterBindData(EventArgs.Empty));
                     return true;
                 case "Push":
                     var rules = MetadataStore.Rules.Where(r => r.SourceFormId == Meta.Id && (argument == null || r.TargetFormId.Equals(argument, StringComparison.OrdinalIgnoreCase))).ToList();
@@ -450,7 +503,8 @@ namespace Kingdee.BOS.Core.DynamicForm
                         ShowMessage("请选择下推的目标单据：" + string.Join("、", MetadataStore.Rules.Where(r => r.SourceFormId == Meta.Id).Select(r => r.TargetFormId)));
                         return false;
                     }
-                    PushResult = ConvertService.Push(Context, rules[0], ids, false);
+                    foreach (var bill in ConvertService.Push(Context, rules[0], ids, false))
+                        ShowForm(new BillShowParameter { FormId = rules[0].TargetFormId, CreateFrom = CreateFrom.Push }, null, bill);
                     return true;
                 default:
                     return true;
@@ -470,6 +524,18 @@ namespace Kingdee.BOS.Core.DynamicForm
 
         /// <summary>The user selects rows by key.</summary>
         public void Select(params object[] keys) => SelectedRowsInfo.Keys = keys.Select(k => Convert.ToString(k)).ToList();
+
+        /// <summary>The user picks a status of the list's status filter: StatusFilterString in K3's form (FSTATUS = '0'), then the query.</summary>
+        public void FilterByStatus(string status)
+        {
+            if (!Meta.Statuses.ContainsKey(status))
+            {
+                ShowMessage("状态：" + string.Join("、", Meta.Statuses.Select(s => s.Key + " " + s.Value)));
+                return;
+            }
+            ListModel.FilterParameter.StatusFilterString = $"FSTATUS = '{status}'";
+            Guard(Refresh);
+        }
 
         public override void Refresh()
         {
@@ -509,6 +575,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             foreach (var p in PlugIns.OfType<AbstractWizardFormPlugIn>()) p.WizardStepChanging(e);
             if (e.Cancel) return;
             CurrentStep = index;
+            GetControl("FFinish").Enabled = index == Steps.Count - 1;
             foreach (var p in PlugIns.OfType<AbstractWizardFormPlugIn>()) p.WizardStepChanged(new WizardStepChangedEventArgs { OldWizardStep = old, NewWizardStep = Steps[index] });
         }
 
@@ -542,7 +609,7 @@ namespace Kingdee.BOS.App
             var meta = MetadataStore.Get(p.FormId) ?? throw new ArgumentException("没有表单 " + p.FormId);
             var list = p is ListShowParameter;
             var view = list ? new ListView(ctx, meta, p) : meta.Kind == "wizard" ? new WizardView(ctx, meta, p) : new DynamicFormView(ctx, meta, p);
-            view.ParentView = parent;
+            view.ParentFormView = parent;
             view.PlugIns = (list ? meta.ListPlugIns : meta.PlugIns)
                 .Select(n => (AbstractDynamicFormPlugIn)Activator.CreateInstance(Type.GetType(n, true))).ToList();
             if (preOpen)
@@ -558,14 +625,15 @@ namespace Kingdee.BOS.App
                 }
             }
             foreach (var x in view.PlugIns) x.View = view;
-            view.Fire(x => x.OnInitialize(new InitializeEventArgs(p)));
+            void Fire(Action<AbstractDynamicFormPlugIn> action) => view.Guard(() => view.Fire(action));
+            Fire(x => x.OnInitialize(new InitializeEventArgs(p)));
             var pk = (p as BillShowParameter)?.PKey;
             view.Model.BeginIniti();
             if (data != null || !Database.IsEmptyId(pk) && meta.HasTable && !list)
             {
                 view.Model.DataObject = data ?? Database.Load(ctx, meta, new[] { pk }, 2).FirstOrDefault() ?? throw new ArgumentException($"{meta.Id} 没有 {pk}");
                 p.Status = data != null ? OperationStatus.ADDNEW : OperationStatus.EDIT;
-                view.Fire(x => x.AfterLoadData(EventArgs.Empty));
+                Fire(x => x.AfterLoadData(EventArgs.Empty));
             }
             else
             {
@@ -573,16 +641,20 @@ namespace Kingdee.BOS.App
                 view.Model.DataObject = DynamicFormModel.NewObject(meta.BusinessInfo.Head);
                 if (!list)
                 {
-                    foreach (var entry in meta.BusinessInfo.Entrys.Where(x => !x.IsHead))
-                        for (int i = 0; i < entry.NewRows; i++) view.Model.CreateNewEntryRow(entry, -1);
-                    view.Fire(x => x.AfterCreateNewData(EventArgs.Empty));
+                    foreach (var f in meta.BusinessInfo.Head.Fields.Where(f => f.IsMainOrg)) view.Model.SetValue(f.Key, ctx.CurrentOrganizationInfo.ID);
+                    view.Guard(() =>
+                    {
+                        foreach (var entry in meta.BusinessInfo.Entrys.Where(x => !x.IsHead))
+                            for (int i = 0; i < entry.NewRows; i++) view.Model.CreateNewEntryRow(entry, -1);
+                    });
+                    Fire(x => x.AfterCreateNewData(EventArgs.Empty));
                 }
             }
             view.Model.EndIniti();
-            view.Fire(x => x.OnLoad(EventArgs.Empty));
-            if (list) view.Refresh();
-            view.Fire(x => x.AfterBindData(EventArgs.Empty));
-            (view as WizardView)?.MoveTo(0);
+            Fire(x => x.OnLoad(EventArgs.Empty));
+            if (list) view.Guard(view.Refresh);
+            Fire(x => x.AfterBindData(EventArgs.Empty));
+            view.Guard(() => (view as WizardView)?.MoveTo(0));
             return view;
         }
     }

@@ -30,6 +30,8 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         internal string LookUpFormId;
         internal object DefaultValue;
         internal Type ValueType;
+        /// <summary>The bill's main organisation: a new bill takes the login organisation.</summary>
+        internal bool IsMainOrg;
         internal bool IsBaseData => LookUpFormId != null;
     }
 }
@@ -93,6 +95,8 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement
         internal string PlugIn;
         /// <summary>Target field key → source field key, or a constant in quotes.</summary>
         internal Dictionary<string, string> Map;
+        /// <summary>Source field key → target field key: a saved target bill lowers the source field by what it takes.</summary>
+        internal Dictionary<string, string> WriteBack;
     }
 }
 
@@ -140,6 +144,8 @@ namespace Kingdee.BOS.Core.Metadata
         internal List<string> PlugIns = new List<string>();
         internal List<string> ListPlugIns = new List<string>();
         internal Dictionary<string, string> BarItems = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>A list's status filter: status → its name.</summary>
+        internal Dictionary<string, string> Statuses = new Dictionary<string, string>();
         internal List<string> Controls = new List<string>();
         internal List<string> Steps = new List<string>();
         internal string PkType;
@@ -158,6 +164,7 @@ namespace Kingdee.BOS.Core.Metadata
             public string Key, Prop, Col, Type, Ctrl, Name;
             [JsonPropertyName("ref")] public string Ref;
             public JsonElement? Default;
+            public bool MainOrg;
         }
         internal class EntrySpec
         {
@@ -172,9 +179,10 @@ namespace Kingdee.BOS.Core.Metadata
             public List<FieldSpec> Fields = new List<FieldSpec>();
             public List<EntrySpec> Entries = new List<EntrySpec>();
             public Dictionary<string, string> BarItems = new Dictionary<string, string>();
+            public Dictionary<string, string> Statuses = new Dictionary<string, string>();
             public Dictionary<string, List<Dictionary<string, JsonElement>>> Data;
             public string Rule, Source, Target, PlugIn;
-            public Dictionary<string, string> Map;
+            public Dictionary<string, string> Map, WriteBack;
         }
 
         private static readonly object sync = new object();
@@ -206,7 +214,7 @@ namespace Kingdee.BOS.Core.Metadata
                     foreach (var t in spec.Data ?? new Dictionary<string, List<Dictionary<string, JsonElement>>>())
                         foreach (var row in t.Value) Data.Add((t.Key, row));
                     if (spec.Rule != null)
-                        Rules.Add(new ConvertRuleElement { Id = spec.Rule, SourceFormId = spec.Source, TargetFormId = spec.Target, PlugIn = spec.PlugIn, Map = spec.Map });
+                        Rules.Add(new ConvertRuleElement { Id = spec.Rule, SourceFormId = spec.Source, TargetFormId = spec.Target, PlugIn = spec.PlugIn, Map = spec.Map, WriteBack = spec.WriteBack });
                     else if (spec.Extends != null)
                     {
                         var b = specs[spec.Extends];
@@ -227,8 +235,9 @@ namespace Kingdee.BOS.Core.Metadata
             var m = new FormMetadata { Id = s.Id, Name = s.Name ?? s.Id, Kind = s.Kind ?? "bill", PkType = s.PkType ?? "long" };
             m.BusinessInfo.Metadata = m;
             m.PlugIns.AddRange(s.PlugIns); m.ListPlugIns.AddRange(s.ListPlugIns); m.Controls.AddRange(s.Controls); m.Steps.AddRange(s.Steps);
+            m.Statuses = s.Statuses;
             if (m.Kind == "bill" || m.Kind == "basedata")
-                foreach (var op in new[] { "Save", "Submit", "Audit", "Delete" }) m.BarItems["tb" + op] = op;
+                foreach (var op in new[] { "Save", "Submit", "Audit", "Delete", "Copy" }) m.BarItems["tb" + op] = op;
             foreach (var i in s.BarItems) m.BarItems[i.Key] = i.Value;
 
             var headType = new DynamicObjectType(s.Id) { Form = m };
@@ -269,7 +278,7 @@ namespace Kingdee.BOS.Core.Metadata
                 {
                     Key = fs.Key, Name = new LocaleValue(fs.Name ?? fs.Key), PropertyName = fs.Prop ?? fs.Key, Entity = entity,
                     FieldName = fs.Ctrl != null ? "" : (fs.Col ?? fs.Key).ToUpperInvariant(), Type = fs.Type ?? "text",
-                    ControlField = fs.Ctrl != null ? m.BusinessInfo.GetField(fs.Ctrl) : null,
+                    ControlField = fs.Ctrl != null ? m.BusinessInfo.GetField(fs.Ctrl) : null, IsMainOrg = fs.MainOrg,
                 };
                 if (f.Type.StartsWith("base:"))
                 {

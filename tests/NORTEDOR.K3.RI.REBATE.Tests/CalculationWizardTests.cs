@@ -12,8 +12,6 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
     {
         private const string Wizard = "NORTEDOR_LS_RPCalcPlatform";
 
-        private static DynamicFormView Step(WizardView wizard) => wizard.ShownForms.Last().View;
-
         private static DynamicObjectCollection Rows(DynamicFormView step) => (DynamicObjectCollection)step.Model.DataObject["FEntity"];
 
         private static string Show(DynamicObjectCollection rows, params string[] keys) => string.Join(";", rows.Select(r => string.Join(":",
@@ -33,7 +31,7 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
         private static WizardView QueryPolicies(TestHost host)
         {
             var wizard = (WizardView)host.OpenBehindCheck(Wizard);
-            var step = Step(wizard);
+            var step = wizard.Top;
             step.Edit("FQueryOrgId", 1L);
             step.Edit("FQueryRPModeId", 1L);
             step.Edit("FQueryRPCycleId", 1L);
@@ -47,7 +45,7 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
             var wizard = QueryPolicies(host);
             wizard.Next(); wizard.Next(); wizard.Next();
             Assert.Equal(3, wizard.CurrentStep);
-            return Show(Rows(Step(wizard)), new[] { "FRPPolicyID_Id", "FGroupNumber", "FSUPPLIERID_Id", "FMaterialID_Id", "FRPAmount" }.Concat(more).ToArray());
+            return Show(Rows(wizard.Top), new[] { "FRPPolicyID_Id", "FGroupNumber", "FSUPPLIERID_Id", "FMaterialID_Id", "FRPAmount" }.Concat(more).ToArray());
         }
 
         [Fact]
@@ -60,7 +58,7 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
             host.Sql("INSERT INTO NORTEDOR_T_LS_AccountBalance (FORGID, FACCOUNTID, FSUPPLYID, FCURRENCYID, FRECEIVABLEREBATE, FRECEIVEDREBATE, FBALANCEAMOUNT) VALUES (1,1,100,1,10,4,6)");
 
             var wizard = (WizardView)host.OpenBehindCheck(Wizard);
-            var step = Step(wizard);
+            var step = wizard.Top;
             Assert.Equal(new object[] { 1L }, step.F7("FQueryOrgId"));
             Assert.True(step.EditByNumber("FQueryOrgId", "100"));
             step.Edit("FQueryRPModeId", 1L);
@@ -70,11 +68,11 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
             Assert.Equal("1:1:1", Show(Rows(step), "FOrgId_Id", "FRPPolicyID_Id", "FRPCycleID_Id"));
 
             wizard.Next();
-            Assert.Equal("100:60:600;100:60:600;101:200:1000", Show(Rows(Step(wizard)), "FSUPPLIERID_Id", "FActualQty", "FActualAmount"));
+            Assert.Equal("100:60:600;100:60:600;101:200:1000", Show(Rows(wizard.Top), "FSUPPLIERID_Id", "FActualQty", "FActualAmount"));
             wizard.Next();
-            Assert.Equal(3, Rows(Step(wizard)).Count);
+            Assert.Equal(3, Rows(wizard.Top).Count);
             wizard.Next();
-            var result = Step(wizard);
+            var result = wizard.Top;
             Assert.Equal("100:30;100:30;101:50", Show(Rows(result), "FSUPPLIERID_Id", "FRPAmount"));
             Assert.Equal("100:70:66;101:50:50", host.Scalar("SELECT group_concat(FSUPPLYID||':'||FRECEIVABLEREBATE||':'||FBALANCEAMOUNT, ';') FROM (SELECT * FROM NORTEDOR_T_LS_AccountBalance WHERE FACCOUNTID = 1 AND FORGID = 1 AND FCURRENCYID = 1 ORDER BY FSUPPLYID)"));
 
@@ -85,9 +83,9 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
             Assert.Equal("1:100:1:1:10:30:30;2:101:1:1:10:50:50", host.Scalar("SELECT group_concat(FID||':'||FRPOBJECTID||':'||FRPPOLICYID||':'||FRPCYCLEID||':'||FMATERIALID||':'||FRPAMOUNT||':'||FCONAMOUNT, ';') FROM NORTEDOR_LS_T_RPSTATEMENTENTRY"));
 
             wizard.Previous();
-            Assert.Equal(3, Rows(Step(wizard)).Count);
+            Assert.Equal(3, Rows(wizard.Top).Count);
             wizard.Previous();
-            Assert.Empty(Rows(Step(wizard)));
+            Assert.Empty(Rows(wizard.Top));
         }
 
         [Fact]
@@ -95,8 +93,9 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
         {
             using var host = new TestHost(BaseData.Sql);
             var wizard = QueryPolicies(host);
-            var step = Step(wizard);
+            var step = wizard.Top;
             step.Edit("FCheckBox", false, 0);
+            Assert.False(wizard.ClickButton("FFinish"));
             wizard.Next();
             Assert.Equal(0, wizard.CurrentStep);
             Assert.Equal("请选择需要进行返利计算的政策！", wizard.Messages.Single().Text);
@@ -104,7 +103,7 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
             step.Edit("FCheckBox", true, 0);
             wizard.Next();
             Assert.Equal(1, wizard.CurrentStep);
-            Assert.StartsWith("当前条件下返利数据还没有准备", Step(wizard).Messages.Single().Text);
+            Assert.StartsWith("当前条件下返利数据还没有准备", wizard.Top.Messages.Single().Text);
             wizard.Next();
             Assert.Equal(1, wizard.CurrentStep);
             Assert.Equal("当前条件下返利数据还没有准备，请先进行数据准备后再进行计算", wizard.Messages.Last().Text);
@@ -118,7 +117,7 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
             host.Sql("INSERT INTO T_STK_INSTOCKENTRY (FENTRYID, FID, FSEQ, FMATERIALID, FUNITID, FBASEUNITID, FREALQTY, FBASEUNITQTY, FAMOUNT) VALUES (1,1,1,10,1,1,120,120,1200)");
             var wizard = QueryPolicies(host);
             wizard.Next();
-            var step = Step(wizard);
+            var step = wizard.Top;
             Assert.Empty(Rows(step));
             step.ClickButton("FBTNCOUNT");
             Assert.Equal("100:120:1200", Show(Rows(step), "FSUPPLIERID_Id", "FActualQty", "FActualAmount"));

@@ -159,11 +159,9 @@ INSERT INTO NORTEDOR_LS_T_RPRESULTDETAIL (FID, FRPID) VALUES (1,1),(2,2);");
             var detail = (Kingdee.BOS.Core.DynamicForm.ListView)list.ShownForms.Single().View;
             Assert.Equal(new object[] { 1L }, detail.Rows.Select(r => r["FID"]));
 
-            list.ListModel.FilterParameter.StatusFilterString = "FSTATUS = '0'";
-            list.Refresh();
+            list.FilterByStatus("0");
             Assert.Equal(new object[] { 2L }, list.Rows.Select(r => r["FID"]));
-            list.ListModel.FilterParameter.StatusFilterString = "FSTATUS = '1'";
-            list.Refresh();
+            list.FilterByStatus("1");
             Assert.Equal(new object[] { 1L }, list.Rows.Select(r => r["FID"]));
         }
 

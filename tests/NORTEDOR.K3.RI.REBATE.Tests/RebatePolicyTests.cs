@@ -146,7 +146,7 @@ UPDATE NORTEDOR_LS_RPPOLICY SET FCONTENT = '每月返5%' WHERE FID = 1;";
         public void CopyDropsNameAndContentAndNewPolicyTakesTheCurrentOrg()
         {
             using var host = Host(out var v, 1);
-            v.Copy();
+            v.ClickBarItem("tbCopy");
             Assert.True(string.IsNullOrWhiteSpace((string)v.Model.GetValue("FName")));
             Assert.True(string.IsNullOrWhiteSpace((string)v.Model.GetValue("FContent")));
             Assert.Equal(1, Rows(v));

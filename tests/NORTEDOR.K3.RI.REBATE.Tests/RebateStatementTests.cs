@@ -113,7 +113,7 @@ INSERT INTO T_BD_RATE (FRATEID, FCYFORID, FCYTOID, FEXCHANGERATE, FBEGDATE, FEND
             var v = host.OpenBehindCheck("NORTEDOR_LS_RPM_RPStatements", 1);
             v.CopyEntryRow("FEntity", 0);
             Assert.Equal((30m, 0m, 0m, 100m), ((decimal)Get(v, "FConAmount", 0), (decimal)Get(v, "FConAmount", 1), (decimal)Get(v, "FTotalRPAmount", 1), (decimal)Get(v, "FRPAmount", 1)));
-            v.Copy();
+            v.ClickBarItem("tbCopy");
             Assert.Equal("2", Get(v, "FBillSource"));
             Assert.All(Enumerable.Range(0, 3), i => Assert.Equal((0m, 0m), ((decimal)Get(v, "FConAmount", i), (decimal)Get(v, "FConQty", i))));
         }
@@ -125,7 +125,7 @@ INSERT INTO T_BD_RATE (FRATEID, FCYFORID, FCYTOID, FEXCHANGERATE, FBEGDATE, FEND
             var v = host.OpenBehindCheck("NORTEDOR_LS_RPM_RPStatements", 1);
             v.ClickBarItem("tbButton");
             Assert.Equal("未审核的返利结算单，不允许结算！", v.Messages.Single().Text);
-            Assert.Null(v.PushResult);
+            Assert.Empty(v.ShownForms);
             v.ClickBarItem("YFHX");
             Assert.Equal("单据未审核，不能核销！", v.Messages.Last().Text);
             Assert.Empty(v.ShownForms);
@@ -187,17 +187,17 @@ INSERT INTO T_BD_RATE (FRATEID, FCYFORID, FCYTOID, FEXCHANGERATE, FBEGDATE, FEND
             list.Select(2, 3);
             list.ClickBarItem("tbButton");
             Assert.Equal("存在未审核的返利结算单，不允许结算！", list.Messages.Last().Text);
-            Assert.Null(list.PushResult);
+            Assert.Empty(list.ShownForms);
             list.Select(2);
             list.ClickBarItem("tbButton", "AP_OtherPayable");
-            Assert.Equal(host.Scalar("SELECT FBILLNO FROM NORTEDOR_LS_T_RPSTATEMENT WHERE FID = 2"), Assert.Single(list.PushResult)["FSOURCEBILLNO"]);
+            Assert.Equal(host.Scalar("SELECT FBILLNO FROM NORTEDOR_LS_T_RPSTATEMENT WHERE FID = 2"), Assert.Single(list.ShownForms).View.Model.GetValue("FSOURCEBILLNO"));
 
             list.Select(1);
             list.ClickBarItem("YFHX");
             Assert.Equal("单据未审核，不能核销！", list.Messages.Last().Text);
             list.Select(2);
             list.ClickBarItem("YFHX");
-            Assert.Equal("AP_PaySpecial", list.ShownForms.Single().Parameter.FormId);
+            Assert.Equal("AP_PaySpecial", list.ShownForms.Last().Parameter.FormId);
         }
 
         [Fact]
@@ -205,6 +205,10 @@ INSERT INTO T_BD_RATE (FRATEID, FCYFORID, FCYTOID, FEXCHANGERATE, FBEGDATE, FEND
         {
             using var host = new TestHost(Seed);
             var list = host.OpenListBehindCheck("NORTEDOR_LS_RPM_RPStatements");
+            list.Select(1, 2);
+            list.ClickBarItem("tbDelete");
+            Assert.Equal("ST002：已提交或已审核的单据不能删除！", list.Messages.Single().Text);
+            Assert.Equal(3, list.Rows.Count);
             list.Select(1);
             list.ClickBarItem("tbDelete");
             string Balance(int id) => string.Join("/", new[] { "FRECEIVABLEREBATE", "FRECEIVEDREBATE", "FBALANCEAMOUNT" }
@@ -220,6 +224,7 @@ INSERT INTO T_BD_RATE (FRATEID, FCYFORID, FCYTOID, FEXCHANGERATE, FBEGDATE, FEND
         {
             using var host = new TestHost(BaseData.Sql);
             var v = host.OpenBehindCheck("NORTEDOR_LS_AccountBalance");
+            Assert.Equal((1L, 1L), (Id(v, "FOrgId"), Id(v, "FCurrencyID")));
             v.Edit("FOrgId", 2L);
             Assert.Equal(7L, Id(v, "FCurrencyID"));
         }

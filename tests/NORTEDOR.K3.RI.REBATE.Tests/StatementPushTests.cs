@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
-using Kingdee.BOS.App;
+using Kingdee.BOS.Core.DynamicForm;
+using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.ConvertElement;
 using Kingdee.BOS.Orm.DataEntity;
 using Xunit;
@@ -26,13 +27,15 @@ INSERT INTO NORTEDOR_LS_T_RPSTATEMENTENTRY (FEntryID, FID, FSEQ, FRPOBJECTID, FM
             return host;
         }
 
-        /// <summary>The statement's 结算 to a target: its one pushed bill.</summary>
-        internal static DynamicObject Push(TestHost host, long statementId, string target)
+        /// <summary>The statement's 结算 to a target: the pushed bill the host opens, new.</summary>
+        internal static DynamicFormView Push(TestHost host, long statementId, string target)
         {
             var view = host.OpenBehindCheck("NORTEDOR_LS_RPM_RPStatements", statementId);
             view.ClickBarItem("tbButton", target);
             Assert.Empty(view.Messages);
-            return Assert.Single(view.PushResult);
+            var bill = Assert.Single(view.ShownForms).View;
+            Assert.Equal(OperationStatus.ADDNEW, bill.OpenParameter.Status);
+            return bill;
         }
 
         private static decimal Dec(object v) => Convert.ToDecimal(v);
@@ -42,7 +45,7 @@ INSERT INTO NORTEDOR_LS_T_RPSTATEMENTENTRY (FEntryID, FID, FSEQ, FRPOBJECTID, FM
         {
             using var host = Host();
 
-            var pay = Push(host, 1, "AP_PAYBILL");
+            var pay = Push(host, 1, "AP_PAYBILL").Model.DataObject;
             Assert.Equal("5681f62ca7c609", ((DynamicObject)pay["FBillTypeID"])["Id"]);
             Assert.Equal("ST1", pay["FSRCBILLNO"]);
             Assert.Equal(DateTime.Today, ((DateTime)pay["FDate"]).Date);
@@ -51,13 +54,13 @@ INSERT INTO NORTEDOR_LS_T_RPSTATEMENTENTRY (FEntryID, FID, FSEQ, FRPOBJECTID, FM
             Assert.Equal(new[] { -200m, -200m, -200m, -200m, -200m, -200m }, new[] { "PAYTOTALAMOUNTFOR", "PAYTOTALAMOUNT",
                 "SETTLEPAYAMOUNTFOR", "SETTLEPAYAMOUNT", "REALPAYAMOUNTFOR", "REALPAYAMOUNT" }.Select(k => Dec(expense[k])));
 
-            var other = Push(host, 1, "AP_OtherPayable");
+            var other = Push(host, 1, "AP_OtherPayable").Model.DataObject;
             Assert.Equal("5681f124a7c59f", other["FBillTypeID_Id"]);
             Assert.Equal("ST1", other["FSOURCEBILLNO"]);
             Assert.Equal(DateTime.Today, ((DateTime)other["FDATE"]).Date);
             Assert.Equal(200m, Dec(other["FTOTALAMOUNTFOR_H"]));
 
-            var order = Push(host, 1, "PUR_PurchaseOrder");
+            var order = Push(host, 1, "PUR_PurchaseOrder").Model.DataObject;
             Assert.Equal("567b9822e2ede3", order["FBillTypeID_Id"]);
             Assert.Equal("ST1", order["FSourceBillNo"]);
             Assert.Equal(DateTime.Today, ((DateTime)order["FDate"]).Date);
@@ -70,15 +73,15 @@ INSERT INTO NORTEDOR_LS_T_RPSTATEMENTENTRY (FEntryID, FID, FSEQ, FRPOBJECTID, FM
         {
             using var host = Host();
             // 按金额：压差 60、返现 40，付款单为正数
-            var pay = Push(host, 4, "AP_PAYBILL");
+            var pay = Push(host, 4, "AP_PAYBILL").Model.DataObject;
             Assert.Equal(60m, Dec(pay["FPAYTOTALAMOUNTFOR_H"]));
             Assert.Equal(60m, Dec(((DynamicObjectCollection)pay["PAYBILLENTRY"])[0]["PAYTOTALAMOUNTFOR"]));
-            Assert.Equal(40m, Dec(Push(host, 4, "AP_OtherPayable")["FTOTALAMOUNTFOR_H"]));
+            Assert.Equal(40m, Dec(Push(host, 4, "AP_OtherPayable").Model.GetValue("FTOTALAMOUNTFOR_H")));
             // 按比例（百分比）：200 × 30 % 与 200 × 70 %
-            pay = Push(host, 5, "AP_PAYBILL");
+            pay = Push(host, 5, "AP_PAYBILL").Model.DataObject;
             Assert.Equal(60m, Dec(pay["FPAYTOTALAMOUNTFOR_H"]));
             Assert.Equal(60m, Dec(((DynamicObjectCollection)pay["PAYBILLENTRY"])[0]["REALPAYAMOUNT"]));
-            Assert.Equal(140m, Dec(Push(host, 5, "AP_OtherPayable")["FTOTALAMOUNTFOR_H"]));
+            Assert.Equal(140m, Dec(Push(host, 5, "AP_OtherPayable").Model.GetValue("FTOTALAMOUNTFOR_H")));
             // 选单（从目标单据拉）只改日期：剩余金额原样
             var drawn = Assert.Single(ConvertService.Draw(host.Ctx, "AP_OtherPayable", "NORTEDOR_LS_RPM_RPStatements", new object[] { 5 }));
             Assert.Equal(200m, Dec(drawn["FTOTALAMOUNTFOR_H"]));
