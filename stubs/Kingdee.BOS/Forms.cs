@@ -491,6 +491,9 @@ namespace Kingdee.BOS.Core.DynamicForm
                     return true;
                 case "Copy":
                     Model.DataObject = DynamicFormModel.Clone(Model.DataObject);
+                    // 新单据：单据编号保存时重新生成，单据状态为创建
+                    foreach (var f in new[] { Meta.NumberField, BusinessInfo.GetField("FDocumentStatus") }.Where(f => f != null && f.Entity.IsHead))
+                        Model.DataObject[f.PropertyName] = f.DefaultValue;
                     OpenParameter.Status = OperationStatus.ADDNEW;
                     OpenParameter.CreateFrom = CreateFrom.Copy;
                     Fire(p => p.AfterCopyData(new CopyDataEventArgs()));

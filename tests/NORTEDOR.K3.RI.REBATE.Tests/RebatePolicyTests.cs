@@ -150,6 +150,9 @@ UPDATE NORTEDOR_LS_RPPOLICY SET FCONTENT = '每月返5%' WHERE FID = 1;";
             Assert.True(string.IsNullOrWhiteSpace((string)v.Model.GetValue("FName")));
             Assert.True(string.IsNullOrWhiteSpace((string)v.Model.GetValue("FContent")));
             Assert.Equal(1, Rows(v));
+            Assert.Equal((null, "A"), (v.Model.GetValue("FBillNo"), v.Model.GetValue("FDocumentStatus")));
+            v.ClickBarItem("tbSave");
+            Assert.Equal(2L, host.Scalar("SELECT COUNT(DISTINCT FBILLNO) FROM NORTEDOR_LS_RPPOLICY"));
             var n = host.OpenBehindCheck("NORTEDOR_LS_RPPOLICY");
             Assert.Equal("100", ((DynamicObject)n.Model.GetValue("FSaleOrgID", 0))["FNumber"]);
         }
