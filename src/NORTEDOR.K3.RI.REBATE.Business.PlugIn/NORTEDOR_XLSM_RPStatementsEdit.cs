@@ -299,6 +299,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                                 this.View.ShowErrMessage("返还形式只能选择“返现金和抵货款合并”！");
                                 this.View.Model.SetValue("FReturnType", _returnType, 0);
                                 this.View.UpdateView("FReturnType");
+                                return;
                             }
 
                             this.View.Model.SetValue("FReturnCash", 0);

@@ -142,6 +142,7 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
                 "1,10,'1',5,5,0,10", "1,0,'1',5,2,0,10", "2,10,'2',5,0,1.5,10");
             Ready(host, "2,1,100,10,5,10,333.33,0", "2,1,100,11,5,5,500,0", "2,2,100,10,5,8,80,0", "2,2,100,10,5,4,40,0");
             Assert.Equal("2:1:100:10:16.67;2:1:100:11:10;2:2:100:10:12;2:2:100:10:6", Results(host));
+            Assert.Equal("100:44.67:44.67", host.Scalar("SELECT group_concat(FSUPPLYID||':'||FRECEIVABLEREBATE||':'||FBALANCEAMOUNT) FROM NORTEDOR_T_LS_AccountBalance"));
         }
 
         [Fact]

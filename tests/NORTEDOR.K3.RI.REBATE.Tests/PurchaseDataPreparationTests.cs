@@ -70,6 +70,7 @@ INSERT INTO T_STK_INSTOCKENTRY (FEntryID, FID, FSEQ, FMATERIALID, FUNITID, FBASE
             Assert.Single(Rows(view));
             Assert.Equal("1|100|1|10|500|50|1000|25", host.Scalar(@"SELECT FSETTLEORGID||'|'||FSUPPLIERID||'|'||FGROUPNUMBER||'|'||FMATERIALID||'|'||FACTUALAMOUNT
                 ||'|'||FACTUALTARGETRATE||'|'||FPURCHASEAMOUNT||'|'||FPURCHASETARGETRATE FROM NORTEDOR_LS_T_DATAREADY"));
+            Assert.Equal(50m, host.OpenBehindCheck("NORTEDOR_LS_DataReady", host.Scalar("SELECT FID FROM NORTEDOR_LS_T_DATAREADY")).Model.GetValue("FActualTargetRate"));
 
             view.ClickBarItem("tbSave");
             Assert.Equal((MessageBoxType.Error, "已经新增或统计生成过准备数据，不能重复生成！"), (view.Messages.Last().Type, view.Messages.Last().Text));

@@ -50,6 +50,12 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
         public void TargetPurchaseAndSaleConditionsExcludeEachOther()
         {
             using var host = new TestHost(BaseData.Sql);
+            foreach (var p in new[] { "FTARGETQTY", "FSALEQTY", "FSALEAMOUNT", "FPURCHASETARGETAMOUNT" })
+            {
+                var n = host.Open("NORTEDOR_LS_RPMode");
+                Show(n, p, true);
+                Assert.True(Shown(n, p) && !Shown(n, "FPURCHASEQTY") && !Shown(n, "FPURCHASEAMOUNT"), p);
+            }
             var v = host.Open("NORTEDOR_LS_RPMode");
             Show(v, "FPURCHASEQTY", false);
             Show(v, "FPURCHASEAMOUNT", false);

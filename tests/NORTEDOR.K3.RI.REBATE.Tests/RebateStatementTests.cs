@@ -48,7 +48,12 @@ INSERT INTO T_BD_RATE (FRATEID, FCYFORID, FCYTOID, FEXCHANGERATE, FBEGDATE, FEND
             var locked = host.OpenBehindCheck("NORTEDOR_LS_RPM_RPStatements", 3);
             Assert.False(locked.GetControl("FReturnType").Enabled);
             Assert.Equal((20m, 60m - 20m), ((decimal)Get(locked, "FSYAmount"), (decimal)Get(locked, "FLJAmount")));
-            Assert.Equal(4, Visible(host.OpenBehindCheck("NORTEDOR_LS_RPM_RPStatements", 2)).Length);
+            var four = host.OpenBehindCheck("NORTEDOR_LS_RPM_RPStatements", 2);
+            Assert.Equal(4, Visible(four).Length);
+            four.Edit("FReturnCash", 30m, 0);
+            four.Edit("FReturnType", "3");
+            Assert.Equal("4", Get(four, "FReturnType"));
+            Assert.Equal((4, 30m, 50m), (Visible(four).Length, (decimal)Get(four, "FReturnCash", 0), (decimal)Get(four, "FPressAmount", 0)));
 
             var v = host.OpenBehindCheck("NORTEDOR_LS_RPM_RPStatements", 1);
             host.Sql("UPDATE T_RPM_ACCOUNT SET FISDEFAULT = 0 WHERE FID = 1; UPDATE T_RPM_ACCOUNT SET FISDEFAULT = 1 WHERE FID = 2;");

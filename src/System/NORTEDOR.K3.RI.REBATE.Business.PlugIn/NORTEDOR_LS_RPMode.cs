@@ -434,6 +434,11 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 
                 }
             }
+            //取消选中不触发互斥规则
+            if (!isChecked)
+            {
+                return;
+            }
             //判断如果（销售）目标数量、金额（指标控制）被选中，那么锁定（销售）目标完成数量、金额的属性选项不能被选中,不锁定目标完成率
             if (rowProperty.ToUpper().Equals("FTARGETQTY") || rowProperty.ToUpper().Equals("FTARGETAMOUNT"))
             {

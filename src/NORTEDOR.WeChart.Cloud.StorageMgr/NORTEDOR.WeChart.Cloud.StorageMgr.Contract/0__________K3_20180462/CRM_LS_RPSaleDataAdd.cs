@@ -371,6 +371,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 dyObj["FPurchaseAmount"] = Convert.ToDecimal(item["FPurchaseAmount"]);
                 dyObj["FPurchaseQty"] = Convert.ToDecimal(item["FPurchaseQty"]);
                 dyObj["FPurchaseTargetRate"] = Convert.ToDecimal(item["FPurchaseTargetRate"]);
+                dyObj["FBaseTargetQty"] = Convert.ToDecimal(item["FBaseTargetQty"]);
+                dyObj["FTargetAmount"] = Convert.ToDecimal(item["FTargetAmount"]);
                 list.Add(dyObj);
                 saveData.Add(dyObj);
 
@@ -447,6 +449,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                         dyObj["FBasePurchaseQty"] = Convert.ToDecimal(reader["FBasePurchaseQty"]);
                         dyObj["FPurchaseAmount"] = Convert.ToDecimal(reader["FPurchaseAmount"]);
                         dyObj["FPurchaseQty"] = Convert.ToDecimal(reader["FPurchaseQty"]);
+                        dyObj["FBaseTargetQty"] = Convert.ToDecimal(reader["FBASETARGETQTY"]);
+                        dyObj["FTargetAmount"] = Convert.ToDecimal(reader["FTARGETAMOUNT"]);
                         dyColl.Add(dyObj);
                     }
                 DBServiceHelper.LoadReferenceObject(this.Context, dyColl.ToArray<DynamicObject>(),

@@ -125,6 +125,14 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                         }
                         else
                         {
+                            //同组织、供应商、币别本次新建的余额合并为一条
+                            DynamicObject same = itemList.FirstOrDefault(x => Convert.ToInt64(x["OrgId_Id"]) == rpOrgID && Convert.ToInt64(x["FSupplyID_Id"]) == supplyID && Convert.ToInt64(x["CurrencyID_Id"]) == currencyID);
+                            if (same != null)
+                            {
+                                same["FReceivableRebate"] = Convert.ToDecimal(same["FReceivableRebate"]) + rpAmount;
+                                same["BalanceAmount"] = Convert.ToDecimal(same["BalanceAmount"]) + rpAmount;
+                                continue;
+                            }
                             DynamicObject newData = (dataEntityType.CreateInstance() as DynamicObject);
                             newData["OrgId_Id"] = rpOrgID;
                             newData["AccountID_Id"] = defaultAccountID;
