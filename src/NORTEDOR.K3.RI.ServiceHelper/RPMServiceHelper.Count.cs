@@ -136,6 +136,7 @@ namespace NORTEDOR.K3.RI.ServiceHelper
             long accountId = DBUtils.ExecuteScalar<long>(ctx, "SELECT FID FROM T_RPM_ACCOUNT T WHERE T.FISDEFAULT = '1'", 0L);
             DateTime today = ServiceFactory.GetTimeService(ctx).GetSystemDateTime(ctx).Date;
             var bills = new List<DynamicObject>();
+            var sources = new List<IEnumerable<DynamicObject>>();
             var doc = (DynamicObjectCollection)condition["doc"];
             foreach (var group in doc.GroupBy(r => string.Join("|", new[] { "FSettleOrgId_Id", "FSUPPLIERID_Id", "FCurrencyID_Id", "FRPPolicyID_Id" }.Select(k => Convert.ToString(r[k])))))
             {
@@ -168,6 +169,7 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                     entries.Add(entry);
                 }
                 bills.Add(bill);
+                sources.Add(group);
             }
             var billNos = BusinessDataServiceHelper.GetBillNo(ctx, formId, bills.ToArray(), null, "");
             for (int i = 0; i < bills.Count; i++)
@@ -175,6 +177,24 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                 bills[i]["FBillNo"] = billNos[i].BillNo;
             }
             BusinessDataServiceHelper.Save(ctx, bills.ToArray());
+            //结算单的返利明细：其结算组织、政策、供应商、币别、周期和组号的采购数据准备单的明细
+            for (int i = 0; i < bills.Count; i++)
+            {
+                foreach (DynamicObject r in sources[i].GroupBy(x => Convert.ToString(x["FRPCycleID_Id"]) + "|" + Convert.ToString(x["FGroupNumber"])).Select(g => g.First()))
+                {
+                    var details = DBUtils.ExecuteDynamicObject(ctx, @"SELECT R.* FROM NORTEDOR_LS_T_RPRESULTDETAIL R
+                        INNER JOIN NORTEDOR_LS_T_DATAREADY D ON D.FID = R.FRPID
+                        WHERE D.FSETTLEORGID = @FSettleOrgId AND D.FRPPOLICYID = @FRPPolicyID AND D.FSUPPLIERID = @FSupplierID
+                        AND D.FCURRENCYID = @FCurrencyID AND D.FRPCYCLEID = @FRPCycleID AND D.FGROUPNUMBER = @FGroupNumber ORDER BY R.FID", null, null, CommandType.Text,
+                        new SqlParam("@FSettleOrgId", KDDbType.Int64, Convert.ToInt64(r["FSettleOrgId_Id"])),
+                        new SqlParam("@FRPPolicyID", KDDbType.Int64, Convert.ToInt64(r["FRPPolicyID_Id"])),
+                        new SqlParam("@FSupplierID", KDDbType.Int64, Convert.ToInt64(r["FSUPPLIERID_Id"])),
+                        new SqlParam("@FCurrencyID", KDDbType.Int64, Convert.ToInt64(r["FCurrencyID_Id"])),
+                        new SqlParam("@FRPCycleID", KDDbType.Int64, Convert.ToInt64(r["FRPCycleID_Id"])),
+                        new SqlParam("@FGroupNumber", KDDbType.Int32, Convert.ToInt32(r["FGroupNumber"])));
+                    SaveDetails(ctx, "RPM_ResultDetail", bills[i]["Id"], details);
+                }
+            }
         }
     }
 }

@@ -56,8 +56,8 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                 {
                     continue;
                 }
-                var sums = DBUtils.ExecuteDynamicObject(ctx, @"SELECT S.FMASTERID, IE.FMATERIALID, MAX(I.FSETTLECURRID) AS FCURRENCYID,
-                    SUM(IE.FREALQTY) AS FQTY, SUM(IE.FBASEUNITQTY) AS FBASEQTY, SUM(IE.FAMOUNT) AS FAMOUNT
+                var lines = DBUtils.ExecuteDynamicObject(ctx, @"SELECT I.FBILLNO, I.FDATE, I.FSUPPLIERID, S.FMASTERID, IE.FMATERIALID, IE.FUNITID,
+                    I.FSETTLECURRID AS FCURRENCYID, IE.FREALQTY AS FQTY, IE.FBASEUNITQTY AS FBASEQTY, IE.FAMOUNT
                     FROM T_STK_INSTOCK I
                     INNER JOIN T_STK_INSTOCKENTRY IE ON IE.FID = I.FID
                     INNER JOIN T_BD_SUPPLIER S ON S.FSUPPLIERID = I.FSUPPLIERID
@@ -67,35 +67,46 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                         INNER JOIN T_BD_SUPPLIER PS ON PS.FSUPPLIERID = T.FSUPPLIERID WHERE T.FID = @FID)
                     AND (IE.FMATERIALID = @FMaterialID OR @FMaterialID = 0 AND @FMaterialGroupID <> 0
                         AND IE.FMATERIALID IN (SELECT M.FMATERIALID FROM T_BD_MATERIAL M WHERE M.FMATERIALGROUP = @FMaterialGroupID))
-                    GROUP BY S.FMASTERID, IE.FMATERIALID ORDER BY S.FMASTERID, IE.FMATERIALID", null, null, CommandType.Text,
+                    ORDER BY S.FMASTERID, IE.FMATERIALID, I.FDATE, I.FBILLNO, IE.FSEQ", null, null, CommandType.Text,
                     new SqlParam("@FRPCycleID", KDDbType.Int64, cycleId), new SqlParam("@FOrgId", KDDbType.Int64, orgId),
                     new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(row["FID"])),
                     new SqlParam("@FMaterialID", KDDbType.Int64, Convert.ToInt64(row["FMATERIALID"])),
                     new SqlParam("@FMaterialGroupID", KDDbType.Int64, Convert.ToInt64(row["FMATERIALGROUPID"])));
-                foreach (DynamicObject sum in sums)
+                //按主供应商和物料汇总
+                var sums = lines.GroupBy(l => Convert.ToInt64(l["FMASTERID"]) + "|" + Convert.ToInt64(l["FMATERIALID"])).Select(g => new
+                {
+                    Lines = g.ToList(),
+                    FMASTERID = Convert.ToInt64(g.First()["FMASTERID"]),
+                    FMATERIALID = Convert.ToInt64(g.First()["FMATERIALID"]),
+                    FCURRENCYID = g.Max(l => Convert.ToInt64(l["FCURRENCYID"])),
+                    FQTY = g.Sum(l => Convert.ToDecimal(l["FQTY"])),
+                    FBASEQTY = g.Sum(l => Convert.ToDecimal(l["FBASEQTY"])),
+                    FAMOUNT = g.Sum(l => Convert.ToDecimal(l["FAMOUNT"])),
+                });
+                foreach (var sum in sums)
                 {
                     var dyObj = new DynamicObject(type);
                     dyObj["FFormId"] = formId;
                     dyObj["FSettleOrgId_Id"] = orgId;
                     dyObj["FRPPolicyID_Id"] = Convert.ToInt64(row["FID"]);
                     dyObj["FRPCycleID_Id"] = cycleId;
-                    dyObj["FSUPPLIERID_Id"] = Convert.ToInt64(sum["FMASTERID"]);
-                    dyObj["FCurrencyID_Id"] = Convert.ToInt64(sum["FCURRENCYID"]);
+                    dyObj["FSUPPLIERID_Id"] = sum.FMASTERID;
+                    dyObj["FCurrencyID_Id"] = sum.FCURRENCYID;
                     dyObj["FGroupNumber"] = Convert.ToInt32(row["FGROUPNUMBER"]);
                     dyObj["FMaterialGroupID_Id"] = Convert.ToInt64(row["FMATERIALGROUPID"]);
-                    dyObj["FMaterialID_Id"] = Convert.ToInt64(sum["FMATERIALID"]);
+                    dyObj["FMaterialID_Id"] = sum.FMATERIALID;
                     dyObj["FAssistPropertyID_Id"] = Convert.ToInt64(row["FASSISTPROPERTYID"]);
                     dyObj["FUnitID_Id"] = Convert.ToInt64(row["FUNITID"]);
                     dyObj["FBaseUnitID_Id"] = Convert.ToInt64(row["FBASEUNITID"]);
-                    dyObj["FActualQty"] = dyObj["FPurchaseQty"] = Convert.ToDecimal(sum["FQTY"]);
-                    dyObj["FBaseActualQty"] = dyObj["FBasePurchaseQty"] = Convert.ToDecimal(sum["FBASEQTY"]);
-                    dyObj["FActualAmount"] = dyObj["FPurchaseAmount"] = Convert.ToDecimal(sum["FAMOUNT"]);
+                    dyObj["FActualQty"] = dyObj["FPurchaseQty"] = sum.FQTY;
+                    dyObj["FBaseActualQty"] = dyObj["FBasePurchaseQty"] = sum.FBASEQTY;
+                    dyObj["FActualAmount"] = dyObj["FPurchaseAmount"] = sum.FAMOUNT;
                     dyObj["FBaseTargetQty"] = Convert.ToDecimal(row["FBASETARGETQTY"]);
                     dyObj["FTargetAmount"] = Convert.ToDecimal(row["FTARGETAMOUNT"]);
-                    dyObj["FActualTargetRate"] = Rate(Convert.ToDecimal(sum["FBASEQTY"]), Convert.ToDecimal(row["FBASETARGETQTY"]),
-                        Convert.ToDecimal(sum["FAMOUNT"]), Convert.ToDecimal(row["FTARGETAMOUNT"]));
-                    dyObj["FPurchaseTargetRate"] = Rate(Convert.ToDecimal(sum["FBASEQTY"]), Convert.ToDecimal(row["FBASEPURCHASETARGETQTY"]),
-                        Convert.ToDecimal(sum["FAMOUNT"]), Convert.ToDecimal(row["FPURCHASETARGETAMOUNT"]));
+                    dyObj["FActualTargetRate"] = Rate(sum.FBASEQTY, Convert.ToDecimal(row["FBASETARGETQTY"]),
+                        sum.FAMOUNT, Convert.ToDecimal(row["FTARGETAMOUNT"]));
+                    dyObj["FPurchaseTargetRate"] = Rate(sum.FBASEQTY, Convert.ToDecimal(row["FBASEPURCHASETARGETQTY"]),
+                        sum.FAMOUNT, Convert.ToDecimal(row["FPURCHASETARGETAMOUNT"]));
                     if (HasReady(ctx, dyObj))
                     {
                         continue;
@@ -103,10 +114,32 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                     dyObj["Id"] = DBServiceHelper.GetSequenceInt64(ctx, formId, 1).First();
                     dyObj["FBillNo"] = BusinessDataServiceHelper.GetBillNo(ctx, formId, new[] { dyObj }, new Dictionary<string, object>(), "")[0].BillNo;
                     BusinessDataServiceHelper.Save(ctx, new[] { dyObj });
+                    SaveDetails(ctx, "NORTEDOR_LS_PreResultDetail", dyObj["Id"], sum.Lines);
                     created = true;
                 }
             }
             return created;
+        }
+
+        /// <summary>
+        /// 保存返利明细：每个来源行（采购入库明细或返利明细）一行，FRPID 为采购数据准备单或返利结算单的内码
+        /// </summary>
+        private static void SaveDetails(Context ctx, string formId, object rpId, IEnumerable<DynamicObject> lines)
+        {
+            DynamicObjectType type = MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo.GetDynamicObjectType();
+            BusinessDataServiceHelper.Save(ctx, lines.Select(l =>
+            {
+                var detail = new DynamicObject(type);
+                detail["FRPID"] = rpId;
+                detail["FBillNo"] = l["FBILLNO"];
+                detail["FDate"] = l["FDATE"];
+                detail["FSupplierID_Id"] = l["FSUPPLIERID"];
+                detail["FMaterialID_Id"] = l["FMATERIALID"];
+                detail["FUnitID_Id"] = l["FUNITID"];
+                detail["FQty"] = l["FQTY"];
+                detail["FAmount"] = l["FAMOUNT"];
+                return detail;
+            }).ToArray());
         }
 
         /// <summary>

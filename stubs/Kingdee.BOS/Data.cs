@@ -135,12 +135,12 @@ namespace Kingdee.BOS.App.Data
             return cmd.ExecuteScalar();
         }
 
-        /// <summary>Next values of a sequence, kept above the keys already in the table of that name.</summary>
+        /// <summary>Next values of a sequence, kept above the keys already in every table that draws from it.</summary>
         internal static long[] NextSequence(Context ctx, string name, int count)
         {
             long last = Convert.ToInt64(Scalar(ctx, "SELECT FVALUE FROM T_BAS_SEQUENCE WHERE FNAME = @n", new SqlParam("@n", KDDbType.String, name)) ?? 0L);
-            var table = MetadataStore.All.SelectMany(m => m.BusinessInfo.Entrys).FirstOrDefault(e => name.Equals(e.TableName, StringComparison.OrdinalIgnoreCase));
-            if (table != null && (!table.IsHead || table.DynamicObjectType.Form.PkType != "string"))
+            var tables = MetadataStore.All.SelectMany(m => m.BusinessInfo.Entrys).Where(e => name.Equals(e.IsHead ? e.DynamicObjectType.Form.Sequence : e.TableName, StringComparison.OrdinalIgnoreCase));
+            foreach (var table in tables.Where(t => !t.IsHead || t.DynamicObjectType.Form.PkType != "string"))
                 last = Math.Max(last, Convert.ToInt64(Scalar(ctx, $"SELECT IFNULL(MAX({table.EntryPkFieldName}), 0) FROM {table.TableName}")));
             Execute(ctx, "INSERT OR REPLACE INTO T_BAS_SEQUENCE (FNAME, FVALUE) VALUES (@n, @v)", new SqlParam("@n", KDDbType.String, name), new SqlParam("@v", KDDbType.Int64, last + count));
             return Enumerable.Range(1, count).Select(i => last + i).ToArray();
@@ -227,7 +227,7 @@ namespace Kingdee.BOS.App.Data
             {
                 var m = obj.DynamicObjectType.Form;
                 var head = m.BusinessInfo.Head;
-                if (IsEmptyId(obj["Id"])) obj["Id"] = NextSequence(ctx, head.TableName, 1)[0];
+                if (IsEmptyId(obj["Id"])) obj["Id"] = NextSequence(ctx, m.Sequence, 1)[0];
                 var billNo = m.BusinessInfo.GetField("FBillNo");
                 if (billNo != null && string.IsNullOrWhiteSpace(Convert.ToString(obj[billNo.PropertyName]))) obj[billNo.PropertyName] = NextBillNo(ctx, m.Id);
                 Store(ctx, head.TableName, head.EntryPkFieldName, obj["Id"], null, null, head, obj);

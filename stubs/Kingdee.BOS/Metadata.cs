@@ -143,6 +143,8 @@ namespace Kingdee.BOS.Core.Metadata
         internal List<string> Controls = new List<string>();
         internal List<string> Steps = new List<string>();
         internal string PkType;
+        /// <summary>The sequence the form's keys are drawn from: its head table's, unless the metadata names another.</summary>
+        internal string Sequence;
         internal LayoutInfo Layout = new LayoutInfo();
         public BusinessInfo BusinessInfo { get; } = new BusinessInfo();
         public LayoutInfo GetLayoutInfo() => Layout;
@@ -167,7 +169,7 @@ namespace Kingdee.BOS.Core.Metadata
         }
         internal class Spec
         {
-            public string Id, Name, Kind, Extends, Table, Pk, PkType;
+            public string Id, Name, Kind, Extends, Table, Pk, PkType, Sequence;
             public List<string> PlugIns = new List<string>(), ListPlugIns = new List<string>(), Controls = new List<string>(), Steps = new List<string>();
             public List<FieldSpec> Fields = new List<FieldSpec>();
             public List<EntrySpec> Entries = new List<EntrySpec>();
@@ -224,7 +226,7 @@ namespace Kingdee.BOS.Core.Metadata
 
         private static FormMetadata Build(Spec s, Dictionary<string, Spec> specs)
         {
-            var m = new FormMetadata { Id = s.Id, Name = s.Name ?? s.Id, Kind = s.Kind ?? "bill", PkType = s.PkType ?? "long" };
+            var m = new FormMetadata { Id = s.Id, Name = s.Name ?? s.Id, Kind = s.Kind ?? "bill", PkType = s.PkType ?? "long", Sequence = s.Sequence ?? s.Table };
             m.BusinessInfo.Metadata = m;
             m.PlugIns.AddRange(s.PlugIns); m.ListPlugIns.AddRange(s.ListPlugIns); m.Controls.AddRange(s.Controls); m.Steps.AddRange(s.Steps);
             if (m.Kind == "bill" || m.Kind == "basedata")

@@ -135,7 +135,7 @@ namespace Kingdee.BOS.ServiceHelper
             => Database.LoadReferences(ctx, dataObjects, 2);
 
         public static IEnumerable<long> GetSequenceInt64(Context ctx, string tableName, int count)
-            => Database.NextSequence(ctx, MetadataStore.Get(tableName)?.BusinessInfo.Head.TableName ?? tableName, count);
+            => Database.NextSequence(ctx, MetadataStore.Get(tableName)?.Sequence ?? tableName, count);
 
         public static IDataReader ExecuteReader(Context ctx, string strSQL, List<SqlParam> paramList)
             => Database.Command(ctx, strSQL, paramList).ExecuteReader(CommandBehavior.Default);

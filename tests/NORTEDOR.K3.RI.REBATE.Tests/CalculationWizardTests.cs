@@ -82,12 +82,33 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
             wizard.ClickButton("FFinish");
             var head = $"1/1/1/111A/{DateTime.Today:yyyy-MM-dd} 00:00:00";
             Assert.Equal(head + ";" + head, host.Scalar("SELECT group_concat(FFINANCEORGID||'/'||FSETTLECURRID||'/'||FACCOUNTID||'/'||FRETURNTYPE||FRETURNTYPEEX||FBILLSOURCE||FDOCUMENTSTATUS||'/'||FBILLDATE, ';') FROM NORTEDOR_LS_T_RPSTATEMENT"));
-            Assert.Equal("1:100:1:1:10:30:30;2:101:1:1:10:50:50", host.Scalar("SELECT group_concat(FID||':'||FRPOBJECTID||':'||FRPPOLICYID||':'||FRPCYCLEID||':'||FMATERIALID||':'||FRPAMOUNT||':'||FCONAMOUNT, ';') FROM NORTEDOR_LS_T_RPSTATEMENTENTRY"));
+            Assert.Equal("5:100:1:1:10:30:30;6:101:1:1:10:50:50", host.Scalar("SELECT group_concat(FID||':'||FRPOBJECTID||':'||FRPPOLICYID||':'||FRPCYCLEID||':'||FMATERIALID||':'||FRPAMOUNT||':'||FCONAMOUNT, ';') FROM NORTEDOR_LS_T_RPSTATEMENTENTRY"));
 
             wizard.Previous();
             Assert.Equal(3, Rows(Step(wizard)).Count);
             wizard.Previous();
             Assert.Empty(Rows(Step(wizard)));
+        }
+
+        [Fact]
+        public void FinishedStatementShowsTheInboundRowsBehindItApartFromItsDataReadyBill()
+        {
+            using var host = new TestHost(BaseData.Sql + @"
+INSERT INTO T_STK_INSTOCK (FID, FBILLNO, FDATE, FDOCUMENTSTATUS, FPURCHASEORGID, FSUPPLIERID, FSETTLECURRID) VALUES (1,'IN1','2026-01-10','C',1,100,1),(2,'IN2','2026-01-20','C',1,102,1);
+INSERT INTO T_STK_INSTOCKENTRY (FENTRYID, FID, FSEQ, FMATERIALID, FUNITID, FREALQTY, FAMOUNT) VALUES (1,1,1,10,1,60,600),(2,2,1,10,1,50,500);");
+            PurchaseDataPreparationTests.Count(host, 1);
+            var wizard = QueryPolicies(host);
+            wizard.Next(); wizard.Next(); wizard.Next();
+            wizard.ClickButton("FFinish");
+            long id = Convert.ToInt64(host.Scalar("SELECT FID FROM NORTEDOR_LS_T_RPSTATEMENT"));
+            foreach (var (form, key, item, rpId) in new[] { ("NORTEDOR_LS_RPM_RPStatements", id, "tbViewResultDetail", id), ("NORTEDOR_LS_DataReady", 1L, "TBVIEWRESULTDETAIL", 1L) })
+            {
+                host.Grant(form, "553d94c5b7469e");
+                var list = host.OpenListBehindCheck(form);
+                list.Select(key);
+                list.ClickBarItem(item);
+                Assert.Equal($"{rpId}:IN1:2026-01-10 00:00:00:100:10:1:60:600;{rpId}:IN2:2026-01-20 00:00:00:102:10:1:50:500", PurchaseDataPreparationTests.Details(list.ShownForms.Single().View));
+            }
         }
 
         [Fact]

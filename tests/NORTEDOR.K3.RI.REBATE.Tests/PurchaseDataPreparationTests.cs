@@ -14,14 +14,14 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
         private const string AddPermission = "fce8b1aca2144beeb3c6655eaf78bc34";
 
         // Policy 1 targets (its row also names group 5); a group row (group 5) and a gift row in cycle 1; a policy of org 2.
-        private const string Policy = @"
+        internal const string Policy = @"
 UPDATE NORTEDOR_LS_RPPOLICYEntry SET FTARGETAMOUNT = 1000, FBASETARGETQTY = 200, FPURCHASETARGETAMOUNT = 4000, FBASEPURCHASETARGETQTY = 400, FMATERIALGROUPID = 5 WHERE FEntryID = 1;
 INSERT INTO NORTEDOR_LS_RPPOLICYEntry (FEntryID, FID, FSEQ, FGROUPNUMBER, FRPCYCLEID, FMATERIALGROUPID, FMATERIALID, FUNITID, FBASEUNITID, FRPTYPE, FPRESENTTYPE)
  VALUES (2,1,2,2,1,5,0,2,1,'1','0'),(3,1,3,3,1,0,12,1,1,'1','1');
 INSERT INTO NORTEDOR_LS_RPPOLICY (FID, FBILLNO, FDOCUMENTSTATUS, FCOMPANYORGUNITID, FRPMODEID) VALUES (2,'POL002','C',2,1);";
 
         // Inbounds 1, 2 count (supplier 102 has master 100); 3 is outside cycle 1, 4 unaudited, 5 of org 2, 6 of another supplier.
-        private const string Inbound = @"
+        internal const string Inbound = @"
 INSERT INTO T_STK_INSTOCK (FID, FBILLNO, FDATE, FDOCUMENTSTATUS, FPURCHASEORGID, FSUPPLIERID, FSETTLECURRID) VALUES
  (1,'IN1','2026-01-10 00:00:00','C',1,100,7),(2,'IN2','2026-01-31 12:00:00','C',1,102,7),(3,'IN3','2026-02-01 00:00:00','C',1,100,7),
  (4,'IN4','2026-01-15 00:00:00','B',1,100,7),(5,'IN5','2026-01-15 00:00:00','C',2,100,7),(6,'IN6','2026-01-15 00:00:00','C',1,101,7);
@@ -29,7 +29,7 @@ INSERT INTO T_STK_INSTOCKENTRY (FEntryID, FID, FSEQ, FMATERIALID, FUNITID, FBASE
  (1,1,1,10,1,1,30,60,300),(2,1,2,11,1,1,5,5,50),(3,1,3,12,1,1,7,7,70),(4,2,1,10,1,1,20,40,200),
  (5,3,1,10,1,1,1000,1000,9),(6,4,1,10,1,1,1000,1000,9),(7,5,1,10,1,1,1000,1000,9),(8,6,1,10,1,1,1000,1000,9);";
 
-        private static bool Count(TestHost host, long cycleId) => RPMServiceHelper.CountToCreateSaleData(host.Ctx, new Dictionary<string, object>
+        internal static bool Count(TestHost host, long cycleId) => RPMServiceHelper.CountToCreateSaleData(host.Ctx, new Dictionary<string, object>
             { { "FQueryOrgId", 1L }, { "FQueryRPModeId", 1L }, { "FQueryRPCycleId", cycleId }, { "QueryRPPolicyIds", new[] { 1L } } });
 
         private static void Pick(DynamicFormView view)
@@ -42,6 +42,10 @@ INSERT INTO T_STK_INSTOCKENTRY (FEntryID, FID, FSEQ, FMATERIALID, FUNITID, FBASE
 
         private static DynamicObjectCollection Rows(DynamicFormView view)
             => view.Model.GetEntityDataObject(view.BusinessInfo.GetEntity("FRPSaleData"));
+
+        /// <summary>A detail list's rows: "bill:inbound:date:supplier:material:unit:qty:amount".</summary>
+        internal static string Details(DynamicFormView list) => string.Join(";", ((ListView)list).Rows.Select(r => string.Join(":",
+            new[] { "FRPID", "FBILLNO", "FDATE", "FSUPPLIERID", "FMATERIALID", "FUNITID", "FQTY", "FAMOUNT" }.Select(k => r[k]))));
 
         [Fact]
         public void SaleDataAddSavesADataReadyBillPerRowWithActualsOnceOnly()
@@ -141,12 +145,11 @@ INSERT INTO T_STK_INSTOCKENTRY (FEntryID, FID, FSEQ, FMATERIALID, FUNITID, FBASE
         }
 
         [Fact]
-        public void DataReadyListShowsResultDetailOfTheSelectionAndFiltersByStatement()
+        public void DataReadyListAsksPermissionAndSelectionForResultDetailAndFiltersByStatement()
         {
             using var host = new TestHost(BaseData.Sql + @"
 INSERT INTO NORTEDOR_LS_T_DATAREADY (FID, FBILLNO, FRPPOLICYID, FSUPPLIERID, FRPCYCLEID) VALUES (1,'D1',1,100,1),(2,'D2',1,100,2);
-INSERT INTO NORTEDOR_LS_T_RPSTATEMENTENTRY (FEntryID, FID, FRPPOLICYID, FRPOBJECTID, FRPCYCLEID) VALUES (1,1,1,100,1);
-INSERT INTO NORTEDOR_LS_T_RPRESULTDETAIL (FID, FRPID) VALUES (1,1),(2,2);");
+INSERT INTO NORTEDOR_LS_T_RPSTATEMENTENTRY (FEntryID, FID, FRPPOLICYID, FRPOBJECTID, FRPCYCLEID) VALUES (1,1,1,100,1);");
             var list = host.OpenListBehindCheck("NORTEDOR_LS_DataReady");
             list.ClickBarItem("TBVIEWRESULTDETAIL");
             Assert.Equal("你没有“采购数据准备”的“查看返利明细”权限！", list.Messages.Last().Text);
@@ -154,10 +157,6 @@ INSERT INTO NORTEDOR_LS_T_RPRESULTDETAIL (FID, FRPID) VALUES (1,1),(2,2);");
             list.ClickBarItem("TBVIEWRESULTDETAIL");
             Assert.Equal("请选择记录行进行操作！", list.Messages.Last().Text);
             Assert.Empty(list.ShownForms);
-            list.Select(1L);
-            list.ClickBarItem("TBVIEWRESULTDETAIL");
-            var detail = (Kingdee.BOS.Core.DynamicForm.ListView)list.ShownForms.Single().View;
-            Assert.Equal(new object[] { 1L }, detail.Rows.Select(r => r["FID"]));
 
             list.ListModel.FilterParameter.StatusFilterString = "FSTATUS = '0'";
             list.Refresh();
@@ -165,6 +164,22 @@ INSERT INTO NORTEDOR_LS_T_RPRESULTDETAIL (FID, FRPID) VALUES (1,1),(2,2);");
             list.ListModel.FilterParameter.StatusFilterString = "FSTATUS = '1'";
             list.Refresh();
             Assert.Equal(new object[] { 1L }, list.Rows.Select(r => r["FID"]));
+        }
+
+        [Fact]
+        public void CountedBillsShowTheirInboundRowsInResultDetailAndItsExport()
+        {
+            using var host = new TestHost(BaseData.Sql + Policy + Inbound);
+            Count(host, 1);
+            host.Grant("NORTEDOR_LS_DataReady", "553d94c5b7469e");
+            var list = host.OpenListBehindCheck("NORTEDOR_LS_DataReady");
+            list.Select(1L, 3L);
+            list.ClickBarItem("TBVIEWRESULTDETAIL");
+            var detail = list.ShownForms.Single().View;
+            const string rows = "1:IN1:2026-01-10 00:00:00:100:10:1:30:300;1:IN2:2026-01-31 12:00:00:102:10:1:20:200;3:IN1:2026-01-10 00:00:00:100:11:1:5:50";
+            Assert.Equal(rows, Details(detail));
+            detail.ClickBarItem("tbViewDetailExp");
+            Assert.Equal(rows, Details(detail.ShownForms.Single().View));
         }
 
         [Fact]

@@ -61,16 +61,20 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
         [Theory]
         [InlineData("NORTEDOR_LS_PreResultDetail")]
         [InlineData("RPM_ResultDetail")]
-        public void DetailListShowsTheBillsRowsAndOpensTheirExportOnce(string formId)
+        public void DetailListShowsTheBillsRowsOpensTheirExportOnceAndDeletesTheSelected(string formId)
         {
-            using var host = new TestHost(BaseData.Sql);
-            host.Sql("INSERT INTO NORTEDOR_LS_T_RPRESULTDETAIL (FID, FRPID) VALUES (1,7),(2,7),(3,8),(4,9)");
-            var list = OpenDetail(host, formId, "7", "8", "8");
-            Assert.Equal(new object[] { 1L, 2L, 3L, 3L }, list.Rows.Select(r => r["FID"]));
+            using var host = new TestHost(BaseData.Sql + PurchaseDataPreparationTests.Policy + PurchaseDataPreparationTests.Inbound);
+            PurchaseDataPreparationTests.Count(host, 1);
+            var list = OpenDetail(host, formId, "1", "3", "3");
+            Assert.Equal(new object[] { 1L, 2L, 5L, 5L }, list.Rows.Select(r => r["FID"]));
             list.ClickBarItem("tbViewDetailExp");
             var (param, exp) = list.ShownForms.Single();
             Assert.Equal("RPM_PreResultDetailExp", param.FormId);
-            Assert.Equal(new object[] { 1L, 2L, 3L }, ((ListView)exp).Rows.Select(r => r["FID"]));
+            Assert.Equal(new object[] { 1L, 2L, 5L }, ((ListView)exp).Rows.Select(r => r["FID"]));
+            list.Select(2L);
+            list.ClickBarItem("tbDelete");
+            Assert.Equal(new object[] { 1L, 5L, 5L }, list.Rows.Select(r => r["FID"]));
+            Assert.Equal(4L, host.Scalar("SELECT COUNT(1) FROM NORTEDOR_LS_T_RPRESULTDETAIL"));
 
             var none = OpenDetail(host, formId);
             none.ClickBarItem("tbViewDetailExp");

@@ -1,4 +1,5 @@
 using Kingdee.BOS;
+using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.List;
@@ -38,7 +39,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 
         private void DeleteDataForExp()
         {
-            ((IListView)this.View).SelectedRowsInfo.GetPrimaryKeyValues();
+            var keys = ((IListView)this.View).SelectedRowsInfo.GetPrimaryKeyValues();
+            DBUtils.Execute(this.Context, "DELETE FROM NORTEDOR_LS_T_RPRESULTDETAIL WHERE FID IN (SELECT FID FROM table(fn_StrSplit(@FID,',',1)))",
+                new SqlParam("@FID", KDDbType.udt_inttable, keys));
+            this.View.Refresh();
         }
 
         public override void OnInitialize(InitializeEventArgs e)

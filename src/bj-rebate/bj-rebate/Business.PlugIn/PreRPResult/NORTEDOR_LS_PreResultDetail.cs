@@ -1,3 +1,4 @@
+using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
@@ -39,6 +40,9 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         private void DeleteDataForExp()
         {
             object[] primaryKeyValues = (this.View as IListView).SelectedRowsInfo.GetPrimaryKeyValues();
+            DBUtils.Execute(this.Context, "DELETE FROM NORTEDOR_LS_T_RPRESULTDETAIL WHERE FID IN (SELECT FID FROM table(fn_StrSplit(@FID,',',1)))",
+                new Kingdee.BOS.SqlParam("@FID", Kingdee.BOS.KDDbType.udt_inttable, primaryKeyValues));
+            this.View.Refresh();
         }
 
         public override void OnInitialize(InitializeEventArgs e)
