@@ -483,7 +483,7 @@ namespace Kingdee.BOS.Core.DynamicForm
                     var locked = bills.Where(b => status != null && Convert.ToString(b[status.PropertyName]).Trim() is "B" or "C").ToList();
                     if (locked.Count > 0)
                     {
-                        ShowErrMessage(string.Join("、", locked.Select(b => b[Meta.NumberField.PropertyName])) + "：已提交或已审核的单据不能删除！");
+                        ShowErrMessage(string.Join("、", locked.Select(b => Meta.NumberField == null ? b["Id"] : b[Meta.NumberField.PropertyName])) + "：已提交或已审核的单据不能删除！");
                         return false;
                     }
                     ConvertService.WriteBack(Context, bills, -1);
