@@ -86,7 +86,7 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement
         internal static void WriteBack(Context ctx, IEnumerable<DynamicObject> bills, int sign)
         {
             foreach (var bill in bills)
-                foreach (var rule in MetadataStore.Rules.Where(r => r.WriteBack != null && r.TargetFormId.Equals(bill.DynamicObjectType.Form.Id, StringComparison.OrdinalIgnoreCase)))
+                foreach (var rule in WriteBackRules(bill.DynamicObjectType.Form.Id))
                 {
                     var source = MetadataStore.Get(rule.SourceFormId);
                     var target = bill.DynamicObjectType.Form.BusinessInfo;
@@ -106,5 +106,9 @@ namespace Kingdee.BOS.Core.Metadata.ConvertElement
                     }
                 }
         }
+
+        /// <summary>The rules that write back from bills of this target form.</summary>
+        internal static IEnumerable<ConvertRuleElement> WriteBackRules(string targetFormId)
+            => MetadataStore.Rules.Where(r => r.WriteBack != null && r.TargetFormId.Equals(targetFormId, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -392,7 +392,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         /// <summary>An entry's bar item, on the given row (else the current row).</summary>
         public void ClickEntryBarItem(string entryKey, string key, int row = -1) => Guard(() =>
         {
-            if (row >= 0) Model.SetEntryCurrentRow(BusinessInfo.GetEntity(entryKey).Key, row);
+            if (row >= 0) Model.SetEntryCurrentRow(entryKey, row);
             var e = new BarItemClickEventArgs(key);
             Fire(p => p.EntryBarItemClick(e));
             if (e.Cancel) return;
@@ -465,7 +465,7 @@ namespace Kingdee.BOS.Core.DynamicForm
                     var e = new BeforeSaveEventArgs();
                     Fire(p => p.BeforeSave(e));
                     if (e.Cancel) return false;
-                    var saved = Database.Load(Context, Meta, OperationIds(), 0);
+                    var saved = ConvertService.WriteBackRules(Meta.Id).Any() ? Database.Load(Context, Meta, OperationIds(), 0) : new DynamicObject[0];
                     Database.Save(Context, new[] { Model.DataObject });
                     ConvertService.WriteBack(Context, saved, -1);
                     ConvertService.WriteBack(Context, new[] { Model.DataObject }, 1);
