@@ -14,8 +14,7 @@ using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Core.SqlBuilder;
-using Kingdee.BOS.App.Data;
-using Kingdee.K3.SCM.ServiceHelper;
+using NORTEDOR.K3.RI.ServiceHelper;
 using NORTEDOR.K3.RI.STORE.ServiceHelper;
 using NORTEDOR.K3.RI.STORE.Contract;
 
@@ -508,17 +507,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             var payCurr = this.View.Model.GetValue("FSettleCurrId");
             if (financeOrg != null)
             {
-                // 本位币与结算币别相同时汇率为1，否则取当天有效的汇率
-                long defCurrId = CommonServiceHelper.GetDefaultCurrencyByBizOrgID(this.Context, Convert.ToInt64(((DynamicObject)financeOrg)["Id"]));
                 long payCurrId = (payCurr == null) ? 0 : Convert.ToInt64(((DynamicObject)payCurr)["Id"]);
-                decimal rate = 1m;
-                if (defCurrId != payCurrId)
-                {
-                    string strSql = "select top 1 FEXCHANGERATE from T_BD_RATE where FCYFORID = @CyForId and FCYTOID = @CyToId and FBEGDATE <= @Today and FENDDATE >= @Today";
-                    rate = DBUtils.ExecuteScalar<decimal>(this.Context, strSql, 0m, new SqlParam("@CyForId", KDDbType.Int64, payCurrId),
-                        new SqlParam("@CyToId", KDDbType.Int64, defCurrId), new SqlParam("@Today", KDDbType.DateTime, DateTime.Today));
-                }
-                this.View.Model.SetValue("FExchangeRate", rate);
+                this.View.Model.SetValue("FExchangeRate", RPMServiceHelper.GetExchangeRate(this.Context, Convert.ToInt64(((DynamicObject)financeOrg)["Id"]), payCurrId));
             }
         }
     }

@@ -7,6 +7,7 @@ using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
+using Kingdee.K3.SCM.ServiceHelper;
 
 namespace NORTEDOR.K3.RI.ServiceHelper
 {
@@ -126,6 +127,18 @@ namespace NORTEDOR.K3.RI.ServiceHelper
         }
 
         /// <summary>
+        /// 汇率：结算币别为组织本位币时为1，否则取当天有效的汇率
+        /// </summary>
+        public static decimal GetExchangeRate(Context ctx, long orgId, long currId)
+        {
+            long defCurrId = CommonServiceHelper.GetDefaultCurrencyByBizOrgID(ctx, orgId);
+            if (defCurrId == currId) return 1m;
+            string sql = "select top 1 FEXCHANGERATE from T_BD_RATE where FCYFORID = @CyForId and FCYTOID = @CyToId and FBEGDATE <= @Today and FENDDATE >= @Today";
+            return DBUtils.ExecuteScalar<decimal>(ctx, sql, 0m, new SqlParam("@CyForId", KDDbType.Int64, currId),
+                new SqlParam("@CyToId", KDDbType.Int64, defCurrId), new SqlParam("@Today", KDDbType.DateTime, DateTime.Today));
+        }
+
+        /// <summary>
         /// 按结算组织、供应商、币别和政策生成返利结算单
         /// </summary>
         public static void CreateRPStatements(Context ctx, Dictionary<string, object> condition)
@@ -146,6 +159,7 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                 var bill = new DynamicObject(businessInfo.GetDynamicObjectType());
                 bill["FinanceOrgId_Id"] = first["FSettleOrgId_Id"];
                 bill["SettleCurrId_Id"] = first["FCurrencyID_Id"];
+                bill["ExchangeRate"] = GetExchangeRate(ctx, Convert.ToInt64(first["FSettleOrgId_Id"]), Convert.ToInt64(first["FCurrencyID_Id"]));
                 bill["AccountID_Id"] = accountId;
                 bill["ReturnType"] = returnType;
                 bill["ReturnTypeEx"] = returnType;

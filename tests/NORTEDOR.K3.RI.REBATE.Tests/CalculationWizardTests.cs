@@ -78,8 +78,8 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
 
             result.Edit("FCheckBox", false, 1);
             wizard.ClickButton("FFinish");
-            var head = $"1/1/1/111A/{DateTime.Today:yyyy-MM-dd} 00:00:00";
-            Assert.Equal(head + ";" + head, host.Scalar("SELECT group_concat(FFINANCEORGID||'/'||FSETTLECURRID||'/'||FACCOUNTID||'/'||FRETURNTYPE||FRETURNTYPEEX||FBILLSOURCE||FDOCUMENTSTATUS||'/'||FBILLDATE, ';') FROM NORTEDOR_LS_T_RPSTATEMENT"));
+            var head = $"1/1/1/1/111A/{DateTime.Today:yyyy-MM-dd} 00:00:00";
+            Assert.Equal(head + ";" + head, host.Scalar("SELECT group_concat(FFINANCEORGID||'/'||FSETTLECURRID||'/'||FEXCHANGERATE||'/'||FACCOUNTID||'/'||FRETURNTYPE||FRETURNTYPEEX||FBILLSOURCE||FDOCUMENTSTATUS||'/'||FBILLDATE, ';') FROM NORTEDOR_LS_T_RPSTATEMENT"));
             Assert.Equal("5:100:1:1:10:30:30;6:101:1:1:10:50:50", host.Scalar("SELECT group_concat(FID||':'||FRPOBJECTID||':'||FRPPOLICYID||':'||FRPCYCLEID||':'||FMATERIALID||':'||FRPAMOUNT||':'||FCONAMOUNT, ';') FROM NORTEDOR_LS_T_RPSTATEMENTENTRY"));
 
             wizard.Previous();

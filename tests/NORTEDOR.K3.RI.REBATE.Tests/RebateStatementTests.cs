@@ -136,7 +136,7 @@ INSERT INTO T_BD_RATE (FRATEID, FCYFORID, FCYTOID, FEXCHANGERATE, FBEGDATE, FEND
             Assert.Empty(v.ShownForms);
             var audited = host.OpenBehindCheck("NORTEDOR_LS_RPM_RPStatements", 2);
             audited.ClickBarItem("YFHX");
-            Assert.Equal("AP_PaySpecial", audited.ShownForms.Single().Parameter.FormId);
+            Assert.Equal("AP_PaySpecial", audited.Top.OpenParameter.FormId);
         }
 
         [Fact]
@@ -202,7 +202,7 @@ INSERT INTO T_BD_RATE (FRATEID, FCYFORID, FCYTOID, FEXCHANGERATE, FBEGDATE, FEND
             Assert.Equal("单据未审核，不能核销！", list.Messages.Last().Text);
             list.Select(2);
             list.ClickBarItem("YFHX");
-            Assert.Equal("AP_PaySpecial", list.ShownForms.Last().Parameter.FormId);
+            Assert.Equal("AP_PaySpecial", list.Top.OpenParameter.FormId);
         }
 
         [Fact]
