@@ -99,6 +99,7 @@ if (!root.IsRefused)
         else if (verb[0] == "select") ((ListView)view).Select(verb[1].Split(','));
         else if (verb[0] == "status") ((ListView)view).FilterByStatus(verb[1]);
         else if (verb[0] == "answer") (Views(root).FirstOrDefault(v => v.Messages.Any(m => m.Waiting)) ?? view).Answer(Enum.Parse<MessageBoxResult>(verb[1], true));
+        else if ((action == "next" || action == "previous") && wizard == null) Console.WriteLine("no wizard open: " + action);
         else if (action == "next") wizard.Next();
         else if (action == "previous") wizard.Previous();
         else if (action == "close") view.Close();

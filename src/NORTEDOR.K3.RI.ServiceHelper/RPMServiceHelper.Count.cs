@@ -160,6 +160,11 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                 bill["FinanceOrgId_Id"] = first["FSettleOrgId_Id"];
                 bill["SettleCurrId_Id"] = first["FCurrencyID_Id"];
                 bill["ExchangeRate"] = GetExchangeRate(ctx, Convert.ToInt64(first["FSettleOrgId_Id"]), Convert.ToInt64(first["FCurrencyID_Id"]));
+                if ((decimal)bill["ExchangeRate"] == 0)
+                {
+                    //结算币别没有当天的汇率：不生成结算单
+                    throw new KDBusinessException("ExchangeRate", "结算币别没有当天有效的汇率，不能生成返利结算单！");
+                }
                 bill["AccountID_Id"] = accountId;
                 bill["ReturnType"] = returnType;
                 bill["ReturnTypeEx"] = returnType;

@@ -34,7 +34,7 @@ namespace NORTEDOR.K3.RI.ServiceHelper
 
         /// <summary>
         /// 按所选返利政策统计周期内已审核的采购入库（政策供应商的主供应商，明细物料或物料分组下的物料），
-        /// 每个供应商、政策明细行和物料生成一张采购数据准备单；已有的跳过。生成了任何单据返回真
+        /// 每个供应商、政策明细行、物料和入库单位生成一张采购数据准备单；已有的跳过。生成了任何单据返回真
         /// </summary>
         public static bool CountToCreateSaleData(Context ctx, Dictionary<string, object> condition)
         {
@@ -56,7 +56,7 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                 {
                     continue;
                 }
-                var lines = DBUtils.ExecuteDynamicObject(ctx, @"SELECT I.FBILLNO, I.FDATE, I.FSUPPLIERID, S.FMASTERID, IE.FMATERIALID, IE.FUNITID,
+                var lines = DBUtils.ExecuteDynamicObject(ctx, @"SELECT I.FBILLNO, I.FDATE, I.FSUPPLIERID, S.FMASTERID, IE.FMATERIALID, IE.FUNITID, IE.FBASEUNITID,
                     I.FSETTLECURRID AS FCURRENCYID, IE.FREALQTY AS FQTY, IE.FBASEUNITQTY AS FBASEQTY, IE.FAMOUNT
                     FROM T_STK_INSTOCK I
                     INNER JOIN T_STK_INSTOCKENTRY IE ON IE.FID = I.FID
@@ -72,8 +72,8 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                     new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(row["FID"])),
                     new SqlParam("@FMaterialID", KDDbType.Int64, Convert.ToInt64(row["FMATERIALID"])),
                     new SqlParam("@FMaterialGroupID", KDDbType.Int64, Convert.ToInt64(row["FMATERIALGROUPID"])));
-                //按主供应商和物料汇总
-                var sums = lines.GroupBy(l => Convert.ToInt64(l["FMASTERID"]) + "|" + Convert.ToInt64(l["FMATERIALID"])).Select(g => new
+                //按主供应商、物料和单位汇总（数量为入库单位的数量）
+                var sums = lines.GroupBy(l => Convert.ToInt64(l["FMASTERID"]) + "|" + Convert.ToInt64(l["FMATERIALID"]) + "|" + Convert.ToInt64(l["FUNITID"])).Select(g => new
                 {
                     Lines = g.ToList(),
                     FMASTERID = Convert.ToInt64(g.First()["FMASTERID"]),
@@ -96,8 +96,8 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                     dyObj["FMaterialGroupID_Id"] = Convert.ToInt64(row["FMATERIALGROUPID"]);
                     dyObj["FMaterialID_Id"] = sum.FMATERIALID;
                     dyObj["FAssistPropertyID_Id"] = Convert.ToInt64(row["FASSISTPROPERTYID"]);
-                    dyObj["FUnitID_Id"] = Convert.ToInt64(row["FUNITID"]);
-                    dyObj["FBaseUnitID_Id"] = Convert.ToInt64(row["FBASEUNITID"]);
+                    dyObj["FUnitID_Id"] = Convert.ToInt64(sum.Lines[0]["FUNITID"]);
+                    dyObj["FBaseUnitID_Id"] = Convert.ToInt64(sum.Lines[0]["FBASEUNITID"]);
                     dyObj["FActualQty"] = dyObj["FPurchaseQty"] = sum.FQTY;
                     dyObj["FBaseActualQty"] = dyObj["FBasePurchaseQty"] = sum.FBASEQTY;
                     dyObj["FActualAmount"] = dyObj["FPurchaseAmount"] = sum.FAMOUNT;
@@ -143,7 +143,7 @@ namespace NORTEDOR.K3.RI.ServiceHelper
         }
 
         /// <summary>
-        /// 检查准备数据：任一行的结算组织、政策、周期、供应商、组号和物料已有采购数据准备单时返回假
+        /// 检查准备数据：任一行的结算组织、政策、周期、供应商、组号、物料和单位已有采购数据准备单时返回假
         /// </summary>
         public static bool CheckSaleDataHasReady(Context ctx, Dictionary<string, object> condition)
         {
@@ -154,14 +154,15 @@ namespace NORTEDOR.K3.RI.ServiceHelper
         {
             string sql = @"SELECT COUNT(1) FROM NORTEDOR_LS_T_DATAREADY T
                 WHERE T.FSETTLEORGID = @FSettleOrgId AND T.FRPPOLICYID = @FRPPolicyID AND T.FRPCYCLEID = @FRPCycleID
-                AND T.FSUPPLIERID = @FSupplierID AND T.FGROUPNUMBER = @FGroupNumber AND T.FMATERIALID = @FMaterialID";
+                AND T.FSUPPLIERID = @FSupplierID AND T.FGROUPNUMBER = @FGroupNumber AND T.FMATERIALID = @FMaterialID AND T.FUNITID = @FUnitID";
             return DBUtils.ExecuteScalar<long>(ctx, sql, 0L,
                 new SqlParam("@FSettleOrgId", KDDbType.Int64, Convert.ToInt64(data["FSettleOrgId_Id"])),
                 new SqlParam("@FRPPolicyID", KDDbType.Int64, Convert.ToInt64(data["FRPPolicyID_Id"])),
                 new SqlParam("@FRPCycleID", KDDbType.Int64, Convert.ToInt64(data["FRPCycleID_Id"])),
                 new SqlParam("@FSupplierID", KDDbType.Int64, Convert.ToInt64(data["FSUPPLIERID_Id"])),
                 new SqlParam("@FGroupNumber", KDDbType.Int32, Convert.ToInt32(data["FGroupNumber"])),
-                new SqlParam("@FMaterialID", KDDbType.Int64, Convert.ToInt64(data["FMaterialID_Id"]))) > 0;
+                new SqlParam("@FMaterialID", KDDbType.Int64, Convert.ToInt64(data["FMaterialID_Id"])),
+                new SqlParam("@FUnitID", KDDbType.Int64, Convert.ToInt64(data["FUnitID_Id"]))) > 0;
         }
 
         /// <summary>

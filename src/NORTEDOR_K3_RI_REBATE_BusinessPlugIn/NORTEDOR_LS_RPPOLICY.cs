@@ -548,7 +548,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             {
                 return;
             }
-            if (typeof(string) == columnValue.GetType() && columnValue != null && string.IsNullOrWhiteSpace(columnValue.ToString()))
+            if (columnValue == null || typeof(string) == columnValue.GetType() && string.IsNullOrWhiteSpace(columnValue.ToString()))
             {
                 return;
             }

@@ -89,6 +89,31 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
         }
 
         [Fact]
+        public void BalancesStayAsTheyWereWhenSavingTheNewOnesFails()
+        {
+            using var host = new TestHost(BaseData.Sql);
+            Ready(host, "1,1,100,10,5,120,1200,0", "1,1,101,10,5,120,1200,0");
+            host.Sql("INSERT INTO NORTEDOR_T_LS_AccountBalance (FORGID, FACCOUNTID, FSUPPLYID, FCURRENCYID, FRECEIVABLEREBATE, FRECEIVEDREBATE, FBALANCEAMOUNT) VALUES (1,1,100,1,10,4,6)");
+            host.Sql("CREATE TRIGGER NewBalanceFails BEFORE INSERT ON NORTEDOR_T_LS_AccountBalance BEGIN SELECT RAISE(ABORT, '余额保存失败'); END");
+            var wizard = QueryPolicies(host);
+            wizard.Next(); wizard.Next(); wizard.Next();
+            Assert.Contains("余额保存失败", wizard.Top.Messages.Single().Text);
+            Assert.Equal("100:10:6", host.Scalar("SELECT group_concat(FSUPPLYID||':'||FRECEIVABLEREBATE||':'||FBALANCEAMOUNT) FROM NORTEDOR_T_LS_AccountBalance"));
+        }
+
+        [Fact]
+        public void FinishMakesNoStatementWithoutTodaysRateOfTheSettleCurrency()
+        {
+            using var host = new TestHost(BaseData.Sql);
+            host.Sql("INSERT INTO NORTEDOR_LS_T_DATAREADY (FSETTLEORGID, FRPCYCLEID, FCURRENCYID, FUNITID, FRPPOLICYID, FGROUPNUMBER, FSUPPLIERID, FMATERIALID, FACTUALQTY, FACTUALAMOUNT) VALUES (1,1,7,1,1,1,100,10,120,1200)");
+            var wizard = QueryPolicies(host);
+            wizard.Next(); wizard.Next(); wizard.Next();
+            wizard.ClickButton("FFinish");
+            Assert.Equal("结算币别没有当天有效的汇率，不能生成返利结算单！", wizard.Messages.Last().Text);
+            Assert.Equal(0L, host.Scalar("SELECT COUNT(*) FROM NORTEDOR_LS_T_RPSTATEMENT"));
+        }
+
+        [Fact]
         public void FinishedStatementShowsTheInboundRowsBehindItApartFromItsDataReadyBill()
         {
             using var host = new TestHost(BaseData.Sql + @"

@@ -51,7 +51,10 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
         public void ReturnType4WritesBackCashAndPressAmountsOtherTypesDoNot()
         {
             using var host = Host();
+            // 结算单有两行：返现、压差只计一次；再次保存不重复计；删除被拒时不退回
+            host.Sql("INSERT INTO NORTEDOR_LS_T_RPSTATEMENTENTRY (FEntryID, FID, FSEQ, FRPOBJECTID, FMATERIALID, FUNITID) VALUES (6,4,2,100,12,2)");
             var other = Push(host, 4, "AP_OtherPayable");
+            other.ClickBarItem("tbSave");
             other.ClickBarItem("tbSave");
             Assert.Equal(40m, Entry(host, 4, "FCONRETURNCASH"));
             other.ClickBarItem("tbDelete");
@@ -59,9 +62,18 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
 
             var pay = Push(host, 4, "AP_PAYBILL");
             pay.ClickBarItem("tbSave");
+            pay.ClickBarItem("tbSave");
             Assert.Equal(60m, Entry(host, 4, "FCONPRESSAMOUNT"));
             pay.ClickBarItem("tbDelete");
             Assert.Equal(0m, Entry(host, 4, "FCONPRESSAMOUNT"));
+
+            foreach (var bill in new[] { Push(host, 4, "AP_OtherPayable"), Push(host, 4, "AP_PAYBILL") })
+            {
+                bill.ClickBarItem("tbSave");
+                bill.ClickBarItem("tbSubmit");
+                bill.ClickBarItem("tbDelete");
+            }
+            Assert.Equal((40m, 60m), (Entry(host, 4, "FCONRETURNCASH"), Entry(host, 4, "FCONPRESSAMOUNT")));
 
             Push(host, 1, "AP_OtherPayable").ClickBarItem("tbSave");
             Push(host, 1, "AP_PAYBILL").ClickBarItem("tbSave");

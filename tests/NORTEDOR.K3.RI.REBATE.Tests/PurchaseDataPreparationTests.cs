@@ -191,24 +191,27 @@ INSERT INTO NORTEDOR_LS_T_DATAREADY (FID, FBILLNO, FBASEACTUALQTY, FBASETARGETQT
         }
 
         [Fact]
-        public void CountSumsAuditedInboundOfTheCycleByMasterSupplierAndMaterialOnce()
+        public void CountSumsAuditedInboundOfTheCycleByMasterSupplierMaterialAndUnitOnce()
         {
             using var host = new TestHost(BaseData.Sql + Policy + Inbound);
+            // 物料 11 另有一行以箱入库：按入库单位另成一张
+            host.Sql("INSERT INTO T_STK_INSTOCKENTRY (FEntryID, FID, FSEQ, FMATERIALID, FUNITID, FBASEUNITID, FREALQTY, FBASEUNITQTY, FAMOUNT) VALUES (9,1,4,11,2,1,2,24,100)");
             Assert.False(Count(host, 2));
             Assert.True(Count(host, 1));
             var rows = Kingdee.BOS.App.Data.DBUtils.ExecuteDynamicObject(host.Ctx, @"SELECT FSETTLEORGID||'|'||FRPPOLICYID||'|'||FRPCYCLEID||'|'||FSUPPLIERID||'|'||FGROUPNUMBER||'|'||FMATERIALGROUPID||'|'||FMATERIALID
                 ||'|'||FUNITID||'|'||FCURRENCYID||'|'||FACTUALQTY||'|'||FBASEACTUALQTY||'|'||FACTUALAMOUNT||'|'||FPURCHASEQTY||'|'||FBASEPURCHASEQTY||'|'||FPURCHASEAMOUNT
-                ||'|'||FBASETARGETQTY||'|'||FTARGETAMOUNT||'|'||FACTUALTARGETRATE||'|'||FPURCHASETARGETRATE AS R, FBILLNO FROM NORTEDOR_LS_T_DATAREADY ORDER BY FGROUPNUMBER, FMATERIALID");
+                ||'|'||FBASETARGETQTY||'|'||FTARGETAMOUNT||'|'||FACTUALTARGETRATE||'|'||FPURCHASETARGETRATE AS R, FBILLNO FROM NORTEDOR_LS_T_DATAREADY ORDER BY FGROUPNUMBER, FMATERIALID, FUNITID");
             Assert.Equal(new[]
             {
                 "1|1|1|100|1|5|10|1|7|50|100|500|50|100|500|200|1000|50|25",
-                "1|1|1|100|2|5|10|2|7|50|100|500|50|100|500|0|0|0|0",
-                "1|1|1|100|2|5|11|2|7|5|5|50|5|5|50|0|0|0|0",
+                "1|1|1|100|2|5|10|1|7|50|100|500|50|100|500|0|0|0|0",
+                "1|1|1|100|2|5|11|1|7|5|5|50|5|5|50|0|0|0|0",
+                "1|1|1|100|2|5|11|2|7|2|24|100|2|24|100|0|0|0|0",
             }, rows.Select(r => (string)r["R"]));
-            Assert.Equal(3, rows.Select(r => (string)r["FBILLNO"]).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().Count());
+            Assert.Equal(4, rows.Select(r => (string)r["FBILLNO"]).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().Count());
 
             Assert.False(Count(host, 1));
-            Assert.Equal(3L, host.Scalar("SELECT COUNT(1) FROM NORTEDOR_LS_T_DATAREADY"));
+            Assert.Equal(4L, host.Scalar("SELECT COUNT(1) FROM NORTEDOR_LS_T_DATAREADY"));
         }
     }
 }

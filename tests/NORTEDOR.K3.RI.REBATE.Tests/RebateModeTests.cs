@@ -87,6 +87,8 @@ namespace NORTEDOR.K3.RI.REBATE.Tests
             var v = host.Open("NORTEDOR_LS_RPMode");
             Assert.True(v.Edit("FBasiseIsChecked", true, 2));
             Assert.Equal(new[] { false, false, true }, Enumerable.Range(0, 3).Select(r => (bool)v.Model.GetValue("FBasiseIsChecked", r)));
+            Assert.True(v.Edit("FBasiseIsChecked", false, 2));
+            Assert.Equal(new[] { false, false, false }, Enumerable.Range(0, 3).Select(r => (bool)v.Model.GetValue("FBasiseIsChecked", r)));
         }
 
         [Fact]

@@ -101,6 +101,8 @@ UPDATE NORTEDOR_LS_RPPOLICY SET FCONTENT = '每月返5%' WHERE FID = 1;";
             v.Edit("FRPType", "2", 0);
             Assert.Equal("2", v.Model.GetValue("FRPType", 1)); // 返利方式到组内每一行
             Assert.Null(v.Model.GetValue("FRPType", 2));
+            Assert.True(v.Edit("FRPType", null, 0)); // 清空不联动，也不出错
+            Assert.Equal("2", v.Model.GetValue("FRPType", 1));
         }
 
         [Fact]

@@ -87,5 +87,19 @@ INSERT INTO NORTEDOR_LS_T_RPSTATEMENTENTRY (FEntryID, FID, FSEQ, FRPOBJECTID, FM
             Assert.Equal(200m, Dec(drawn["FTOTALAMOUNTFOR_H"]));
             Assert.Equal(DateTime.Today, ((DateTime)drawn["FDATE"]).Date);
         }
+
+        [Fact]
+        public void StatementsPushedTogetherFromTheListEachTakeTheirOwnAmountAndDate()
+        {
+            using var host = Host();
+            var list = host.OpenListBehindCheck("NORTEDOR_LS_RPM_RPStatements");
+            list.Select(1, 4);
+            list.ClickBarItem("tbButton", "AP_PAYBILL");
+            list.ClickBarItem("tbButton", "AP_OtherPayable");
+            Assert.Equal(new[] { "ST1:-200:-200:True", "ST4:60:60:True", "ST1:200:True", "ST4:40:True" }, list.ShownForms.Select(s => s.View.Model.DataObject).Select(b =>
+                b.DynamicObjectType.Properties.ContainsKey("FSRCBILLNO")
+                    ? $"{b["FSRCBILLNO"]}:{Dec(b["FPAYTOTALAMOUNTFOR_H"]):0.##}:{Dec(((DynamicObjectCollection)b["PAYBILLENTRY"])[0]["PAYTOTALAMOUNTFOR"]):0.##}:{((DateTime)b["FDate"]).Date == DateTime.Today}"
+                    : $"{b["FSOURCEBILLNO"]}:{Dec(b["FTOTALAMOUNTFOR_H"]):0.##}:{((DateTime)b["FDATE"]).Date == DateTime.Today}"));
+        }
     }
 }

@@ -15,6 +15,7 @@ using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Text;
@@ -29,22 +30,25 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
     public class RPStatementConvertPayBill : AbstractConvertPlugIn
     {
         private DynamicObjectCollection docSource;
-        private string _returnType;
+        private Dictionary<long, string> _returnType = new Dictionary<long, string>();//每张结算单的返利类型
 
         public override void AfterConvert(AfterConvertEventArgs e)
         {
             if (docSource != null)
             {
-                var row = docSource.FirstOrDefault();
                 var result = e.Result.FindByEntityKey("FBillHead");
                 foreach (var tempResult in result)
                 {
+                    //每张付款单取其来源结算单的行
+                    var row = docSource.First(d => Convert.ToString(d["FBillNo"]) == Convert.ToString(tempResult.DataEntity["FSRCBILLNO"]));
+                    string returnType;
+                    _returnType.TryGetValue(Convert.ToInt64(row["FID"]), out returnType);
                     var expenses = (tempResult.DataEntity["PAYBILLENTRY"] as DynamicObjectCollection);
                     expenses.Clear();
 
                     var entityPayExpense = e.TargetBusinessInfo.GetEntity("FPAYBILLENTRY");
                     DynamicObject payExpense = new DynamicObject(entityPayExpense.DynamicObjectType);
-                    if (!string.IsNullOrEmpty(_returnType) && _returnType != "4")
+                    if (!string.IsNullOrEmpty(returnType) && returnType != "4")
                     {
                         payExpense["PAYTOTALAMOUNTFOR"] = 0 - Convert.ToDecimal(row["FConAmount"]);
                         payExpense["PAYTOTALAMOUNT"] = 0 - Convert.ToDecimal(row["FConAmount"]);
@@ -76,42 +80,46 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             base.OnGetDrawSourceData(e);
             docSource = e.SourceData;
             //修改日期
-            docSource[0]["FBillDate"] = DateTime.Now;
+            foreach (var src in docSource) src["FBillDate"] = DateTime.Now;
         }
 
         public override void OnGetSourceData(GetSourceDataEventArgs e)
         {
             base.OnGetSourceData(e);
             docSource = e.SourceData;
-            //修改日期
-            docSource[0]["FBillDate"] = DateTime.Now;
-
-            docSource[0]["FRPAmount"] = 0 - Convert.ToDecimal(docSource[0]["FConAmount"]);
-            System.Text.StringBuilder builder = new System.Text.StringBuilder();
-            builder.AppendLine(@"select t0.FRETURNTYPE,t1.FRETURNCASH,t1.FRETURNCASHRATE,t1.FPRESSAMOUNT,t1.FPRESSRATE from NORTEDOR_LS_T_RPSTATEMENT t0 ");
-            builder.AppendLine(string.Format(@" inner join NORTEDOR_LS_T_RPSTATEMENTENTRY t1 on t0.FID = t1.FID where t1.FID = {0}", Convert.ToInt64(docSource[0]["FID"])));
-
-            DynamicObjectCollection doc = DBUtils.ExecuteDynamicObject(this.Context, builder.ToString());
-            if (doc != null && doc.Count > 0)
+            foreach (var src in docSource)
             {
-                this._returnType = doc[0]["FRETURNTYPE"].ToString();
-                //压差
-                decimal pressAmount = Convert.ToDecimal(doc[0]["FPRESSAMOUNT"]);
-                decimal pressRate = Convert.ToDecimal(doc[0]["FPRESSRATE"]);
+                //修改日期
+                src["FBillDate"] = DateTime.Now;
 
-                if (_returnType == "4")//返利类型为换货时，付款金额=压差金额，总金额=压差金额
+                src["FRPAmount"] = 0 - Convert.ToDecimal(src["FConAmount"]);
+                System.Text.StringBuilder builder = new System.Text.StringBuilder();
+                builder.AppendLine(@"select t0.FRETURNTYPE,t1.FRETURNCASH,t1.FRETURNCASHRATE,t1.FPRESSAMOUNT,t1.FPRESSRATE from NORTEDOR_LS_T_RPSTATEMENT t0 ");
+                builder.AppendLine(string.Format(@" inner join NORTEDOR_LS_T_RPSTATEMENTENTRY t1 on t0.FID = t1.FID where t1.FID = {0}", Convert.ToInt64(src["FID"])));
+
+                DynamicObjectCollection doc = DBUtils.ExecuteDynamicObject(this.Context, builder.ToString());
+                if (doc != null && doc.Count > 0)
                 {
-                    if (pressAmount > 0)//结算单上压差金额大于0，则使用压差金额
+                    string returnType = doc[0]["FRETURNTYPE"].ToString();
+                    this._returnType[Convert.ToInt64(src["FID"])] = returnType;
+                    //压差
+                    decimal pressAmount = Convert.ToDecimal(doc[0]["FPRESSAMOUNT"]);
+                    decimal pressRate = Convert.ToDecimal(doc[0]["FPRESSRATE"]);
+
+                    if (returnType == "4")//返利类型为换货时，付款金额=压差金额，总金额=压差金额
                     {
-                        docSource[0]["FRPAmount"] = pressAmount;
-                        docSource[0]["FConAmount"] = pressAmount;
+                        if (pressAmount > 0)//结算单上压差金额大于0，则使用压差金额
+                        {
+                            src["FRPAmount"] = pressAmount;
+                            src["FConAmount"] = pressAmount;
+                        }
+                        else
+                        {
+                            src["FRPAmount"] = Convert.ToDecimal(src["FConAmount"]) * pressRate / 100;
+                            src["FConAmount"] = Convert.ToDecimal(src["FConAmount"]) * pressRate / 100;
+                        }
+                        
                     }
-                    else
-                    {
-                        docSource[0]["FRPAmount"] = Convert.ToDecimal(docSource[0]["FConAmount"]) * pressRate / 100;
-                        docSource[0]["FConAmount"] = Convert.ToDecimal(docSource[0]["FConAmount"]) * pressRate / 100;
-                    }
-                    
                 }
             }
         }

@@ -95,7 +95,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 DynamicObject[] data = viewService.LoadWithCache(this.Context, e.Ids, type, false, (OperateOption)null);
                 if (data != null && data.Length>0)
                 {
-                    DynamicObject dynamicObject = data[0];
+                    DynamicObject dynamicObject = data.FirstOrDefault(d => d["DocumentStatus"].ToString() != "C") ?? data[0];//任一未审核则不能核销
                     string isAudit = dynamicObject["DocumentStatus"].ToString();
                     if (isAudit == "C")
                     {
@@ -139,7 +139,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                             string updateBalanceSql = "update NORTEDOR_T_LS_AccountBalance set FReceivableRebate = FReceivableRebate-@Amount" +
                                 ",FBalanceAmount = (FReceivableRebate - @Amount - FReceivedRebate),FUPDATETIME=@UpdateTime where FOrgId = @OrgId" +
                                 " and FCURRENCYID = @CurrencyId and FAccountID = @AccountId and FSupplyID in(select top 1" +
-                                " FMASTERID from T_BD_SUPPLIER where FSUPPLIERID = @SupplierId)";
+                                " FMASTERID from T_BD_SUPPLIER where FSUPPLIERID = @SupplierId)" +
+                                " and not exists(select 1 from NORTEDOR_LS_T_RPSTATEMENT where FID = @FID)";//只释放已删除的结算单
                             List<SqlParam> sqlParams = new List<SqlParam>
                             {
                                 new SqlParam("@Amount",KDDbType.Decimal,Amount),
@@ -147,7 +148,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                                 new SqlParam("@OrgId",KDDbType.String,orgId),
                                 new SqlParam("@CurrencyId",KDDbType.String,CurrencyID),
                                 new SqlParam("@AccountId",KDDbType.String,AccountID),
-                                new SqlParam("@SupplierId",KDDbType.String,SupplierId)
+                                new SqlParam("@SupplierId",KDDbType.String,SupplierId),
+                                new SqlParam("@FID",KDDbType.String,delIds[i])
                             };
                             lstSql.Add(updateBalanceSql);
                             lstParam.Add(sqlParams);

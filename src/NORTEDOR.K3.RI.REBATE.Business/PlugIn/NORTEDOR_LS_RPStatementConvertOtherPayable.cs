@@ -24,34 +24,37 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         {
             base.OnGetDrawSourceData(e);
             docSource = e.SourceData;
-            docSource[0]["FBillDate"] = DateTime.Now;
+            foreach (var src in docSource) src["FBillDate"] = DateTime.Now;
         }
 
         public override void OnGetSourceData(GetSourceDataEventArgs e)
         {
             base.OnGetSourceData(e);
             docSource = e.SourceData;
-            docSource[0]["FBillDate"] = DateTime.Now;
-
-            StringBuilder sql = new StringBuilder();
-            sql.AppendLine("select t0.FRETURNTYPE,t1.FRETURNCASH,t1.FRETURNCASHRATE,t1.FPRESSAMOUNT,t1.FPRESSRATE from NORTEDOR_LS_T_RPSTATEMENT t0 ");
-            sql.AppendLine(" inner join NORTEDOR_LS_T_RPSTATEMENTENTRY t1 on t0.FID = t1.FID where t1.FID = @FID");
-            SqlParam fidParam = new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(docSource[0]["FID"]));
-            DynamicObjectCollection cols = DBUtils.ExecuteDynamicObject(this.Context, sql.ToString(), null, null, CommandType.Text, fidParam);
-            if (cols != null && cols.Count > 0)
+            foreach (var src in docSource)
             {
-                string bx = cols[0]["FRETURNTYPE"].ToString();
-                decimal amount = Convert.ToDecimal(cols[0]["FRETURNCASH"]);
-                decimal rate = Convert.ToDecimal(cols[0]["FRETURNCASHRATE"]);
-                if (bx == "4")//现金返利
+                src["FBillDate"] = DateTime.Now;
+
+                StringBuilder sql = new StringBuilder();
+                sql.AppendLine("select t0.FRETURNTYPE,t1.FRETURNCASH,t1.FRETURNCASHRATE,t1.FPRESSAMOUNT,t1.FPRESSRATE from NORTEDOR_LS_T_RPSTATEMENT t0 ");
+                sql.AppendLine(" inner join NORTEDOR_LS_T_RPSTATEMENTENTRY t1 on t0.FID = t1.FID where t1.FID = @FID");
+                SqlParam fidParam = new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(src["FID"]));
+                DynamicObjectCollection cols = DBUtils.ExecuteDynamicObject(this.Context, sql.ToString(), null, null, CommandType.Text, fidParam);
+                if (cols != null && cols.Count > 0)
                 {
-                    if (amount > 0)
+                    string bx = cols[0]["FRETURNTYPE"].ToString();
+                    decimal amount = Convert.ToDecimal(cols[0]["FRETURNCASH"]);
+                    decimal rate = Convert.ToDecimal(cols[0]["FRETURNCASHRATE"]);
+                    if (bx == "4")//现金返利
                     {
-                        docSource[0]["FConAmount"] = amount;
-                    }
-                    else
-                    {
-                        docSource[0]["FConAmount"] = Convert.ToDecimal(docSource[0]["FConAmount"]) * rate / 100;
+                        if (amount > 0)
+                        {
+                            src["FConAmount"] = amount;
+                        }
+                        else
+                        {
+                            src["FConAmount"] = Convert.ToDecimal(src["FConAmount"]) * rate / 100;
+                        }
                     }
                 }
             }

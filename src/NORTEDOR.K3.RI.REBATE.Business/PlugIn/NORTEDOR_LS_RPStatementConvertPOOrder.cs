@@ -21,14 +21,14 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         {
             base.OnGetDrawSourceData(e);
             docSource = e.SourceData;
-            docSource[0]["FBillDate"] = DateTime.Now;
+            foreach (var src in docSource) src["FBillDate"] = DateTime.Now;
         }
 
         public override void OnGetSourceData(GetSourceDataEventArgs e)
         {
             base.OnGetSourceData(e);
             docSource = e.SourceData;
-            docSource[0]["FBillDate"] = DateTime.Now;
+            foreach (var src in docSource) src["FBillDate"] = DateTime.Now;
         }
 
     }

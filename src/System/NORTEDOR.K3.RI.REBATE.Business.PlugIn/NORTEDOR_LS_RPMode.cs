@@ -80,10 +80,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         private static string FBASEPRESENTQTY_DES = ResManager.LoadKDString("用于按产品定义返利政策，可不显示。", "0044170030007546", SubSystemType.SCM);
 
         private static string FPurchaseTargetQty_DES = ResManager.LoadKDString("用于定义返利政策的返利周期内的指标完成数量。", "0044170030007535", SubSystemType.SCM);
-        private static string FPurchaseTargetAmount_DES = ResManager.LoadKDString("用于定义返利政策的返利周期内的指标完成金额。", "0044170030007535", SubSystemType.SCM);
+        private static string FPurchaseTargetAmount_DES = ResManager.LoadKDString("用于定义返利政策的返利周期内的指标完成金额。", "0044170030007536", SubSystemType.SCM);
         private static string FSaleQty_DES = ResManager.LoadKDString("用于定义返利政策-销量返的数量条件。", "0044170030007535", SubSystemType.SCM);
         private static string FSaleAmount_DES = ResManager.LoadKDString("用于定义返利政策-销量返的金额条件。", "0044170030007535", SubSystemType.SCM);
-        private static string FPurchaseTargetRate_DES = ResManager.LoadKDString("用于定义返利政策的返利周期内的指标完成率条件。", "0044170030007535", SubSystemType.SCM);
+        private static string FPurchaseTargetRate_DES = ResManager.LoadKDString("用于定义返利政策的返利周期内的指标完成率条件。", "0044170030007538", SubSystemType.SCM);
         private static string FBaseSaleQty_DES = ResManager.LoadKDString("用于定义返利政策的返利周期内的基本销售数量。", "0044170030007535", SubSystemType.SCM);
         private static string FBasePurchaseTargetQty_DES = ResManager.LoadKDString("用于定义返利政策的返利周期内的基本销售数量。", "0044170030007535", SubSystemType.SCM);
         #endregion
@@ -228,7 +228,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 rowIndex++;
             }
             //删除多余的分录
-            Model.DeleteEntryRow(FRPPROPERTY, rowIndex);
+            for (int i = Model.GetEntityDataObject(this.entryEntity).Count - 1; i >= rowIndex; i--)
+            {
+                Model.DeleteEntryRow(FRPPROPERTY, i);
+            }
         }
 
         /// <summary>
@@ -303,7 +306,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                     int tmpIndex = 0;
                     foreach (DynamicObject dy in collection)
                     {
-                        dy["IsChecked"] = tmpIndex++ == rBasise ? newdBasise : !newdBasise;
+                        dy["IsChecked"] = tmpIndex++ == rBasise ? newdBasise : false;
                     }
                     View.UpdateView(FRPBASISE);
                     break;

@@ -6,6 +6,7 @@ using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core.Bill.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
+using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Orm.DataEntity;
 
 namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
@@ -13,6 +14,13 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 	[Description("其他应付单客户端插件")]
 	public class NORTEDOR_LS_OtherPayableEdit : AbstractBillPlugIn
 	{
+		private decimal savedAmount;//本单已计入结算单已返现金额的金额，再次保存只计差额
+
+		public override void AfterBindData(EventArgs e)
+		{
+			base.AfterBindData(e);
+			savedAmount = this.View.OpenParameter.Status == OperationStatus.ADDNEW ? 0 : Convert.ToDecimal(this.View.Model.GetValue("FTOTALAMOUNTFOR_H"));
+		}
 
 		///<summary>
 		///数据提交后更新推送状态
@@ -37,7 +45,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 		public override void AfterDoOperation(AfterDoOperationEventArgs e)
 		{
 			base.AfterDoOperation(e);
-			if (e.Operation.Operation == "Delete")
+			if (e.Operation.Operation == "Delete" && e.OperationResult.IsSuccess)
 			{
 				DynamicObject dyBillType = this.View.Model.GetValue("FBillTypeID") as DynamicObject;
 				if (dyBillType != null)
@@ -83,16 +91,17 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 						decimal amt = Convert.ToDecimal(this.View.Model.GetValue("FTOTALAMOUNTFOR_H"));
 						if (isDel == 1)
 						{
-							strSQLstrUpdateFormat = "update NORTEDOR_LS_T_RPSTATEMENTENTRY set FConReturnCash = FConReturnCash- @Amount where FID in (select FID from NORTEDOR_LS_T_RPSTATEMENT where FBILLNO=@BillNo )";
+							strSQLstrUpdateFormat = "update NORTEDOR_LS_T_RPSTATEMENTENTRY set FConReturnCash = FConReturnCash- @Amount where FEntryID in (select top 1 t1.FEntryID from NORTEDOR_LS_T_RPSTATEMENTENTRY t1 inner join NORTEDOR_LS_T_RPSTATEMENT t on t.FID = t1.FID where t.FBILLNO=@BillNo order by t1.FSEQ)";
 
 						}
 						else
 						{
-							strSQLstrUpdateFormat = "update NORTEDOR_LS_T_RPSTATEMENTENTRY set FConReturnCash = FConReturnCash + @Amount where FID in (select FID from NORTEDOR_LS_T_RPSTATEMENT where FBILLNO=@BillNo )";
+							strSQLstrUpdateFormat = "update NORTEDOR_LS_T_RPSTATEMENTENTRY set FConReturnCash = FConReturnCash + @Amount where FEntryID in (select top 1 t1.FEntryID from NORTEDOR_LS_T_RPSTATEMENTENTRY t1 inner join NORTEDOR_LS_T_RPSTATEMENT t on t.FID = t1.FID where t.FBILLNO=@BillNo order by t1.FSEQ)";
 						}
-						SqlParam param = new SqlParam("@Amount", KDDbType.Decimal, amt);
+						SqlParam param = new SqlParam("@Amount", KDDbType.Decimal, isDel == 1 ? amt : amt - savedAmount);
 						List<SqlParam> paramList = new List<SqlParam> { param, new SqlParam("@BillNo", KDDbType.String, sourceBillNo) };
 						DBUtils.Execute(this.Context, strSQLstrUpdateFormat, paramList);
+						savedAmount = amt;
 					}
 				}
 			}

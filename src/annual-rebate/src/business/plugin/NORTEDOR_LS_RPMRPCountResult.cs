@@ -37,6 +37,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 DynamicObjectCollection doc = NORTEDOR.K3.RI.ServiceHelper.RPMServiceHelper.CountReturnProfitData(this.Context, condition);
                 SetData(doc);
                 SetAccountBalanceData(doc);//生成或更新返利余额
+                condition = null;//只计算一次，再次绑定数据时不重复计入余额
             }
         }
 
@@ -111,62 +112,65 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                     string defaultAccountIDSQL = "SELECT FID FROM T_RPM_ACCOUNT T WHERE T.FISDEFAULT = '1'";
                     List<DynamicObject> itemList = new List<DynamicObject>();
                     long defaultAccountID = DBUtils.ExecuteScalar<long>(this.Context, defaultAccountIDSQL, 0L);
-                    foreach (var p in doc)
+                    //更新已有余额与新建余额在同一事务中，保存失败时一并回滚
+                    using (KDTransactionScope transationScope = new KDTransactionScope(TransactionScopeOption.RequiresNew))
                     {
-                        long rpOrgID = Convert.ToInt64(p["FSettleOrgId"]);
-                        long supplyID = Convert.ToInt64(p["FSUPPLIERID"]);
-                        long currencyID = Convert.ToInt64(p["FCurrencyID"]);
-                        decimal rpAmount = Convert.ToDecimal(p["FRPAmount"]);
-                        if (IsAccountBalanceExist(rpOrgID, defaultAccountID, supplyID, currencyID))
+                        foreach (var p in doc)
                         {
-                            defaultAccountIDSQL = String.Format("update NORTEDOR_T_LS_AccountBalance set FReceivableRebate = round(FReceivableRebate+@Amount,2),FBalanceAmount = round(((FReceivableRebate+@Amount)-FReceivedRebate),2),FUPDATETIME='{4}' where FOrgId = {0} and FCURRENCYID = {1} and FAccountID = {2} and FSupplyID = {3}", rpOrgID,currencyID, defaultAccountID,supplyID, dtNow);
-                            SqlParam param = new SqlParam("@Amount",KDDbType.Decimal,rpAmount);
-                           DBUtils.Execute(this.Context, defaultAccountIDSQL, param);
-                        }
-                        else
-                        {
-                            //同组织、供应商、币别本次新建的余额合并为一条
-                            DynamicObject same = itemList.FirstOrDefault(x => Convert.ToInt64(x["OrgId_Id"]) == rpOrgID && Convert.ToInt64(x["FSupplyID_Id"]) == supplyID && Convert.ToInt64(x["CurrencyID_Id"]) == currencyID);
-                            if (same != null)
+                            long rpOrgID = Convert.ToInt64(p["FSettleOrgId"]);
+                            long supplyID = Convert.ToInt64(p["FSUPPLIERID"]);
+                            long currencyID = Convert.ToInt64(p["FCurrencyID"]);
+                            decimal rpAmount = Convert.ToDecimal(p["FRPAmount"]);
+                            if (IsAccountBalanceExist(rpOrgID, defaultAccountID, supplyID, currencyID))
                             {
-                                same["FReceivableRebate"] = Convert.ToDecimal(same["FReceivableRebate"]) + rpAmount;
-                                same["BalanceAmount"] = Convert.ToDecimal(same["BalanceAmount"]) + rpAmount;
-                                continue;
+                                defaultAccountIDSQL = String.Format("update NORTEDOR_T_LS_AccountBalance set FReceivableRebate = round(FReceivableRebate+@Amount,2),FBalanceAmount = round(((FReceivableRebate+@Amount)-FReceivedRebate),2),FUPDATETIME='{4}' where FOrgId = {0} and FCURRENCYID = {1} and FAccountID = {2} and FSupplyID = {3}", rpOrgID,currencyID, defaultAccountID,supplyID, dtNow);
+                                SqlParam param = new SqlParam("@Amount",KDDbType.Decimal,rpAmount);
+                               DBUtils.Execute(this.Context, defaultAccountIDSQL, param);
                             }
-                            DynamicObject newData = (dataEntityType.CreateInstance() as DynamicObject);
-                            newData["OrgId_Id"] = rpOrgID;
-                            newData["AccountID_Id"] = defaultAccountID;
-                            newData["FSupplyID_Id"] = supplyID;
-                            newData["FReceivableRebate"] = rpAmount;
-                            newData["CurrencyID_Id"] = currencyID;
-                            newData["BalanceAmount"] = rpAmount;
-                            newData["FReceivedRebate"] = 0;
-                            newData["DocumentStatus"] = "A";
-                            newData["IsInit"] = false;
-                            newData["UpdateTime"] = dtNow;
-                            newData["CreatorId_Id"] = Context.UserId;
-                            newData["CreateDate"] = dtNow;
-
-                            itemList.Add(newData);
-                        }
-                    }
-                    if (itemList.Count > 0)
-                    {
-                        try
-                        {   
-                            using (KDTransactionScope transationScope = new KDTransactionScope(TransactionScopeOption.RequiresNew))
+                            else
                             {
-                                var oper = saveService.Save(this.Context, metaValue.BusinessInfo, itemList.ToArray());
-                                if (oper.IsSuccess)
+                                //同组织、供应商、币别本次新建的余额合并为一条
+                                DynamicObject same = itemList.FirstOrDefault(x => Convert.ToInt64(x["OrgId_Id"]) == rpOrgID && Convert.ToInt64(x["FSupplyID_Id"]) == supplyID && Convert.ToInt64(x["CurrencyID_Id"]) == currencyID);
+                                if (same != null)
                                 {
-                                    transationScope.Complete();
+                                    same["FReceivableRebate"] = Convert.ToDecimal(same["FReceivableRebate"]) + rpAmount;
+                                    same["BalanceAmount"] = Convert.ToDecimal(same["BalanceAmount"]) + rpAmount;
+                                    continue;
+                                }
+                                DynamicObject newData = (dataEntityType.CreateInstance() as DynamicObject);
+                                newData["OrgId_Id"] = rpOrgID;
+                                newData["AccountID_Id"] = defaultAccountID;
+                                newData["FSupplyID_Id"] = supplyID;
+                                newData["FReceivableRebate"] = rpAmount;
+                                newData["CurrencyID_Id"] = currencyID;
+                                newData["BalanceAmount"] = rpAmount;
+                                newData["FReceivedRebate"] = 0;
+                                newData["DocumentStatus"] = "A";
+                                newData["IsInit"] = false;
+                                newData["UpdateTime"] = dtNow;
+                                newData["CreatorId_Id"] = Context.UserId;
+                                newData["CreateDate"] = dtNow;
+
+                                itemList.Add(newData);
+                            }
+                        }
+                        if (itemList.Count > 0)
+                        {
+                            try
+                            {   
+                                var oper = saveService.Save(this.Context, metaValue.BusinessInfo, itemList.ToArray());
+                                if (!oper.IsSuccess)
+                                {
+                                    this.View.ShowErrMessage("返利余额保存失败，本次计算未计入返利余额！");
+                                    return;
                                 }
                             }
+                            catch (Exception ex)
+                            {
+                                throw;
+                            }
                         }
-                        catch (Exception ex)
-                        {
-                            throw;
-                        }
+                        transationScope.Complete();
                     }                 
                 }
             }
