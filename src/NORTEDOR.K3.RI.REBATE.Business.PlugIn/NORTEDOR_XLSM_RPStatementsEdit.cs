@@ -88,11 +88,11 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 
             //刷新剩余金额
             Kingdee.BOS.Core.Metadata.EntityElement.Entity entity = this.View.BusinessInfo.GetEntity("FEntity");
-            DynamicObjectCollection userInfo = this.View.Model.GetEntityDataObject(entity);
-            if (userInfo != null && userInfo.Count > 0)
+            DynamicObjectCollection entryRows = this.View.Model.GetEntityDataObject(entity);
+            if (entryRows != null && entryRows.Count > 0)
             {
-                decimal TotalAmount = userInfo.Sum(p => Convert.ToDecimal(p["RPAmount"]));
-                decimal ConAmount = userInfo.Sum(p => Convert.ToDecimal(p["ConAmount"]));
+                decimal TotalAmount = entryRows.Sum(p => Convert.ToDecimal(p["RPAmount"]));
+                decimal ConAmount = entryRows.Sum(p => Convert.ToDecimal(p["ConAmount"]));
 
                 if (ConAmount >= 0)
                 {
@@ -121,18 +121,18 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             this.View.Model.SetValue("FBillSource", "2");
 
             Kingdee.BOS.Core.Metadata.EntityElement.Entity entity = this.View.BusinessInfo.GetEntity("FEntity");
-            DynamicObjectCollection dycoll = this.View.Model.GetEntityDataObject(entity);
+            DynamicObjectCollection entryRows = this.View.Model.GetEntityDataObject(entity);
             int index = 0; //行号
-            foreach (DynamicObject user in dycoll) //遍历所有已选择的单据行
+            foreach (DynamicObject row in entryRows) //遍历所有已选择的单据行
             {
-                user["ConQty"] = 0m;
-                user["BaseConQty"] = 0m;
-                user["TotalQty"] = 0m;
-                user["BaseTotalQty"] = 0m;
-                user["LocalConAmount"] = 0m;
-                user["ConAmount"] = 0m;
-                user["LocalTotalRPAmount"] = 0m;
-                user["TotalRPAmount"] = 0m;
+                row["ConQty"] = 0m;
+                row["BaseConQty"] = 0m;
+                row["TotalQty"] = 0m;
+                row["BaseTotalQty"] = 0m;
+                row["LocalConAmount"] = 0m;
+                row["ConAmount"] = 0m;
+                row["LocalTotalRPAmount"] = 0m;
+                row["TotalRPAmount"] = 0m;
 
                 this.View.InvokeFieldUpdateService("FRPQty", index);
                 this.View.InvokeFieldUpdateService("FRPAmount", index);
@@ -485,8 +485,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         /// </summary>
         private void SetDefaultAccount()
         {
-            var RPM_AccountTypeObj = MetaDataServiceHelper.Load(this.Context, "RPM_Account", true) as FormMetadata;
-            var RPM_AccountType = RPM_AccountTypeObj.BusinessInfo.GetDynamicObjectType();
+            var accountMetadata = MetaDataServiceHelper.Load(this.Context, "RPM_Account", true) as FormMetadata;
+            var accountType = accountMetadata.BusinessInfo.GetDynamicObjectType();
 
             var filter = new QueryBuilderParemeter
             {
@@ -494,7 +494,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 FilterClauseWihtKey = $"FISDEFAULT = '1'"
             };
 
-            var accounts = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(this.Context, RPM_AccountType, filter);
+            var accounts = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(this.Context, accountType, filter);
             if(accounts != null && accounts.Count() > 0)
             {
                 this.View.Model.SetValue("FAccountID", accounts[0]);

@@ -87,17 +87,16 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         {
             if (e.Operation.FormOperation.Operation.ToUpper().Equals("YFHX")) 
             {
-                string[] Ids = (string[])e.Ids;
                   IMetaDataService metaService = ServiceFactory.GetMetaDataService(this.Context);
                 IViewService viewService = ServiceFactory.GetViewService(this.Context);
                 FormMetadata formMetadata = metaService.Load(this.Context, "NORTEDOR_LS_RPM_RPStatements", true) as FormMetadata;
                 DynamicObjectType type = formMetadata.BusinessInfo.GetDynamicObjectType();
-                DynamicObject[] data = viewService.LoadWithCache(this.Context, e.Ids, type, false, (OperateOption)null);
+                DynamicObject[] data = viewService.LoadWithCache(this.Context, e.Ids, type, false, null);
                 if (data != null && data.Length>0)
                 {
-                    DynamicObject dynamicObject = data.FirstOrDefault(d => d["DocumentStatus"].ToString() != "C") ?? data[0];//任一未审核则不能核销
-                    string isAudit = dynamicObject["DocumentStatus"].ToString();
-                    if (isAudit == "C")
+                    DynamicObject statement = data.FirstOrDefault(d => d["DocumentStatus"].ToString() != "C") ?? data[0];//任一未审核则不能核销
+                    string docStatus = statement["DocumentStatus"].ToString();
+                    if (docStatus == "C")
                     {
                         BillShowParameter billShowParameter = new BillShowParameter()
                         {
@@ -187,7 +186,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             parameter.ExtJoinTables.Add(extJoinTable);
             parameter.SqlParams.Add(new SqlParam("@FID", KDDbType.udt_inttable, selectKeys));
             DynamicObject[] bos = BusinessDataServiceHelper.Load(this.Context, formMetadata.BusinessInfo.GetDynamicObjectType(), parameter);
-            return bos!=null&&( bos.Count() > 0)? true:false;
+            return bos != null && bos.Count() > 0;
         }
         /// <summary>
         ///     检查权限

@@ -1,5 +1,4 @@
-using
-Kingdee.BOS.Core.CommonFilter;
+using Kingdee.BOS.Core.CommonFilter;
 using Kingdee.BOS.Core.CommonFilter.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.ImportAndExport.PlugIn;
@@ -26,7 +25,6 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn.ReportFilter
         public override void OnInitialize(Kingdee.BOS.Core.DynamicForm.PlugIn.Args.InitializeEventArgs e)
         {
             base.OnInitialize(e);
-            var showCountToCreate = e.Paramter.GetCustomParameter("showCountToCreate");
             Kingdee.BOS.Core.Permission.BusinessObject permObj = new Kingdee.BOS.Core.Permission.BusinessObject() { Id = "NORTEDOR_LS_RPCalcPlatform" };
             this.permtOrgList = Kingdee.BOS.ServiceHelper.PermissionServiceHelper.GetPermissionOrg(this.View.Context, permObj, "0050569415dd9e7711e3c89a18d908f2");
         }
@@ -60,7 +58,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn.ReportFilter
         public override void DataChanged(DataChangedEventArgs e)
         {
             var sKey = e.Field.Key.ToUpperInvariant();
-            if (sKey == "FORGID".ToUpperInvariant())
+            if (sKey == "FORGID")
             {
                 //清空生成的 返利组织变化时需要清空重新加载
                 this.View.Model.SetValue("FNEXTORGID", "");
@@ -72,23 +70,22 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn.ReportFilter
         /// <param name="e"></param>
         public override void BeforeF7Select(BeforeF7SelectEventArgs e)
         {
-            string filterString = string.Empty;
             if (e.FieldKey.ToUpperInvariant() == "FQUERYORGID"
                 && (this.permtOrgList != null && this.permtOrgList.Count() > 0))
             {
-                string filterString3 = string.Format("forgid in ({0})", string.Join(",", permtOrgList));
-                e.ListFilterParameter.Filter = e.ListFilterParameter.Filter + (string.IsNullOrEmpty(e.ListFilterParameter.Filter) ? filterString3 : " And " + filterString3);
+                string orgFilter = string.Format("forgid in ({0})", string.Join(",", permtOrgList));
+                e.ListFilterParameter.Filter = e.ListFilterParameter.Filter + (string.IsNullOrEmpty(e.ListFilterParameter.Filter) ? orgFilter : " And " + orgFilter);
 
             }
             if (e.FieldKey.ToUpperInvariant() == "FQUERYRPCYCLEID")
             {
-                var modelType = this.View.Model.GetValue("FQueryRPModeId");
-                long modelTypeId = modelType == null ? 0L : Convert.ToInt64(((DynamicObject)modelType)["Id"]);
-                var filterString2 = string.Format(@" 
+                var rpMode = this.View.Model.GetValue("FQueryRPModeId");
+                long rpModeId = rpMode == null ? 0L : Convert.ToInt64(((DynamicObject)rpMode)["Id"]);
+                var cycleFilter = string.Format(@" 
                     FRPCIRCLETYPE in (select w.frpcircletype from NORTEDOR_LS_RPMode m 
                     inner join NORTEDOR_LS_ReturnProfitWay w on m.frpwayid = w.freturnprofitwayid 
-                    where m.frpmodeid =  {0})", modelTypeId);
-                e.ListFilterParameter.Filter = e.ListFilterParameter.Filter + (string.IsNullOrEmpty(e.ListFilterParameter.Filter) ? filterString2 : " And " + filterString2);
+                    where m.frpmodeid =  {0})", rpModeId);
+                e.ListFilterParameter.Filter = e.ListFilterParameter.Filter + (string.IsNullOrEmpty(e.ListFilterParameter.Filter) ? cycleFilter : " And " + cycleFilter);
             }
         }
     }
