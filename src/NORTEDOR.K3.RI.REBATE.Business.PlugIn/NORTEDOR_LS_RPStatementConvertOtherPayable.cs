@@ -39,13 +39,13 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 sql.AppendLine("select t0.FRETURNTYPE,t1.FRETURNCASH,t1.FRETURNCASHRATE,t1.FPRESSAMOUNT,t1.FPRESSRATE from NORTEDOR_LS_T_RPSTATEMENT t0 ");
                 sql.AppendLine(" inner join NORTEDOR_LS_T_RPSTATEMENTENTRY t1 on t0.FID = t1.FID where t1.FID = @FID");
                 SqlParam fidParam = new SqlParam("@FID", KDDbType.Int64, Convert.ToInt64(src["FID"]));
-                DynamicObjectCollection cols = DBUtils.ExecuteDynamicObject(this.Context, sql.ToString(), null, null, CommandType.Text, fidParam);
-                if (cols != null && cols.Count > 0)
+                DynamicObjectCollection rows = DBUtils.ExecuteDynamicObject(this.Context, sql.ToString(), null, null, CommandType.Text, fidParam);
+                if (rows != null && rows.Count > 0)
                 {
-                    string bx = cols[0]["FRETURNTYPE"].ToString();
-                    decimal amount = Convert.ToDecimal(cols[0]["FRETURNCASH"]);
-                    decimal rate = Convert.ToDecimal(cols[0]["FRETURNCASHRATE"]);
-                    if (bx == "4")//现金返利
+                    string returnType = rows[0]["FRETURNTYPE"].ToString();
+                    decimal amount = Convert.ToDecimal(rows[0]["FRETURNCASH"]);
+                    decimal rate = Convert.ToDecimal(rows[0]["FRETURNCASHRATE"]);
+                    if (returnType == "4")//现金返利
                     {
                         if (amount > 0)
                         {

@@ -45,15 +45,11 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 DynamicObjectCollection entityItems = View.Model.GetEntityDataObject(entityPolicy);
                 entityItems.Clear();
                 //判断是否有返利政策查询结果，并转化成单据体
-                if (docPolicy != null && (docPolicy == null || docPolicy.Count()>=1))
+                if (docPolicy != null && docPolicy.Count() >= 1)
                 {
-                    DynamicObjectCollection value = entityItems;
-                    DynamicObject dynamicObject;
                     foreach (DynamicObject policyObj in docPolicy)
                     {
-                        dynamicObject = new DynamicObject(entityPolicy.DynamicObjectType);
-                        dynamicObject = policyObj;
-                        value.Add(dynamicObject);
+                        entityItems.Add(policyObj);
                     }
                     DBServiceHelper.LoadReferenceObject(base.Context, entityItems.ToArray<DynamicObject>(), entityPolicy.DynamicObjectType, false);
                     this.View.UpdateView("FEntity");
@@ -141,7 +137,6 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         /// <returns>校验通过返回true，否则返回false</returns>
         private bool CheckQueryCondition()
         {
-            bool flat = true;
             DynamicObject QueryOrgId = this.View.Model.GetValue("FQueryOrgId") as DynamicObject;
             DynamicObject QueryRPModeId = this.View.Model.GetValue("FQueryRPModeId") as DynamicObject;
             DynamicObject QueryRPCycleId = this.View.Model.GetValue("FQueryRPCycleId") as DynamicObject;
@@ -150,7 +145,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 this.View.ShowWarnningMessage(ResManager.LoadKDString("计算组织、返利模式和返利周期为必填项，请填写！", "0044170030007554", SubSystemType.SCM, new Object[0]), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
                 return false;
             }
-            return flat;
+            return true;
         }
         /// <summary>
         /// 统计返利政策行至生成应收单统计临时表中
@@ -158,7 +153,6 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         /// <returns>成功返回真，失败返回假</returns>
         private bool CountToCreate()
         {
-            bool flag = true;
             Entity entity = this.View.Model.BusinessInfo.GetEntity("FEntity");
             DynamicObjectCollection entityDataObject = this.View.Model.GetEntityDataObject(entity);
             Dictionary<string, object> policyCondition = new Dictionary<string, object>();
@@ -184,12 +178,12 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 this.View.ShowWarnningMessage(ResManager.LoadKDString("没有返利政策数据，请重新查询！", "0044170030007552", SubSystemType.SCM, new Object[0]), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
                 return false;
             }
-            flag = RPMServiceHelper.CountToCreateSaleData(base.Context, policyCondition);
-            if (!flag)
+            bool created = RPMServiceHelper.CountToCreateSaleData(base.Context, policyCondition);
+            if (!created)
             {
                 this.View.ShowMessage(ResManager.LoadKDString("没有满足条件的数据，请检查！", "0044170030007553", SubSystemType.SCM, new Object[0]), MessageBoxType.Notice);
             }
-            return flag;
+            return created;
         }
         /// <summary>
         /// 获取查询条件
@@ -198,12 +192,12 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         private Dictionary<string, object> GetQueryCondition()
         {
             Dictionary<string, object> dictionary = new Dictionary<string, object>();
-            DynamicObject dynamicObject = this.View.Model.GetValue("FQueryOrgId") as DynamicObject;
-            DynamicObject dynamicObject2 = this.View.Model.GetValue("FQueryRPModeId") as DynamicObject;
-            DynamicObject dynamicObject3 = this.View.Model.GetValue("FQueryRPCycleId") as DynamicObject;
-            dictionary.Add("FQueryOrgId", (dynamicObject == null) ? 0L : Convert.ToInt64(dynamicObject["Id"]));
-            dictionary.Add("FQueryRPModeId", (dynamicObject2 == null) ? 0L : Convert.ToInt64(dynamicObject2["Id"]));
-            dictionary.Add("FQueryRPCycleId", (dynamicObject3 == null) ? 0L : Convert.ToInt64(dynamicObject3["Id"]));
+            DynamicObject queryOrg = this.View.Model.GetValue("FQueryOrgId") as DynamicObject;
+            DynamicObject queryRPMode = this.View.Model.GetValue("FQueryRPModeId") as DynamicObject;
+            DynamicObject queryRPCycle = this.View.Model.GetValue("FQueryRPCycleId") as DynamicObject;
+            dictionary.Add("FQueryOrgId", (queryOrg == null) ? 0L : Convert.ToInt64(queryOrg["Id"]));
+            dictionary.Add("FQueryRPModeId", (queryRPMode == null) ? 0L : Convert.ToInt64(queryRPMode["Id"]));
+            dictionary.Add("FQueryRPCycleId", (queryRPCycle == null) ? 0L : Convert.ToInt64(queryRPCycle["Id"]));
             return dictionary;
         }
         /// <summary>
@@ -214,15 +208,15 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         {
             base.OnInitialize(e);
              
-            object customParameter = e.Paramter.GetCustomParameter("showCountToCreate");
-            if (customParameter != null)
+            object showCountToCreateParameter = e.Paramter.GetCustomParameter("showCountToCreate");
+            if (showCountToCreateParameter != null)
             {
-                this.showCountToCreate = (string)customParameter;
+                this.showCountToCreate = (string)showCountToCreateParameter;
             }
-            object customParameter2 = e.Paramter.GetCustomParameter("condition");
-            if (customParameter2 != null)
+            object conditionParameter = e.Paramter.GetCustomParameter("condition");
+            if (conditionParameter != null)
             {
-                this.condition = (Dictionary<string, object>)customParameter2;
+                this.condition = (Dictionary<string, object>)conditionParameter;
             }
             BusinessObject bizobj = new BusinessObject
             {
@@ -268,19 +262,17 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             entityItems.Clear();
             this.View.UpdateView("FEntity");
             //判断是否有返利政策查询结果，并转化成单据体
-            if (doc != null && (doc == null || doc.Count() >= 1))
+            if (doc != null && doc.Count() >= 1)
             {
-                DynamicObjectCollection value = entityItems;
-                DynamicObject dynamicObject;
-                foreach (DynamicObject t in doc)
+                foreach (DynamicObject policy in doc)
                 {
-                    dynamicObject = new DynamicObject(entityPolicy.DynamicObjectType);
-                    dynamicObject["FCheckBox"] = true;
-                    dynamicObject["FOrgId_Id"] = Convert.ToInt64(t["FOrgId"]);
-                    dynamicObject["FRPPolicyID_Id"] = Convert.ToInt64(t["FRPPolicyID"]);
-                    dynamicObject["FRPCycleID_Id"] = Convert.ToInt64(t["FRPCycleID"]);
-                    dynamicObject["FRPModeID_Id"] = Convert.ToInt64(t["FRPModeId"]);
-                    value.Add(dynamicObject);
+                    DynamicObject row = new DynamicObject(entityPolicy.DynamicObjectType);
+                    row["FCheckBox"] = true;
+                    row["FOrgId_Id"] = Convert.ToInt64(policy["FOrgId"]);
+                    row["FRPPolicyID_Id"] = Convert.ToInt64(policy["FRPPolicyID"]);
+                    row["FRPCycleID_Id"] = Convert.ToInt64(policy["FRPCycleID"]);
+                    row["FRPModeID_Id"] = Convert.ToInt64(policy["FRPModeId"]);
+                    entityItems.Add(row);
                 }
                 DBServiceHelper.LoadReferenceObject(base.Context, entityItems.ToArray<DynamicObject>(), entityPolicy.DynamicObjectType, false);
                 this.View.UpdateView("FEntity");

@@ -30,20 +30,20 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
     public class RPStatementConvertPayBill : AbstractConvertPlugIn
     {
         private DynamicObjectCollection docSource;
-        private Dictionary<long, string> _returnType = new Dictionary<long, string>();//每张结算单的返利类型
+        private Dictionary<long, string> _returnTypes = new Dictionary<long, string>();//每张结算单的返利类型
 
         public override void AfterConvert(AfterConvertEventArgs e)
         {
             if (docSource != null)
             {
                 var result = e.Result.FindByEntityKey("FBillHead");
-                foreach (var tempResult in result)
+                foreach (var billResult in result)
                 {
                     //每张付款单取其来源结算单的行
-                    var row = docSource.First(d => Convert.ToString(d["FBillNo"]) == Convert.ToString(tempResult.DataEntity["FSRCBILLNO"]));
+                    var row = docSource.First(d => Convert.ToString(d["FBillNo"]) == Convert.ToString(billResult.DataEntity["FSRCBILLNO"]));
                     string returnType;
-                    _returnType.TryGetValue(Convert.ToInt64(row["FID"]), out returnType);
-                    var expenses = (tempResult.DataEntity["PAYBILLENTRY"] as DynamicObjectCollection);
+                    _returnTypes.TryGetValue(Convert.ToInt64(row["FID"]), out returnType);
+                    var expenses = (billResult.DataEntity["PAYBILLENTRY"] as DynamicObjectCollection);
                     expenses.Clear();
 
                     var entityPayExpense = e.TargetBusinessInfo.GetEntity("FPAYBILLENTRY");
@@ -101,7 +101,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 if (doc != null && doc.Count > 0)
                 {
                     string returnType = doc[0]["FRETURNTYPE"].ToString();
-                    this._returnType[Convert.ToInt64(src["FID"])] = returnType;
+                    this._returnTypes[Convert.ToInt64(src["FID"])] = returnType;
                     //压差
                     decimal pressAmount = Convert.ToDecimal(doc[0]["FPRESSAMOUNT"]);
                     decimal pressRate = Convert.ToDecimal(doc[0]["FPRESSRATE"]);
