@@ -48,7 +48,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         public override void OnInitialize(InitializeEventArgs e)
         {
             base.OnInitialize(e);
-            var param = ((Dictionary<string, object>)e.Paramter.GetCustomParameters());
+            var param = e.Paramter.GetCustomParameters();
             if (param != null && param.ContainsKey("ids"))
             {
                 ids = (string[])param["ids"];
@@ -60,7 +60,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             if (ids != null && ids.Length > 0)
             {
                 //用自定义的方式弹出，需要自定义join函数转为内连接方式处理
-                ExtJoinTableDescription exp = new ExtJoinTableDescription
+                ExtJoinTableDescription extJoinTable = new ExtJoinTableDescription
                 {
                     TableName = "table(fn_StrSplit(@FID,',',1))",
                     TableNameAs = " sp",
@@ -78,7 +78,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 showP.MultiSelect = true;
 
                 showP.FormId = "RPM_PreResultDetailExp";
-                showP.ExtJoinTables.Add(exp);
+                showP.ExtJoinTables.Add(extJoinTable);
                 showP.SqlParams.Add(new Kingdee.BOS.SqlParam("@FID", KDDbType.udt_inttable, ids.Distinct().ToArray()));
 
                 this.View.ShowForm(showP);

@@ -44,10 +44,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         public override void OnInitialize(InitializeEventArgs e)
         {
             base.OnInitialize(e);
-            var xx = e.Paramter.GetCustomParameters()["condition"];
-            if (xx != null)
+            var conditionParameter = e.Paramter.GetCustomParameters()["condition"];
+            if (conditionParameter != null)
             {
-                condition = (Dictionary<string, object>)xx;
+                condition = (Dictionary<string, object>)conditionParameter;
             }
         }
 
@@ -61,13 +61,13 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             {
                 if (doc != null && doc.Count() >= 1)
                 {
-                    var dt = this.View.BillBusinessInfo.GetEntity("FEntity") as EntryEntity;
-                    var data = this.View.Model.GetEntityDataObject(dt) as DynamicObjectCollection;
+                    var entity = this.View.BillBusinessInfo.GetEntity("FEntity");
+                    var data = this.View.Model.GetEntityDataObject(entity);
                     data.Clear();
 
                     foreach (var p in doc)
                     {
-                        var newData = new DynamicObject(dt.DynamicObjectType);
+                        var newData = new DynamicObject(entity.DynamicObjectType);
                         newData["FCheckBox"] = true;
                         newData["FSettleOrgId_Id"] = Convert.ToInt64(p["FSETTLEORGID"]);
                         newData["FRPPolicyID_Id"] = Convert.ToInt64(p["FRPPOLICYID"]);
@@ -85,7 +85,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                         data.Add(newData);
                        
                     }
-                    DBServiceHelper.LoadReferenceObject(this.Context, data.ToArray(), dt.DynamicObjectType, false);
+                    DBServiceHelper.LoadReferenceObject(this.Context, data.ToArray(), entity.DynamicObjectType, false);
                     this.View.UpdateView("FEntity");
                 }
             }
@@ -113,7 +113,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                     List<DynamicObject> itemList = new List<DynamicObject>();
                     long defaultAccountID = DBUtils.ExecuteScalar<long>(this.Context, defaultAccountIDSQL, 0L);
                     //更新已有余额与新建余额在同一事务中，保存失败时一并回滚
-                    using (KDTransactionScope transationScope = new KDTransactionScope(TransactionScopeOption.RequiresNew))
+                    using (KDTransactionScope transactionScope = new KDTransactionScope(TransactionScopeOption.RequiresNew))
                     {
                         foreach (var p in doc)
                         {
@@ -123,9 +123,9 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                             decimal rpAmount = Convert.ToDecimal(p["FRPAmount"]);
                             if (IsAccountBalanceExist(rpOrgID, defaultAccountID, supplyID, currencyID))
                             {
-                                defaultAccountIDSQL = String.Format("update NORTEDOR_T_LS_AccountBalance set FReceivableRebate = round(FReceivableRebate+@Amount,2),FBalanceAmount = round(((FReceivableRebate+@Amount)-FReceivedRebate),2),FUPDATETIME='{4}' where FOrgId = {0} and FCURRENCYID = {1} and FAccountID = {2} and FSupplyID = {3}", rpOrgID,currencyID, defaultAccountID,supplyID, dtNow);
+                                string updateSql = String.Format("update NORTEDOR_T_LS_AccountBalance set FReceivableRebate = round(FReceivableRebate+@Amount,2),FBalanceAmount = round(((FReceivableRebate+@Amount)-FReceivedRebate),2),FUPDATETIME='{4}' where FOrgId = {0} and FCURRENCYID = {1} and FAccountID = {2} and FSupplyID = {3}", rpOrgID,currencyID, defaultAccountID,supplyID, dtNow);
                                 SqlParam param = new SqlParam("@Amount",KDDbType.Decimal,rpAmount);
-                               DBUtils.Execute(this.Context, defaultAccountIDSQL, param);
+                               DBUtils.Execute(this.Context, updateSql, param);
                             }
                             else
                             {
@@ -170,7 +170,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                                 throw;
                             }
                         }
-                        transationScope.Complete();
+                        transactionScope.Complete();
                     }                 
                 }
             }

@@ -39,7 +39,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             /// <summary>
             /// 打开容器的表单编号
             /// </summary>
-            public string fromId;
+            public string formId;
 
             /// <summary>
             /// 唯一标识，用于我们找到该视图
@@ -61,7 +61,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             /// </summary>
             public Dictionary<string, object> param;
         }
-        Dictionary<int, StepInfo> rpSetpInfo = new Dictionary<int, StepInfo>();
+        Dictionary<int, StepInfo> rpStepInfo = new Dictionary<int, StepInfo>();
         public override void ButtonClick(ButtonClickEventArgs e)
         {
             base.ButtonClick(e);
@@ -87,7 +87,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         /// </summary>
         private void CloseView(int stepIndex)
         {
-            StepInfo prevStepInfo = rpSetpInfo[stepIndex];
+            StepInfo prevStepInfo = rpStepInfo[stepIndex];
             //获取子表单的视图对象
             var prevFrmView = this.View.GetView(prevStepInfo.pageId);
             if (prevFrmView == null)
@@ -112,7 +112,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             DynamicObjectCollection doc = result["doc"] as DynamicObjectCollection;
 
             if (doc == null) return false;//单据体为空
-            if (doc != null && doc.Count() < 1) return false;
+            if (doc.Count() < 1) return false;
 
             RPMServiceHelper.CreateRPStatements(this.Context, result);
             return true;
@@ -131,7 +131,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             if (newWizardStep > oldWizardStep)
             {
                 //获取下一步骤可能需要的参数
-                StepInfo oldStepInfo = rpSetpInfo[oldWizardStep];
+                StepInfo oldStepInfo = rpStepInfo[oldWizardStep];
                 var oldFrmView = this.View.GetView(oldStepInfo.pageId);
                 if (oldFrmView != null)
                 {
@@ -149,7 +149,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                     }
                     if (doc.Count() < 1)
                     {
-                        this.View.ShowWarnningMessage(rpSetpInfo[oldWizardStep].msg);
+                        this.View.ShowWarnningMessage(rpStepInfo[oldWizardStep].msg);
                         return null;
                     }
                     returnValue.Add("doc", doc);
@@ -157,16 +157,16 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 
                 if (newWizardStep < 5)
                 {
-                    StepInfo stepInfo = rpSetpInfo[oldWizardStep];
-                    stepInfo.param = oldWizardStep == 2 ? rpSetpInfo[1].param : returnValue;
-                    rpSetpInfo[oldWizardStep] = stepInfo;
+                    StepInfo stepInfo = rpStepInfo[oldWizardStep];
+                    stepInfo.param = oldWizardStep == 2 ? rpStepInfo[1].param : returnValue;
+                    rpStepInfo[oldWizardStep] = stepInfo;
                 }
 
                 return returnValue;
             }
             else
             {
-                return rpSetpInfo[newWizardStep].param;
+                return rpStepInfo[newWizardStep].param;
             }
         }
 
@@ -175,44 +175,44 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         /// </summary>
         private void InitStepInfo()
         {
-            if (rpSetpInfo.Count() <= 0)
+            if (rpStepInfo.Count() <= 0)
             {
                 StepInfo stepInfo1 = new StepInfo
                 {
                     stepIndex = 1,
-                    fromId = "CRM_LS_RPCountPolicySelect",
+                    formId = "CRM_LS_RPCountPolicySelect",
                     pageId = Guid.NewGuid().ToString(),
                     panelKey = "FPolicyPanel",
                     msg = ResManager.LoadKDString("请选择需要进行返利计算的政策！", "0044170030007555", SubSystemType.SCM)
                 };
-                rpSetpInfo.Add(1, stepInfo1);
+                rpStepInfo.Add(1, stepInfo1);
                 StepInfo stepInfo2 = new StepInfo
                 {
                     stepIndex = 2,
-                    fromId = "NORTEDOR_LS_RPCountSaleData",
+                    formId = "NORTEDOR_LS_RPCountSaleData",
                     pageId = Guid.NewGuid().ToString(),
                     panelKey = "FSaleDataPanel",
                     msg = ResManager.LoadKDString("当前条件下返利数据还没有准备，请先进行数据准备后再进行计算", "0044170030007556", SubSystemType.SCM)
                 };
-                rpSetpInfo.Add(2, stepInfo2);
+                rpStepInfo.Add(2, stepInfo2);
                 StepInfo stepInfo3 = new StepInfo
                 {
                     stepIndex = 3,
-                    fromId = "NORTEDOR_LS_RPCountData",
+                    formId = "NORTEDOR_LS_RPCountData",
                     pageId = Guid.NewGuid().ToString(),
                     panelKey = "FCalculatePanel",
                     msg = ResManager.LoadKDString("无可计算的数据，请重新统计！", "0044170030007557", SubSystemType.SCM)
                 };
-                rpSetpInfo.Add(3, stepInfo3);
+                rpStepInfo.Add(3, stepInfo3);
                 StepInfo stepInfo4 = new StepInfo
                 {
                     stepIndex = 4,
-                    fromId = "NORTEDOR_LS_RPCountResult",
+                    formId = "NORTEDOR_LS_RPCountResult",
                     pageId = Guid.NewGuid().ToString(),
                     panelKey = "FResultConformPanel",
                     msg = ResManager.LoadKDString("返利计算结果为无返利对象需要进行返利！", "0044170030007558", SubSystemType.SCM)
                 };
-                rpSetpInfo.Add(4, stepInfo4);
+                rpStepInfo.Add(4, stepInfo4);
             }
         }
         /// <summary>
@@ -222,10 +222,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         /// <param name="condition">表单数据</param>
         private void ShowView( int stepIndex, Dictionary<string, object> condition)
         {
-            StepInfo stepInfo = rpSetpInfo[stepIndex];
+            StepInfo stepInfo = rpStepInfo[stepIndex];
             DynamicFormShowParameter showParameter = new DynamicFormShowParameter
             {
-                FormId = stepInfo.fromId
+                FormId = stepInfo.formId
             };
             showParameter.OpenStyle.TagetKey = stepInfo.panelKey;
             showParameter.OpenStyle.ShowType = ShowType.Embbed;

@@ -76,11 +76,11 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         {
             base.OnInitialize(e);
 
-            var param = ((Dictionary<string, object>)e.Paramter.GetCustomParameters());
-            object _condition = param["condition"];
-            if(_condition != null)
+            var param = e.Paramter.GetCustomParameters();
+            object conditionParameter = param["condition"];
+            if(conditionParameter != null)
             {
-                condition = (Dictionary<string, object>)_condition;
+                condition = (Dictionary<string, object>)conditionParameter;
             }
         }
 
@@ -123,7 +123,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         private void SetData(DynamicObjectCollection doc)
         {
             if (doc == null) return;
-            if (doc != null && doc.Count() < 1) return;
+            if (doc.Count() < 1) return;
 
             //业务信息实体
             var entity = this.View.BillBusinessInfo.GetEntity("FEntity");
