@@ -57,9 +57,9 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 Entity entity = this.View.BillBusinessInfo.GetEntity("FRPSaleData");
                 foreach (var item in this.View.Model.GetEntityDataObject(entity))
                 {
-                    item["FActualQty"] = new decimal(0);
-                    item["FBaseActualQty"] = new decimal(0);
-                    item["FActualAmount"] = new decimal(0);
+                    item["FActualQty"] = 0m;
+                    item["FBaseActualQty"] = 0m;
+                    item["FActualAmount"] = 0m;
                 }
                 //关闭再加载清理按钮失效
                 this.View.Model.SetValue("FIsSave", null);
@@ -130,18 +130,17 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         /// <returns></returns>
         private bool CheckSave()
         {
-            bool boolFlag = true;
             object objrpPolicyId = this.View.Model.GetValue("FRPPolicyID");
             object objrpCycleId = this.View.Model.GetValue("FRPCycleID");
             object objsettleOrgID = this.View.Model.GetValue("FSettleOrgID");
             object objrpObjectId = this.View.Model.GetValue("FRPObjectID");
-            object objcurrencyOrgID = this.View.Model.GetValue("FCurrencyID");
-            if (objrpPolicyId == null || objrpCycleId == null || objsettleOrgID == null || objrpObjectId == null || objcurrencyOrgID == null)
+            object objCurrencyID = this.View.Model.GetValue("FCurrencyID");
+            if (objrpPolicyId == null || objrpCycleId == null || objsettleOrgID == null || objrpObjectId == null || objCurrencyID == null)
             {
-                this.View.ShowMessage(ResManager.LoadKDString("结算组织、返利政策、返利对象、返利周期和币别为必录项！请录入完整。", "0044170030007563", SubSystemType.SCM, new object[0]), Kingdee.BOS.Core.DynamicForm.MessageBoxType.Notice);
-                boolFlag = false;
+                this.View.ShowMessage(ResManager.LoadKDString("结算组织、返利政策、返利对象、返利周期和币别为必录项！请录入完整。", "0044170030007563", SubSystemType.SCM), Kingdee.BOS.Core.DynamicForm.MessageBoxType.Notice);
+                return false;
             }
-            return boolFlag;
+            return true;
         }
         /// <summary>
         /// 清空单据体数据
@@ -154,10 +153,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         /// <summary>
         /// 清空值
         /// </summary>
-        /// <param name="flag">是否清空返利政策</param>
-        private void ClearValue(bool flag)
+        /// <param name="clearPolicy">是否清空返利政策</param>
+        private void ClearValue(bool clearPolicy)
         {
-            if (flag)
+            if (clearPolicy)
             {
                 this.View.Model.SetValue("FRPPolicyID", null);
                 this.View.Model.SetValue("FRPCycleID", null);
@@ -191,28 +190,28 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                     long policyId = Convert.ToInt64(((DynamicObject)rpPolicyId)["Id"]);
                     long cycleId = Convert.ToInt64(((DynamicObject)rpCycleId)["Id"]);
                     long materialId_Id = Convert.ToInt64(((DynamicObject)materialId)["Id"]);
-                    StringBuilder st = new StringBuilder();
-                    st.Append(" SELECT  * ");
-                    st.Append(" FROM    NORTEDOR_LS_RPPOLICYEntry T ");
-                    st.AppendFormat(" WHERE   T.FID = '{0}' ", policyId);
-                    st.AppendFormat(" AND T.FRPCYCLEID = '{0}' ", cycleId);
-                    st.AppendFormat(" AND t.FMATERIALID= '{0}' ", materialId_Id);
-                    var result = DBUtils.ExecuteDynamicObject(this.Context, st.ToString());
+                    StringBuilder sql = new StringBuilder();
+                    sql.Append(" SELECT  * ");
+                    sql.Append(" FROM    NORTEDOR_LS_RPPOLICYEntry T ");
+                    sql.AppendFormat(" WHERE   T.FID = '{0}' ", policyId);
+                    sql.AppendFormat(" AND T.FRPCYCLEID = '{0}' ", cycleId);
+                    sql.AppendFormat(" AND t.FMATERIALID= '{0}' ", materialId_Id);
+                    var result = DBUtils.ExecuteDynamicObject(this.Context, sql.ToString());
                     if (result != null && result.Count > 0)
                     {
 
-                        DynamicObject Data = result.First();
+                        DynamicObject policyEntry = result.First();
 
                         //目标考核数量
-                        decimal TargetQty = Convert.ToDecimal(Data["FTargetQty"]);
+                        decimal TargetQty = Convert.ToDecimal(policyEntry["FTargetQty"]);
 
                         //目标考核采购数量
-                        decimal PurchaseTargetQty = Convert.ToDecimal(Data["FPurchaseTargetQty"]);
+                        decimal PurchaseTargetQty = Convert.ToDecimal(policyEntry["FPurchaseTargetQty"]);
 
                         //目标考核采购 金额
-                        decimal PurchaseTargetAmount = Convert.ToDecimal(Data["FPurchaseTargetAmount"]);
+                        decimal PurchaseTargetAmount = Convert.ToDecimal(policyEntry["FPurchaseTargetAmount"]);
                         //目标考核金额
-                        decimal TargetAmount = Convert.ToDecimal(Data["FTargetAmount"]);
+                        decimal TargetAmount = Convert.ToDecimal(policyEntry["FTargetAmount"]);
 
                         decimal newQty = Convert.ToDecimal(this.View.Model.GetValue("FActualQty", e.Row));
                         decimal newAmount = Convert.ToDecimal(this.View.Model.GetValue("FACTUALAMOUNT", e.Row));
@@ -220,50 +219,50 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                         decimal saleNewAmount = Convert.ToDecimal(this.View.Model.GetValue("FSALEAMOUNT", e.Row));
                         decimal purchaseNewQty = Convert.ToDecimal(this.View.Model.GetValue("FPurchaseQty", e.Row));
                         decimal purchaseNewAmount = Convert.ToDecimal(this.View.Model.GetValue("FPURCHASEAMOUNT", e.Row));
-                        object objReportType = Data["FRPType"];
-                        int iReportType = 0;
-                        if (objReportType != null && !string.IsNullOrWhiteSpace(objReportType.ToString()))
+                        object objRPType = policyEntry["FRPType"];
+                        int rpType = 0;
+                        if (objRPType != null && !string.IsNullOrWhiteSpace(objRPType.ToString()))
                         {
-                            iReportType = Convert.ToInt32(objReportType);
+                            rpType = Convert.ToInt32(objRPType);
                         }
                         switch (sKey)
                         {
                             case "FACTUALQTY":
                                 //量计算完成率
-                                if (iReportType == 2 && TargetQty != new decimal(0))
+                                if (rpType == 2 && TargetQty != 0m)
                                 {
-                                    this.View.Model.SetValue("FActualTargetRate", (newQty + saleNewQty) / TargetQty * new decimal(100), e.Row);
+                                    this.View.Model.SetValue("FActualTargetRate", (newQty + saleNewQty) / TargetQty * 100m, e.Row);
                                 }
                                 break;
                             case "FACTUALAMOUNT":
                                 //金额
-                                if (iReportType == 1 && TargetAmount != new decimal(0))
+                                if (rpType == 1 && TargetAmount != 0m)
                                 {
-                                    this.View.Model.SetValue("FActualTargetRate", (newAmount + saleNewAmount) / TargetAmount * new decimal(100), e.Row);
+                                    this.View.Model.SetValue("FActualTargetRate", (newAmount + saleNewAmount) / TargetAmount * 100m, e.Row);
                                 }
                                 break;
                             case "FSALEQTY":
-                                if (iReportType == 2 && TargetQty != new decimal(0))
+                                if (rpType == 2 && TargetQty != 0m)
                                 {
-                                    this.View.Model.SetValue("FActualTargetRate", (newQty + saleNewQty) / TargetQty * new decimal(100), e.Row);
+                                    this.View.Model.SetValue("FActualTargetRate", (newQty + saleNewQty) / TargetQty * 100m, e.Row);
                                 }
                                 break;
                             case "FSALEAMOUNT":
-                                if (iReportType == 1 && TargetAmount != new decimal(0))
+                                if (rpType == 1 && TargetAmount != 0m)
                                 {
-                                    this.View.Model.SetValue("FActualTargetRate", (newAmount + saleNewAmount) / TargetAmount * new decimal(100), e.Row);
+                                    this.View.Model.SetValue("FActualTargetRate", (newAmount + saleNewAmount) / TargetAmount * 100m, e.Row);
                                 }
                                 break;
                             case "FPURCHASEQTY":
-                                if (iReportType == 2 && PurchaseTargetQty != new decimal(0))
+                                if (rpType == 2 && PurchaseTargetQty != 0m)
                                 {
-                                    this.View.Model.SetValue("FPurchaseTargetRate", purchaseNewQty / PurchaseTargetQty * new decimal(100), e.Row);
+                                    this.View.Model.SetValue("FPurchaseTargetRate", purchaseNewQty / PurchaseTargetQty * 100m, e.Row);
                                 }
                                 break;
                             case "FPURCHASEAMOUNT":
-                                if (iReportType == 1 && PurchaseTargetAmount != new decimal(0))
+                                if (rpType == 1 && PurchaseTargetAmount != 0m)
                                 {
-                                    this.View.Model.SetValue("FPurchaseTargetRate", purchaseNewAmount / PurchaseTargetAmount * new decimal(100), e.Row);
+                                    this.View.Model.SetValue("FPurchaseTargetRate", purchaseNewAmount / PurchaseTargetAmount * 100m, e.Row);
                                 }
                                 break;
                             default:
@@ -321,7 +320,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             DynamicObjectCollection doc = new DynamicObjectCollection(datas.DynamicCollectionItemPropertyType);
             //存储主键
             List<long> pkList = DBServiceHelper.GetSequenceInt64(Context, formId, datas.Count()).ToList<long>();
-            int saveFlag = 0;
+            int saveCount = 0;
             List<DynamicObject> list = new List<DynamicObject>();
             var settleOrgId = this.View.Model.GetValue("FSettleOrgID");
             var rpPolicyId = this.View.Model.GetValue("FRPPolicyID");
@@ -330,8 +329,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             long rpobjectId = 0;
             if (rpobjectIDData != null)
             {
-                var objectType = Convert.ToInt64(((DynamicObject)rpobjectIDData)["msterID"]);
-                rpobjectId = objectType > 0 ? objectType : Convert.ToInt64(((DynamicObject)rpobjectIDData)["Id"]);
+                var masterId = Convert.ToInt64(((DynamicObject)rpobjectIDData)["msterID"]);
+                rpobjectId = masterId > 0 ? masterId : Convert.ToInt64(((DynamicObject)rpobjectIDData)["Id"]);
             }
             var currencyID = this.View.Model.GetValue("FCurrencyID");
             DynamicObjectCollection saveData = new DynamicObjectCollection(dynamicObjectType, null); //保存的单据数据
@@ -340,13 +339,13 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             {
                 decimal FActualQty = Convert.ToDecimal(item["FActualQty"]);
                 decimal FActualAmount = Convert.ToDecimal(item["FActualAmount"]);
-                if (FActualQty == new decimal(0) && FActualAmount == new decimal(0))
+                if (FActualQty == 0m && FActualAmount == 0m)
                 {
                     doc.Add(item);
                     continue;
                 }
                 var dyObj = new DynamicObject(dynamicObjectType);
-                dyObj["Id"] = Convert.ToInt64(pkList[saveFlag++]);
+                dyObj["Id"] = pkList[saveCount++];
                 dyObj["FFormId"] = formId;
                 dyObj["FSettleOrgId_Id"] = settleOrgId == null ? 0L : Convert.ToInt64(((DynamicObject)settleOrgId)["Id"]);
                 dyObj["FRPPolicyID_Id"] = rpPolicyId == null ? 0L : Convert.ToInt64(((DynamicObject)rpPolicyId)["Id"]);
@@ -377,9 +376,9 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 saveData.Add(dyObj);
 
             }
-            if (saveFlag == 0)
+            if (saveCount == 0)
             {
-                this.View.ShowWarnningMessage(ResManager.LoadKDString("没有录入实际销售数量和实际销售金额，请录入！", "0044170030007560", SubSystemType.SCM, new object[0]), "", MessageBoxOptions.OK, null, Kingdee.BOS.Core.DynamicForm.MessageBoxType.Advise);
+                this.View.ShowWarnningMessage(ResManager.LoadKDString("没有录入实际销售数量和实际销售金额，请录入！", "0044170030007560", SubSystemType.SCM), "", MessageBoxOptions.OK, null, Kingdee.BOS.Core.DynamicForm.MessageBoxType.Advise);
                 return false;
             }
             var checkSaleDataHasReadyContext = new Dictionary<string, object>
@@ -388,7 +387,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 };
             if (!RPMServiceHelper.CheckSaleDataHasReady(Context, checkSaleDataHasReadyContext))
             {
-                View.ShowErrMessage(ResManager.LoadKDString("已经新增或统计生成过准备数据，不能重复生成！", "0044170030007561", SubSystemType.SCM, new object[0]), "", Kingdee.BOS.Core.DynamicForm.MessageBoxType.Notice);
+                View.ShowErrMessage(ResManager.LoadKDString("已经新增或统计生成过准备数据，不能重复生成！", "0044170030007561", SubSystemType.SCM), "", Kingdee.BOS.Core.DynamicForm.MessageBoxType.Notice);
                 return false;
             }
             var createnumberContext = new Dictionary<string, object>();
@@ -402,7 +401,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 item["FBillNo"] = billNoInfoList[i++].BillNo;
             }
             BusinessDataServiceHelper.Save(Context, list.ToArray());
-            this.View.ShowMessage(ResManager.LoadKDString("采购数据准备保存成功！", "0044170030007562", SubSystemType.SCM, new object[0]), Kingdee.BOS.Core.DynamicForm.MessageBoxType.Notice);
+            this.View.ShowMessage(ResManager.LoadKDString("采购数据准备保存成功！", "0044170030007562", SubSystemType.SCM), Kingdee.BOS.Core.DynamicForm.MessageBoxType.Notice);
             //清理概览
             foreach (DynamicObject item in doc)
             {
@@ -417,22 +416,22 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         private void SetDetailInfo()
         {
             var rpPolicyId = this.View.Model.GetValue("FRPPolicyID");
-            var rpPolicyCycleId = this.View.Model.GetValue("FRPCycleID");
-            if (rpPolicyId != null && rpPolicyCycleId != null)
+            var rpCycleId = this.View.Model.GetValue("FRPCycleID");
+            if (rpPolicyId != null && rpCycleId != null)
             {
-                long id = Convert.ToInt64(((DynamicObject)rpPolicyId)["Id"]);
-                long oid = Convert.ToInt64(((DynamicObject)rpPolicyCycleId)["Id"]);
-                var sqlWhere = @"
+                long policyId = Convert.ToInt64(((DynamicObject)rpPolicyId)["Id"]);
+                long cycleId = Convert.ToInt64(((DynamicObject)rpCycleId)["Id"]);
+                var sql = @"
                     SELECT FPurchaseTargetRate,FSaleQty,FSaleAmount,FBaseSaleQty,FPurchaseTargetQty,FPurchaseTargetAmount,FGROUPNUMBER,FMATERIALGROUPID,FMATERIALID,FASSISTPROPERTYID,
                     FBASEUNITID, FUNITID, FPURCHASEQTY, FBASEPURCHASEQTY, FPURCHASEAMOUNT,
                     FBASETARGETQTY, FTARGETQTY, FTARGETRATE, FTARGETAMOUNT 
                     FROM NORTEDOR_LS_RPPOLICYEntry T 
                     WHERE  T.FID = @FID AND T.FRPCYCLEID = @FRPCYCLEID";
-                List<SqlParam> pars = new List<SqlParam> { new SqlParam("@FID", DbType.Int64, id), new SqlParam("@FRPCYCLEID", DbType.Int64, oid) };
+                List<SqlParam> pars = new List<SqlParam> { new SqlParam("@FID", DbType.Int64, policyId), new SqlParam("@FRPCYCLEID", DbType.Int64, cycleId) };
                 Entity entity = this.View.BillBusinessInfo.GetEntity("FRPSaleData");
                 DynamicObjectCollection dyColl = this.View.Model.GetEntityDataObject(entity);
                 dyColl.Clear();
-                using (var reader = DBServiceHelper.ExecuteReader(this.Context, sqlWhere, pars))
+                using (var reader = DBServiceHelper.ExecuteReader(this.Context, sql, pars))
                     while (reader.Read())
                     {
 
