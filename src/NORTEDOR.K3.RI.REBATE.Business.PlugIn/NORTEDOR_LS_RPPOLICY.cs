@@ -194,8 +194,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                             rpCycleType = Convert.ToString(this.View.Model.GetValue(FRPCycleType));
                         }
                     }
-                    string f = string.Format(" FRPCIRCLETYPE = '{0}'", rpCycleType.Replace("'", "''"));
-                    e.Filter += string.IsNullOrEmpty(e.Filter) ? f : " AND " + f;
+                    string filter = string.Format(" FRPCIRCLETYPE = '{0}'", rpCycleType.Replace("'", "''"));
+                    e.Filter += string.IsNullOrEmpty(e.Filter) ? filter : " AND " + filter;
                     break;
                 default:
                     break;
@@ -218,8 +218,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                                                 
                         if (result == MessageBoxResult.Yes)
                         {
-                            Entity rpPolictEntity = this.View.Model.BillBusinessInfo.GetEntity(FRPPolicyItemEntity);
-                            DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolictEntity);
+                            Entity rpPolicyEntity = this.View.Model.BillBusinessInfo.GetEntity(FRPPolicyItemEntity);
+                            DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolicyEntity);
                             dycEntityData.Clear();
                             this.ResetEntryColumn(e.Value);
                         }
@@ -227,7 +227,6 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                         {
                             e.Cancel = true;
                             //异步执行BeforeUpdateValue，可能会存在 oldValue 与当前业务对象中的值不相同。
-                            long oldRPModeId = Convert.ToInt64((oldValue as DynamicObject)["Id"]);
                             View.Model.BeginIniti();
                             View.Model.SetValue(e.Key, oldValue);
                             View.Model.EndIniti();
@@ -248,8 +247,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         {
             Dictionary<int, int> dictPresentCount = new Dictionary<int, int>();
 
-            Entity rpPolictEntity = View.BusinessInfo.GetEntity(FRPPolicyItemEntity);
-            DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolictEntity);
+            Entity rpPolicyEntity = View.BusinessInfo.GetEntity(FRPPolicyItemEntity);
+            DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolicyEntity);
             DynamicObject objEntityData = null;
             for (int i = 0, icount = dycEntityData.Count; i < icount; i++)
             {
@@ -299,8 +298,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 };
             }
 
-            Entity rpPolictEntity = this.View.BusinessInfo.GetEntity(FRPPolicyItemEntity);
-            DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolictEntity);
+            Entity rpPolicyEntity = this.View.BusinessInfo.GetEntity(FRPPolicyItemEntity);
+            DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolicyEntity);
             Dictionary<string, string> gpRecord = new Dictionary<string, string>();
             foreach (DynamicObject row in dycEntityData)
             {
@@ -465,10 +464,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             else
             {
 
-                Entity rpPolictEntity = this.View.Model.BillBusinessInfo.GetEntity(FRPPolicyItemEntity);
-                DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolictEntity);
+                Entity rpPolicyEntity = this.View.Model.BillBusinessInfo.GetEntity(FRPPolicyItemEntity);
+                DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolicyEntity);
                 dycEntityData.Clear();
-                this.View.Model.CreateNewEntryRow(rpPolictEntity, 0);
+                this.View.Model.CreateNewEntryRow(rpPolicyEntity, 0);
                 var layoutSummary = this.View.LayoutInfo.GetControlAppearance("BOS_List");
                 if (layoutSummary is SplitContainerAppearance containerAppearance)
                 {
@@ -554,10 +553,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             }
 
             int gNumber = Convert.ToInt32(objGroupNumber);
-            long rpCyleId = Convert.ToInt64(objRPCycle["Id"]);
+            long rpCycleId = Convert.ToInt64(objRPCycle["Id"]);
 
-            Entity rpPolictEntity = View.BusinessInfo.GetEntity(FRPPolicyItemEntity);
-            DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolictEntity);
+            Entity rpPolicyEntity = View.BusinessInfo.GetEntity(FRPPolicyItemEntity);
+            DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolicyEntity);
             for (int i = 0, icount = dycEntityData.Count; i < icount; i++)
             {
                 //判断条件
@@ -574,30 +573,30 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 }
 
                 var tempgNumber = Convert.ToInt32(tempGroupNumberValue);
-                long temprpCyleId = Convert.ToInt64(tempRPCycleValue["Id"]);
+                long tempRPCycleId = Convert.ToInt64(tempRPCycleValue["Id"]);
                 int presentType;
-                bool isEquelPresentType = false;
+                bool isEqualPresentType = false;
 
                 if (int.TryParse(Convert.ToString(this.View.Model.GetValue(FPresentType, i)), out presentType))
                 {
-                    isEquelPresentType = presentType == 0 ? true : isEquelPresentType;
+                    isEqualPresentType = presentType == 0 ? true : isEqualPresentType;
                 }
                 else
                 {
-                    isEquelPresentType = true;
+                    isEqualPresentType = true;
                 }
 
                 if (column == FRPType)
                 {
-                    if (columnValue.ToString().Equals("1") || columnValue.ToString().Equals("2"))
+                    if (columnValue.ToString().Equals(SCMConst.ReturnProfitPolicy.RpType_rate) || columnValue.ToString().Equals(SCMConst.ReturnProfitPolicy.RpType_amount))
                     {
-                        isEquelPresentType = true;
+                        isEqualPresentType = true;
                     }
                 }
 
-                if (gNumber == tempgNumber && rpCyleId == temprpCyleId)
+                if (gNumber == tempgNumber && rpCycleId == tempRPCycleId)
                 {
-                    if (isEquelPresentType && i != row)
+                    if (isEqualPresentType && i != row)
                     {
                         this.View.GetFieldEditor(column, i).SetValue(columnValue);
                         this.View.Model.SetValue(column, columnValue, i);
@@ -668,8 +667,8 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         {
             bool result = true;
 
-            Entity rpPolictEntity = View.BusinessInfo.GetEntity(FRPPolicyItemEntity);
-            DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolictEntity);
+            Entity rpPolicyEntity = View.BusinessInfo.GetEntity(FRPPolicyItemEntity);
+            DynamicObjectCollection dycEntityData = this.View.Model.GetEntityDataObject(rpPolicyEntity);
             DynamicObject objEntityData = null;
 
             for (int i = 0, icount = dycEntityData.Count; i < icount; i++)
