@@ -8,6 +8,7 @@ using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.K3.SCM.ServiceHelper;
+using NORTEDOR.K3.RI.REBATE.Business.PlugIn;
 
 namespace NORTEDOR.K3.RI.ServiceHelper
 {
@@ -60,20 +61,20 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                 var conditionRows = policyRows.Where(p => Convert.ToString(p["FPRESENTTYPE"]).Trim() != "1").ToList();
                 DynamicObject cond = conditionRows.FirstOrDefault() ?? policyRows.FirstOrDefault();
                 if (cond == null) continue;
-                Func<string, decimal> v = k => Convert.ToDecimal(cond[k]);
+                Func<string, decimal> condValue = k => Convert.ToDecimal(cond[k]);
                 Func<string, decimal> sum = k => group.Sum(r => Convert.ToDecimal(r[k]));
-                decimal q = sum("FActualQty"), a = sum("FActualAmount");
+                decimal totalQty = sum("FActualQty"), totalAmount = sum("FActualAmount");
                 string rpType = Convert.ToString(cond["FRPTYPE"]).Trim();
-                decimal[] qtyLimits = { v("FPURCHASEQTY"), v("FSALEQTY"), v("FTARGETQTY"), v("FPURCHASETARGETQTY") };
-                decimal[] amountLimits = { v("FPURCHASEAMOUNT"), v("FSALEAMOUNT"), v("FTARGETAMOUNT"), v("FPURCHASETARGETAMOUNT") };
+                decimal[] qtyLimits = { condValue("FPURCHASEQTY"), condValue("FSALEQTY"), condValue("FTARGETQTY"), condValue("FPURCHASETARGETQTY") };
+                decimal[] amountLimits = { condValue("FPURCHASEAMOUNT"), condValue("FSALEAMOUNT"), condValue("FTARGETAMOUNT"), condValue("FPURCHASETARGETAMOUNT") };
                 //完成率：同采购数据准备表单的算法
                 Func<decimal, decimal, decimal> rate = (done, target) => target == 0 ? 0 : done / target * 100;
-                decimal targetRate = rpType == "1" ? rate(a + sum("FSaleAmount"), v("FTARGETAMOUNT")) : rate(q + sum("FSaleQty"), v("FTARGETQTY"));
-                decimal purchaseTargetRate = rpType == "1" ? rate(sum("FPurchaseAmount"), v("FPURCHASETARGETAMOUNT")) : rate(sum("FPurchaseQty"), v("FPURCHASETARGETQTY"));
+                decimal targetRate = rpType == SCMConst.ReturnProfitPolicy.RpType_rate ? rate(totalAmount + sum("FSaleAmount"), condValue("FTARGETAMOUNT")) : rate(totalQty + sum("FSaleQty"), condValue("FTARGETQTY"));
+                decimal purchaseTargetRate = rpType == SCMConst.ReturnProfitPolicy.RpType_rate ? rate(sum("FPurchaseAmount"), condValue("FPURCHASETARGETAMOUNT")) : rate(sum("FPurchaseQty"), condValue("FPURCHASETARGETQTY"));
                 //设置了（大于0）的条件都须达到
                 Func<decimal, decimal, bool> meets = (limit, actual) => limit <= 0 || limit <= actual;
-                bool reached = qtyLimits.All(t => meets(t, q)) && amountLimits.All(t => meets(t, a))
-                    && meets(v("FTARGETRATE"), targetRate) && meets(v("FPURCHASETARGETRATE"), purchaseTargetRate);
+                bool reached = qtyLimits.All(t => meets(t, totalQty)) && amountLimits.All(t => meets(t, totalAmount))
+                    && meets(condValue("FTARGETRATE"), targetRate) && meets(condValue("FPURCHASETARGETRATE"), purchaseTargetRate);
                 if (!reached) continue;
 
                 Action<DynamicObject, DynamicObject, decimal, decimal, decimal> add = (src, item, amount, presentQty, basePresentQty) =>
@@ -94,19 +95,19 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                     row["FBASEPRESENTQTY"] = basePresentQty;
                     result.Add(row);
                 };
-                if (rpType == "3")
+                if (rpType == SCMConst.ReturnProfitPolicy.RpType_material)
                 {
                     //赠品：赠品数量 × 取整(数量 / 赠送基数)
-                    decimal times = v("FPRESENTCYCLENUM") == 0 ? 1 : Math.Floor(q / v("FPRESENTCYCLENUM"));
+                    decimal times = condValue("FPRESENTCYCLENUM") == 0 ? 1 : Math.Floor(totalQty / condValue("FPRESENTCYCLENUM"));
                     foreach (var gift in policyRows.Where(p => Convert.ToString(p["FPRESENTTYPE"]).Trim() == "1"))
                     {
                         add(null, gift, 0, Convert.ToDecimal(gift["FENTRYPRESENTQTY"]) * times, Convert.ToDecimal(gift["FBASEPRESENTQTY"]) * times);
                     }
                 }
-                else if (Convert.ToString(cond["FCUMULATATIONTYPE"]).Trim() == "2")
+                else if (Convert.ToString(cond["FCUMULATATIONTYPE"]).Trim() == SCMConst.ReturnProfitPolicy.CumulatationType_CELJ)
                 {
                     //超额累计：超过最大条件的部分，整组一次，记在组的第一行
-                    decimal amount = rpType == "1" ? (a - amountLimits.Max()) * v("FRPRATE") / 100 : (q - qtyLimits.Max()) * v("FRPAMOUNT");
+                    decimal amount = rpType == SCMConst.ReturnProfitPolicy.RpType_rate ? (totalAmount - amountLimits.Max()) * condValue("FRPRATE") / 100 : (totalQty - qtyLimits.Max()) * condValue("FRPAMOUNT");
                     add(first, null, amount, 0, 0);
                 }
                 else
@@ -117,7 +118,7 @@ namespace NORTEDOR.K3.RI.ServiceHelper
                         DynamicObject policyRow = conditionRows.FirstOrDefault(p => Convert.ToInt64(p["FMATERIALID"]) == Convert.ToInt64(r["FMaterialID_Id"]) && Convert.ToInt64(p["FMATERIALID"]) != 0)
                             ?? conditionRows.FirstOrDefault(p => Convert.ToInt64(p["FMATERIALID"]) == 0 && Convert.ToInt64(p["FMATERIALGROUPID"]) == Convert.ToInt64(r["FMaterialGroupID_Id"]));
                         if (policyRow == null) continue;
-                        decimal amount = rpType == "1" ? Convert.ToDecimal(r["FActualAmount"]) * Convert.ToDecimal(policyRow["FRPRATE"]) / 100
+                        decimal amount = rpType == SCMConst.ReturnProfitPolicy.RpType_rate ? Convert.ToDecimal(r["FActualAmount"]) * Convert.ToDecimal(policyRow["FRPRATE"]) / 100
                             : Convert.ToDecimal(r["FActualQty"]) * Convert.ToDecimal(policyRow["FRPAMOUNT"]);
                         add(r, null, amount, 0, 0);
                     }
