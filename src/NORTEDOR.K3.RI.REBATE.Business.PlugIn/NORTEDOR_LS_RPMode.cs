@@ -116,10 +116,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             base.AfterCreateNewData(e);
             if (!View.OpenParameter.CreateFrom.Equals(CreateFrom.Change))//不是基于上游的拷贝
             {
-                //1.1填充返利属性
+                //填充返利属性
                 CreateNewPolicyItemEntity();
                 CreateNewRpModeObjEntity();
-                //1.2填充返利基础
+                //填充返利基础
                 CreateNewRpBasiseEntity();
             }
         }
@@ -137,10 +137,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             base.BeforeF7Select(e);
             if (e.FieldKey.ToUpperInvariant() == "FRPWAYID")
             {
-                DynamicObject rpReurnType = Model.GetValue("FRPReturnTypeID") as DynamicObject;
-                if (rpReurnType != null)
+                DynamicObject rpReturnType = Model.GetValue("FRPReturnTypeID") as DynamicObject;
+                if (rpReturnType != null)
                 {
-                    string filter = string.Format(" FRPTYPEID = {0}", Convert.ToInt64(rpReurnType["Id"]));
+                    string filter = string.Format(" FRPTYPEID = {0}", Convert.ToInt64(rpReturnType["Id"]));
                     e.ListFilterParameter.Filter += string.IsNullOrEmpty(e.ListFilterParameter.Filter) ? filter : " And " + filter;
                 }
             }
@@ -155,10 +155,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             switch (e.BaseDataFieldKey.ToUpperInvariant())
             {
                 case "FRPWAYID":
-                    DynamicObject rpReurnType = Model.GetValue("FRPReturnTypeID") as DynamicObject;
-                    if (rpReurnType != null)
+                    DynamicObject rpReturnType = Model.GetValue("FRPReturnTypeID") as DynamicObject;
+                    if (rpReturnType != null)
                     {
-                        string filter = string.Format(" FRPTYPEID = {0}", Convert.ToInt64(rpReurnType["Id"]));
+                        string filter = string.Format(" FRPTYPEID = {0}", Convert.ToInt64(rpReturnType["Id"]));
                         e.Filter += string.IsNullOrEmpty(e.Filter) ? filter : " AND " + filter;
                     }
                     break;
@@ -207,7 +207,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                     Model.DeleteEntryRow(FRPPROPERTY, rowIndex);
                     continue;
                 }
-                Model.SetValue("FProperty", Convert.ToString(tmpFieldName), rowIndex);
+                Model.SetValue("FProperty", tmpFieldName, rowIndex);
                 Model.SetValue("FPropertyName", tmpFieldCaption, rowIndex);
                 //插入描述
                 if (propertyDesDictionary.ContainsKey(tmpFieldName))
@@ -251,7 +251,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 //创建一行带有类型的动态对象
                 var dynamicObject = new DynamicObject(rpBasiseEntity.DynamicObjectType);
                 //给动态对象赋值。传入新的动态对象，行的索引。直接在动态对象上操作赋值
-                dynamicObject[FRPBASISE_ISCHECKED] = i == 1 ? true : false;
+                dynamicObject[FRPBASISE_ISCHECKED] = i == 1;
                 dynamicObject[FRPBASISE_BILLTYPE] = Convert.ToString(i);
                 dataCollection.Add(dynamicObject);
             }
@@ -292,21 +292,19 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             {
                 //如果属性明细的显示选项变动，那么需要锁定数据相应行相关UI
                 case "FISSHOW":
-                    int r = e.Row;
-                    bool newd = Convert.ToBoolean(e.NewValue);
-                    DynamicObject dynobj = this.Model.GetEntityDataObject(this.entryEntity, r);
-                    string prop = dynobj["Property"] as string;//返利属性字段
-                    LockEntryProperty(prop, newd);
+                    bool isShow = Convert.ToBoolean(e.NewValue);
+                    DynamicObject propertyRow = this.Model.GetEntityDataObject(this.entryEntity, e.Row);
+                    string prop = propertyRow["Property"] as string;//返利属性字段
+                    LockEntryProperty(prop, isShow);
                     break;
                 //如果返利政策对象的启用选项有变动，那么对于返利模式基础需要单选
                 case "FBASISEISCHECKED":
-                    int rBasise = e.Row;
-                    bool newdBasise = Convert.ToBoolean(e.NewValue);
+                    bool isChecked = Convert.ToBoolean(e.NewValue);
                     var collection = this.Model.GetEntityDataObject(this.basiseEntity);
-                    int tmpIndex = 0;
-                    foreach (DynamicObject dy in collection)
+                    int rowIndex = 0;
+                    foreach (DynamicObject basisRow in collection)
                     {
-                        dy["IsChecked"] = tmpIndex++ == rBasise ? newdBasise : false;
+                        basisRow["IsChecked"] = rowIndex++ == e.Row ? isChecked : false;
                     }
                     View.UpdateView(FRPBASISE);
                     break;
@@ -320,7 +318,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         /// </summary>
         /// <param name="checkedList"></param>
         /// <param name="lockedList"></param>
-        private void InitDefualtList(List<string> checkedList, List<string> lockedList)
+        private void InitDefaultList(List<string> checkedList, List<string> lockedList)
         {
             checkedList.Add("FGROUPNUMBER");
             checkedList.Add("FRPCYCLEID");
@@ -526,7 +524,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             base.OnInitialize(e);
 
             //设置默认选中和默认锁定
-            InitDefualtList(defaultChecked, defaultLocked);
+            InitDefaultList(defaultChecked, defaultLocked);
             //获取返利属性单据体
             entryEntity = this.Model.BillBusinessInfo.GetEntity(FRPPROPERTY);
             //获取返利基础单据体
