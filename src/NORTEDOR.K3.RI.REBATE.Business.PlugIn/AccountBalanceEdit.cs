@@ -60,11 +60,11 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 
 		private void SetDefaultCurrency()
 		{
-			DynamicObject dynamicObject = (DynamicObject)this.View.Model.GetValue("FOrgId");
-			if (dynamicObject != null)
+			DynamicObject org = (DynamicObject)this.View.Model.GetValue("FOrgId");
+			if (org != null)
 			{
-				long defaultCurrencyByBizOrgID = CommonServiceHelper.GetDefaultCurrencyByBizOrgID(this.Context, Convert.ToInt64(dynamicObject["Id"]));
-				this.View.Model.SetItemValueByID("FCurrencyID", defaultCurrencyByBizOrgID, 0);
+				long defaultCurrencyId = CommonServiceHelper.GetDefaultCurrencyByBizOrgID(this.Context, Convert.ToInt64(org["Id"]));
+				this.View.Model.SetItemValueByID("FCurrencyID", defaultCurrencyId, 0);
 				this.View.UpdateView();
 			}
 		}

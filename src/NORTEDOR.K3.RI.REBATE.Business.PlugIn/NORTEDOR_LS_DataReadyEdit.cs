@@ -19,7 +19,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 		{
 			base.AfterBindData(e);
 			this.View.InvokeFieldUpdateService("FBaseActualQty", 0);
-			decimal x = 0;
+			decimal actualTargetRate = 0;
 			decimal basePurchaseQty = Convert.ToDecimal(this.View.Model.GetValue("FBasePurchaseQty"));
 			decimal purchaseAmount = Convert.ToDecimal(this.View.Model.GetValue("FPurchaseAmount"));
 			decimal baseTargetQty = Convert.ToDecimal(this.View.Model.GetValue("FBaseTargetQty"));
@@ -28,13 +28,13 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 			decimal actualAmount = Convert.ToDecimal(this.View.Model.GetValue("FActualAmount"));
 			if (baseTargetQty > 0 && baseActualQty > 0)
 			{
-				x = (baseActualQty / baseTargetQty * 100);
+				actualTargetRate = (baseActualQty / baseTargetQty * 100);
 			}
 			else if (targetAmount > 0 && actualAmount > 0)
 			{
-				x = (actualAmount / targetAmount * 100);
+				actualTargetRate = (actualAmount / targetAmount * 100);
 			}
-			this.View.Model.SetValue("FActualTargetRate",x);
+			this.View.Model.SetValue("FActualTargetRate",actualTargetRate);
 		}
 
 

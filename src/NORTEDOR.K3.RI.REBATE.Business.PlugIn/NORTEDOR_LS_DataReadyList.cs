@@ -108,9 +108,9 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
         {
             if (string.IsNullOrWhiteSpace(permissionItem))
                 return true;
-            bool flag = true;
+            bool hasPermission = true;
             FormMetadata formMetadata = (FormMetadata)MetaDataServiceHelper.Load(Context, "NORTEDOR_LS_DataReady", true);
-            var businessInfo = (BusinessInfo)formMetadata.BusinessInfo;
+            var businessInfo = formMetadata.BusinessInfo;
             string id = businessInfo.GetForm().Id;
             var businessObject = new BusinessObject { Id = id };
             var permissionAuthResult = PermissionServiceHelper.FuncPermissionAuth(View.Context, businessObject, permissionItem);
@@ -122,9 +122,9 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                             businessInfo.GetForm().Name, operationName
                         });
                 View.ShowMessage(permissionErrorTip);
-                flag = false;
+                hasPermission = false;
             }
-            return flag;
+            return hasPermission;
         }
 
         /// <summary>
@@ -162,16 +162,16 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             #region 按状态过滤
 
             string filterValue = ListModel.FilterParameter.StatusFilterString;
-            string escape = "";
+            string status = "";
             if (!string.IsNullOrEmpty(filterValue))
             {
-                escape = filterValue.Substring(filterValue.LastIndexOf("'") - 1, 1);
+                status = filterValue.Substring(filterValue.LastIndexOf("'") - 1, 1);
 
                 //过滤后，将过滤值清空
                 ListModel.FilterParameter.StatusFilterString = "";
             }
 
-            if (escape.Equals("0"))
+            if (status.Equals("0"))
             {
                 e.SortString = "FBILLNO DESC";
 
@@ -189,7 +189,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 
                 e.FilterString += stringBuilder.ToString();
             }
-            if (escape.Equals("1"))
+            if (status.Equals("1"))
             {
                 if (!string.IsNullOrEmpty(e.FilterString))
                 {

@@ -62,45 +62,45 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 		private void UpdatePushStatus(int isDel)
 		{
 			string sourceBillNo = this.View.Model.GetValue("FSOURCEBILLNO", 0).ToString();
-			string strSQLFormat = "select SUM(t1.FCONAMOUNT) as FCONAMOUNT,SUM(t1.FReturnCash) as FReturnCash,SUM(t1.FReturnCashRate) as FReturnCashRate,SUM(t1.FConReturnCash) as FConReturnCash,t.FRETURNTYPE from NORTEDOR_LS_T_RPSTATEMENT t inner join NORTEDOR_LS_T_RPSTATEMENTENTRY t1 on t.FID = t1.FID where t.FBILLNO = @BillNo group by t.FRETURNTYPE";
-			var rfdyData = DBUtils.ExecuteDynamicObject(this.Context, strSQLFormat, null, null, CommandType.Text, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
-			if (rfdyData != null && rfdyData.Count>0)
+			string sql = "select SUM(t1.FCONAMOUNT) as FCONAMOUNT,SUM(t1.FReturnCash) as FReturnCash,SUM(t1.FReturnCashRate) as FReturnCashRate,SUM(t1.FConReturnCash) as FConReturnCash,t.FRETURNTYPE from NORTEDOR_LS_T_RPSTATEMENT t inner join NORTEDOR_LS_T_RPSTATEMENTENTRY t1 on t.FID = t1.FID where t.FBILLNO = @BillNo group by t.FRETURNTYPE";
+			var statementData = DBUtils.ExecuteDynamicObject(this.Context, sql, null, null, CommandType.Text, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
+			if (statementData != null && statementData.Count>0)
 			{
-				decimal amtCon = Convert.ToDecimal(rfdyData[0]["FCONAMOUNT"]);
-				if (amtCon == 0)
+				decimal conAmount = Convert.ToDecimal(statementData[0]["FCONAMOUNT"]);
+				if (conAmount == 0)
 				{
-					strSQLFormat = "update NORTEDOR_LS_T_RPSTATEMENT set FPushStatus = 'C' where FBILLNO = @BillNo";
-					DBUtils.Execute(this.Context, strSQLFormat, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
+					sql = "update NORTEDOR_LS_T_RPSTATEMENT set FPushStatus = 'C' where FBILLNO = @BillNo";
+					DBUtils.Execute(this.Context, sql, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
 				}
 				else
 				{
-					strSQLFormat = "update NORTEDOR_LS_T_RPSTATEMENT set FPushStatus = 'N' where FBILLNO = @BillNo";
-					DBUtils.Execute(this.Context, strSQLFormat, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
+					sql = "update NORTEDOR_LS_T_RPSTATEMENT set FPushStatus = 'N' where FBILLNO = @BillNo";
+					DBUtils.Execute(this.Context, sql, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
 				}
 
-				string ReturnType = rfdyData[0]["FRETURNTYPE"].ToString();
+				string ReturnType = statementData[0]["FRETURNTYPE"].ToString();
 				if (ReturnType == "4")
 				{ 
 					//1、返现返利、2已拆分返利、3已核销返利=1、按返利额比例返现
-					decimal returnCash = Convert.ToDecimal(rfdyData[0]["FReturnCash"]);
-					decimal returnCashRate = Convert.ToDecimal(rfdyData[0]["FReturnCashRate"]);
-					decimal conReturnCash = Convert.ToDecimal(rfdyData[0]["FConReturnCash"]);
-					if (conReturnCash != returnCash || (amtCon * returnCashRate / 100) != conReturnCash)
+					decimal returnCash = Convert.ToDecimal(statementData[0]["FReturnCash"]);
+					decimal returnCashRate = Convert.ToDecimal(statementData[0]["FReturnCashRate"]);
+					decimal conReturnCash = Convert.ToDecimal(statementData[0]["FConReturnCash"]);
+					if (conReturnCash != returnCash || (conAmount * returnCashRate / 100) != conReturnCash)
 					{
-						string strSQLstrUpdateFormat;
+						string updateSql;
 						decimal amt = Convert.ToDecimal(this.View.Model.GetValue("FTOTALAMOUNTFOR_H"));
 						if (isDel == 1)
 						{
-							strSQLstrUpdateFormat = "update NORTEDOR_LS_T_RPSTATEMENTENTRY set FConReturnCash = FConReturnCash- @Amount where FEntryID in (select top 1 t1.FEntryID from NORTEDOR_LS_T_RPSTATEMENTENTRY t1 inner join NORTEDOR_LS_T_RPSTATEMENT t on t.FID = t1.FID where t.FBILLNO=@BillNo order by t1.FSEQ)";
+							updateSql = "update NORTEDOR_LS_T_RPSTATEMENTENTRY set FConReturnCash = FConReturnCash- @Amount where FEntryID in (select top 1 t1.FEntryID from NORTEDOR_LS_T_RPSTATEMENTENTRY t1 inner join NORTEDOR_LS_T_RPSTATEMENT t on t.FID = t1.FID where t.FBILLNO=@BillNo order by t1.FSEQ)";
 
 						}
 						else
 						{
-							strSQLstrUpdateFormat = "update NORTEDOR_LS_T_RPSTATEMENTENTRY set FConReturnCash = FConReturnCash + @Amount where FEntryID in (select top 1 t1.FEntryID from NORTEDOR_LS_T_RPSTATEMENTENTRY t1 inner join NORTEDOR_LS_T_RPSTATEMENT t on t.FID = t1.FID where t.FBILLNO=@BillNo order by t1.FSEQ)";
+							updateSql = "update NORTEDOR_LS_T_RPSTATEMENTENTRY set FConReturnCash = FConReturnCash + @Amount where FEntryID in (select top 1 t1.FEntryID from NORTEDOR_LS_T_RPSTATEMENTENTRY t1 inner join NORTEDOR_LS_T_RPSTATEMENT t on t.FID = t1.FID where t.FBILLNO=@BillNo order by t1.FSEQ)";
 						}
 						SqlParam param = new SqlParam("@Amount", KDDbType.Decimal, isDel == 1 ? amt : amt - savedAmount);
 						List<SqlParam> paramList = new List<SqlParam> { param, new SqlParam("@BillNo", KDDbType.String, sourceBillNo) };
-						DBUtils.Execute(this.Context, strSQLstrUpdateFormat, paramList);
+						DBUtils.Execute(this.Context, updateSql, paramList);
 						savedAmount = amt;
 					}
 				}

@@ -36,17 +36,17 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
 		private void UpdatePushStatus()
 		{
 			string sourceBillNo = this.View.Model.GetValue("FSourceBillNo").ToString();
-			string strSQLFormat = "select SUM(t1.FCONQTY) from NORTEDOR_LS_T_RPSTATEMENT t inner join NORTEDOR_LS_T_RPSTATEMENTENTRY t1 on t.FID = t1.FID where t.FBILLNO = @BillNo";
-			var Count = DBUtils.ExecuteScalar<decimal>(this.Context, strSQLFormat, 0, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
-			if (Count == 0)
+			string sql = "select SUM(t1.FCONQTY) from NORTEDOR_LS_T_RPSTATEMENT t inner join NORTEDOR_LS_T_RPSTATEMENTENTRY t1 on t.FID = t1.FID where t.FBILLNO = @BillNo";
+			var conQty = DBUtils.ExecuteScalar<decimal>(this.Context, sql, 0, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
+			if (conQty == 0)
 			{
-				strSQLFormat = "update NORTEDOR_LS_T_RPSTATEMENT set FPushStatus = 'C' where FBILLNO = @BillNo";
-				DBUtils.Execute(this.Context, strSQLFormat, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
+				sql = "update NORTEDOR_LS_T_RPSTATEMENT set FPushStatus = 'C' where FBILLNO = @BillNo";
+				DBUtils.Execute(this.Context, sql, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
 			}
 			else
 			{
-				strSQLFormat = "update NORTEDOR_LS_T_RPSTATEMENT set FPushStatus = 'N' where FBILLNO = @BillNo";
-				DBUtils.Execute(this.Context, strSQLFormat, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
+				sql = "update NORTEDOR_LS_T_RPSTATEMENT set FPushStatus = 'N' where FBILLNO = @BillNo";
+				DBUtils.Execute(this.Context, sql, new SqlParam("@BillNo", KDDbType.String, sourceBillNo));
 			}
 		}
 
