@@ -142,7 +142,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             DynamicObject QueryRPCycleId = this.View.Model.GetValue("FQueryRPCycleId") as DynamicObject;
             if (QueryOrgId == null || QueryRPModeId == null || QueryRPCycleId == null)
             {
-                this.View.ShowWarnningMessage(ResManager.LoadKDString("计算组织、返利模式和返利周期为必填项，请填写！", "0044170030007554", SubSystemType.SCM, new Object[0]), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
+                this.View.ShowWarnningMessage(ResManager.LoadKDString("计算组织、返利模式和返利周期为必填项，请填写！", "0044170030007554", SubSystemType.SCM), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
                 return false;
             }
             return true;
@@ -161,7 +161,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                 DynamicObject[] doc = entityDataObject.Where<DynamicObject>(p => Convert.ToBoolean(p["FCheckBox"])).ToArray<DynamicObject>();
                 if (doc == null || doc.Length <= 0)
                 {
-                    this.View.ShowWarnningMessage(ResManager.LoadKDString("请选择需要参与统计的返利政策！", "0044170030007551", SubSystemType.SCM, new Object[0]), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
+                    this.View.ShowWarnningMessage(ResManager.LoadKDString("请选择需要参与统计的返利政策！", "0044170030007551", SubSystemType.SCM), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
                     return false;
                 }
                 long queryOrgId = Convert.ToInt64(doc[0]["FOrgId_Id"]);
@@ -175,13 +175,13 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
             }
             else
             {
-                this.View.ShowWarnningMessage(ResManager.LoadKDString("没有返利政策数据，请重新查询！", "0044170030007552", SubSystemType.SCM, new Object[0]), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
+                this.View.ShowWarnningMessage(ResManager.LoadKDString("没有返利政策数据，请重新查询！", "0044170030007552", SubSystemType.SCM), "", MessageBoxOptions.OK, null, MessageBoxType.Advise);
                 return false;
             }
             bool created = RPMServiceHelper.CountToCreateSaleData(base.Context, policyCondition);
             if (!created)
             {
-                this.View.ShowMessage(ResManager.LoadKDString("没有满足条件的数据，请检查！", "0044170030007553", SubSystemType.SCM, new Object[0]), MessageBoxType.Notice);
+                this.View.ShowMessage(ResManager.LoadKDString("没有满足条件的数据，请检查！", "0044170030007553", SubSystemType.SCM), MessageBoxType.Notice);
             }
             return created;
         }

@@ -370,9 +370,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn {
         public const string OrderDeliveryPlanQuery = "d6b1d274b2e748b8985700522ac0fcfb";
 
         public const string OrderResetPWPermission = "99f33841255c45c892c7f206c7f840d7";
-        public
-         
-                                                                                                                                                                            const string CP_CacheKey_UserRoleMgr = "CP_CacheKey_UserRoleMgr";
+        public const string CP_CacheKey_UserRoleMgr = "CP_CacheKey_UserRoleMgr";
         public const string CP_CacheKey_GoodsPublish = "CP_CacheKey_GoodsPublish";
         public const string CP_CacheKey_GoodsType = "CP_CacheKey_GoodsType";
 

@@ -47,7 +47,7 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn.ReportFilter
         {
             if (this.View.Model.GetValue("FQueryOrgId") == null || this.View.Model.GetValue("FQueryRPModeId") == null || this.View.Model.GetValue("FQueryRPCycleId") == null)
             {
-                this.View.ShowWarnningMessage(Kingdee.BOS.Resource.ResManager.LoadKDString("计算组织、返利模式和返利周期为必填项，请填写！", "0044170030007554", Kingdee.BOS.Resource.SubSystemType.SCM, new Object[0]), "", Kingdee.BOS.Core.DynamicForm.MessageBoxOptions.OK, null, Kingdee.BOS.Core.DynamicForm.MessageBoxType.Advise);
+                this.View.ShowWarnningMessage(Kingdee.BOS.Resource.ResManager.LoadKDString("计算组织、返利模式和返利周期为必填项，请填写！", "0044170030007554", Kingdee.BOS.Resource.SubSystemType.SCM), "", Kingdee.BOS.Core.DynamicForm.MessageBoxOptions.OK, null, Kingdee.BOS.Core.DynamicForm.MessageBoxType.Advise);
                 e.Cancel = true;
             }
         }
