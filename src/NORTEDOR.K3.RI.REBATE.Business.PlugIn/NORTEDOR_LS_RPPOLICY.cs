@@ -312,10 +312,10 @@ namespace NORTEDOR.K3.RI.REBATE.Business.PlugIn
                     {
                         sbValue.Append("|").Append(Convert.ToDecimal(row[t]).ToString("f10"));
                     }
-                    string temp = "";
-                    if(gpRecord.TryGetValue(key, out temp))
+                    string recordedValue = "";
+                    if(gpRecord.TryGetValue(key, out recordedValue))
                     {
-                        if (!temp.Equals(sbValue.ToString()))
+                        if (!recordedValue.Equals(sbValue.ToString()))
                         {
                             this.View.ShowErrMessage(String.Format(Msg_PurchaseQtyAndAmountInGroup_Is_Same, (row[EGroupNumber])),
                                     "", MessageBoxType.Notice);
